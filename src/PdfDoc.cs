@@ -49,7 +49,7 @@ namespace SolvaLio.PdfHelper
                 int n = Pdfium.FPDF_GetPageCount(doc);
                 // A document with no pages is closed and reported as a format error, and any
                 // document already open stays in use.
-                if (n <= 0) { Pdfium.FPDF_CloseDocument(doc); return Pdfium.FPDF_ERR_FORMAT; }
+                if (n <= 0) { Pdfium.FPDF_CloseDocument(doc); return Pdfium.ERR_FORMAT; }
 
                 // The new document is fully validated before the old one is released, so a failed
                 // Open leaves the previous state intact.

@@ -39,10 +39,7 @@ namespace SolvaLio.PdfHelper
             int w, h, orient; bool isJpeg, three;
             ReadHeader(path, out w, out h, out orient, out isJpeg, out three);   // WIC 读头，仅元数据
             int dw = w, dh = h;
-            // Orientations 5 and 7 also swap axes, but only 6 and 8 are swapped here, while
-            // ApplyOrientation swaps for 5 through 8; BuildJpeg rescales any mismatch to
-            // PixelW×PixelH.
-            if (orient == 6 || orient == 8) { dw = h; dh = w; }                   // 旋转后实际显示方位
+            if (orient >= 5 && orient <= 8) { dw = h; dh = w; }                   // 旋转后实际显示方位
 
             // 无旋转的三分量 JPEG 走「字节透传」：像素与源文件逐字节相同，不重编码。
             bool passThrough = isJpeg && orient == 1 && three;
@@ -95,7 +92,7 @@ namespace SolvaLio.PdfHelper
             try { ReadHeader(path, out w, out h, out orient, out isJpeg, out three); }
             catch { return -1; }
             int dw = w, dh = h;
-            if (orient == 6 || orient == 8) { dw = h; dh = w; }
+            if (orient >= 5 && orient <= 8) { dw = h; dh = w; }
             if (dw <= 0 || dh <= 0) return -1;
             // This uses the same passthrough and downsampling rule as PlanOne, so the DPI reflects
             // the pixels that will actually be embedded.
@@ -157,7 +154,7 @@ namespace SolvaLio.PdfHelper
             // The file is checked again at write time because it may have changed since planning;
             // a mismatch falls through to decoding.
             if (g.Passthrough && TryJpegInfo(src, out pw, out ph, out comps, out o) && o == 1 && comps == 3)
-                return StripJpegMetadata(src);   // 无旋转 JPEG 原样嵌入，仅剥 APP1–15 与 COM 段
+                return StripJpegMetadata(src);   // 无旋转 JPEG 原样嵌入，仅剥 APP1–13、APP15 与 COM 段
 
             // ②-a 解码
             BitmapSource img;
@@ -171,8 +168,7 @@ namespace SolvaLio.PdfHelper
             src = null;
             // 方向烘焙（把手机 EXIF 旋转/镜像烘进像素；得到的是普通光栅）
             img = ApplyOrientation(img, g.Orient);
-            // Covers downsampling past DECODE_PIXEL_CAP and any axis disagreement between the
-            // header and the orientation handling.
+            // Covers downsampling past DECODE_PIXEL_CAP.
             if (img.PixelWidth != g.PixelW || img.PixelHeight != g.PixelH)
             {
                 double sx = (double)g.PixelW / img.PixelWidth, sy = (double)g.PixelH / img.PixelHeight;
@@ -430,7 +426,7 @@ namespace SolvaLio.PdfHelper
                 if (l < 2 || p + 2 + l > src.Length) return src;
                 // APP0 (JFIF) and APP14 (Adobe) are kept; the Adobe segment can affect how colour
                 // is decoded.
-                bool drop = (m >= 0xE1 && m <= 0xEF) || m == 0xFE;   // 去掉 APP1–15 与 COM
+                bool drop = (m >= 0xE1 && m <= 0xEF && m != 0xEE) || m == 0xFE;   // 去掉 APP1–13、APP15 与 COM
                 if (!drop) ms.Write(src, p, 2 + l);
                 p += 2 + l;
             }

@@ -42,7 +42,7 @@ namespace SolvaLio.PdfHelper
                         double wPt, hPt; d.GetPageSize(i, out wPt, out hPt);
                         int dpi = PickDpi(wPt, hPt);
                         // The renderer's scale factor is relative to 96 DPI, e.g. 200/96 ≈ 2.083.
-                        var rb = d.RenderPageBytes(i, dpi / 96.0, RenderFlags.None);
+                        var rb = d.RenderPageBytes(i, dpi / 96.0, 0);
                         if (rb == null || rb.Width <= 0 || rb.Height <= 0)
                             throw new IOException("第 " + (i + 1) + " 页渲染失败");
                         string jpg = Path.Combine(tmp, i.ToString("D5") + ".jpg");
@@ -97,8 +97,8 @@ namespace SolvaLio.PdfHelper
             lock (Pdfium.Gate)
             {
                 Pdfium.EnsureLibrary();
-                var doc = Pdfium.FPDF_LoadDocument(System.Text.Encoding.UTF8.GetBytes(pdf),
-                    password == null ? null : System.Text.Encoding.UTF8.GetBytes(password));
+                var doc = Pdfium.FPDF_LoadDocument(Pdfium.Utf8(pdf),
+                    password == null ? null : Pdfium.Utf8(password));
                 if (doc == IntPtr.Zero) return -1;
                 int total = 0;
                 try

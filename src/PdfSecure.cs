@@ -32,8 +32,8 @@ namespace SolvaLio.PdfHelper
             lock (_gate)
             {
                 Pdfium.EnsureLibrary();
-                // pdfium takes the path as a byte string, so it is encoded as UTF-8 here.
-                byte[] fb = Encoding.UTF8.GetBytes(src);
+                // pdfium takes the path as a NUL-terminated UTF-8 byte string.
+                byte[] fb = Pdfium.Utf8(src);
                 IntPtr doc = Pdfium.FPDF_LoadDocument(fb, null);
                 // A null handle means the load failed; the last pdfium error is passed back as is,
                 // and the caller treats 4 as "password required".
@@ -97,13 +97,15 @@ namespace SolvaLio.PdfHelper
                 Qpdf.RunOut(showArgs, 120000, out rcS, out outS, out errS);
                 string so = (outS ?? "").ToLowerInvariant();
                 string se = (errS ?? "").ToLowerInvariant();
-                // qpdf writes "file is not encrypted" to stderr. This case is marked Skipped, not
+                // RunOut hands back stderr first, so outS/so hold stderr and errS/se hold stdout.
+                // qpdf writes "file is not encrypted" to stdout. This case is marked Skipped, not
                 // treated as a failure.
                 if (se.Contains("file is not encrypted"))
                 { res.Error = "这份 PDF 本来就没有密码，不需要解密。"; res.Skipped = true; return res; }
-                // Any stdout line that mentions "password" counts as a password problem, and it is
-                // checked before the exit code.
-                if (so.Contains("invalid password") || so.Contains("password"))
+                // Any stderr line that mentions "password" counts as a password problem, and so does
+                // qpdf 11+'s "Incorrect password supplied" on stdout; both are checked before the
+                // exit code.
+                if (so.Contains("invalid password") || so.Contains("password") || se.Contains("incorrect password supplied"))
                 {
                     res.Error = string.IsNullOrEmpty(pwText) ? "这份 PDF 有打开密码，把密码填进「密码」框再解密。" : "密码不对，检查一下再试。";
                     return res;
@@ -293,7 +295,7 @@ namespace SolvaLio.PdfHelper
             lock (_gate)
             {
                 Pdfium.EnsureLibrary();
-                IntPtr doc = Pdfium.FPDF_LoadDocument(Encoding.UTF8.GetBytes(src), Encoding.UTF8.GetBytes(password));
+                IntPtr doc = Pdfium.FPDF_LoadDocument(Pdfium.Utf8(src), Pdfium.Utf8(password));
                 if (doc == IntPtr.Zero) return Pdfium.FPDF_GetLastError();
                 try { pages = Pdfium.FPDF_GetPageCount(doc); }
                 finally { Pdfium.FPDF_CloseDocument(doc); }
