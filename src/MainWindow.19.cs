@@ -320,15 +320,4 @@ namespace SolvaLio.PdfHelper
             refreshOut();
         }
     }
-
-    public class Office2PdfItem
-    {
-        public string SrcPath;
-        public string DstPath;
-        public bool Ok;
-        public bool Skipped;
-        public long SrcBytes;
-        public long OutBytes;
-        public string Error;
-    }
 }

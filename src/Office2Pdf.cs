@@ -477,4 +477,15 @@ namespace SolvaLio.PdfHelper
             catch (Exception) { }
         }
     }
+
+    public class Office2PdfItem
+    {
+        public string SrcPath;
+        public string DstPath;
+        public bool Ok;
+        public bool Skipped;
+        public long SrcBytes;
+        public long OutBytes;
+        public string Error;
+    }
 }

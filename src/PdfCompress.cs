@@ -45,6 +45,41 @@ namespace SolvaLio.PdfHelper
         public List<string> Skipped = new List<string>();
     }
 
+    /// <summary>单个文件的压缩结果。</summary>
+    public class CompressResult
+    {
+        public string OutPath;
+        public long SrcBytes;
+        public long OutBytes;               // NoGain 删掉产物后为 0
+        public int Pages;
+        public bool NoGain;
+
+        // 图片统计：只有「标准 / 强力」会扫图片
+        public int ImagesTotal, ImagesSkipped, ImagesKept, ImagesRecompressed;
+        public int DpiTypical;
+        public List<double> Dpis = new List<double>();
+
+        public long Saved
+        {
+            get { return Math.Max(0L, SrcBytes - OutBytes); }
+        }
+
+        public double SavedPercent
+        {
+            get { return SrcBytes > 0L ? 100d * Saved / SrcBytes : 0d; }
+        }
+    }
+
+    /// <summary>文件夹批量压缩里的一项。</summary>
+    public class CompressBatchItem
+    {
+        public string SrcPath;
+        public string OutPath;              // 没变小时为 null
+        public long SrcBytes, OutBytes;
+        public bool NoGain;
+        public CompressResult Stat;
+    }
+
     /// <summary>
     /// 整体压缩：
     ///   逐页扫图片对象 → 按「图片像素 ÷ 它在页面上的物理尺寸」算出有效分辨率 →
@@ -118,9 +153,10 @@ namespace SolvaLio.PdfHelper
                 // 「无损优化」：qpdf 重写底层结构，页面画面像素不动。
                 QpdfResult r = Qpdf.Optimize(src, password, outPath);
                 // The page count is read before the qpdf result is checked, so it comes from the
-                // source even when the rewrite failed; a read failure yields 0.
+                // source even when the rewrite failed; 0 means pdfium cannot open the file
+                // (encrypted or damaged), so a batch skips it as it does at Standard and Strong.
                 res.Pages = CountPagesSafe(src, password);
-                if (!r.Ok) throw new IOException(r.Message);
+                if (!r.Ok) { if (res.Pages == 0) throw new PdfOpenException(r.Message); throw new IOException(r.Message); }
                 res.OutBytes = new FileInfo(outPath).Length;
             }
             else
@@ -235,7 +271,7 @@ namespace SolvaLio.PdfHelper
         /// 批量压缩时 outDir 内不会自动防撞名：先看 {stem}.pdf 是否被占用/存在，
         /// 不行就拼 _HHmmss，再不行追加 _2、_3…；永远不覆盖已有文件。
         /// </summary>
-        private static string UniqueOut(string dir, string stem)
+        internal static string UniqueOut(string dir, string stem)
         {
             string p = Path.Combine(dir, stem + ".pdf");
             if (!File.Exists(p)) return p;
@@ -254,20 +290,23 @@ namespace SolvaLio.PdfHelper
 
         private static int CountPagesSafe(string src, string password)
         {
-            try
+            lock (_gate)
             {
-                IntPtr doc = Pdfium.FPDF_LoadDocument(Pdfium.Utf8(src), Pwd(password));
-                if (doc == IntPtr.Zero) return 0;
-                int n = Pdfium.FPDF_GetPageCount(doc);
-                Pdfium.FPDF_CloseDocument(doc);
-                return n;
+                try
+                {
+                    IntPtr doc = Pdfium.FPDF_LoadDocument(Pdfium.Utf8(src), Pwd(password));
+                    if (doc == IntPtr.Zero) return 0;
+                    int n = Pdfium.FPDF_GetPageCount(doc);
+                    Pdfium.FPDF_CloseDocument(doc);
+                    return n;
+                }
+                catch { return 0; }
             }
-            catch { return 0; }
         }
 
         private static byte[] Pwd(string p)
         {
-            return (!string.IsNullOrEmpty(p)) ? System.Text.Encoding.UTF8.GetBytes(p) : null;
+            return (!string.IsNullOrEmpty(p)) ? Pdfium.Utf8(p) : null;
         }
 
         /// <summary>
@@ -327,7 +366,7 @@ namespace SolvaLio.PdfHelper
             {
                 IntPtr obj = Pdfium.FPDFPage_GetObject(page, i);
                 if (obj == IntPtr.Zero) continue;
-                if (Pdfium.FPDFPageObj_GetType(obj) != Pdfium.FPDF_PAGEOBJ_IMAGE) continue;
+                if (Pdfium.FPDFPageObj_GetType(obj) != Pdfium.PAGEOBJ_IMAGE) continue;
 
                 res.ImagesTotal++;
                 if (TryShrinkImage(page, obj, targetDpi, quality, res, pins))

@@ -139,8 +139,8 @@ namespace SolvaLio.PdfHelper
             lock (_gate)
             {
                 Pdfium.EnsureLibrary();
-                var doc = Pdfium.FPDF_LoadDocument(Encoding.UTF8.GetBytes(src),
-                    string.IsNullOrEmpty(password) ? null : Encoding.UTF8.GetBytes(password));
+                var doc = Pdfium.FPDF_LoadDocument(Pdfium.Utf8(src),
+                    string.IsNullOrEmpty(password) ? null : Pdfium.Utf8(password));
                 if (doc == IntPtr.Zero)
                 {
                     int e = Pdfium.FPDF_GetLastError();
@@ -413,8 +413,15 @@ namespace SolvaLio.PdfHelper
                 if ((c >= '0' && c <= '9') || c == '-' || c == ',' || c == 'z') sb.Append(c);
                 else return null; // 出现怪字符 → 整体按"全部" 处理更安全
             }
-            // Leading and trailing separators are trimmed. Example: ",3-5," becomes "3-5".
-            var r = sb.ToString().Trim(new char[] { '-', ',' });
+            // Leading and trailing commas are trimmed, and an open side of a dash is written out
+            // for qpdf: ",3-5,8-" becomes "3-5,8-z" (to the last page), "-3" becomes "1-3".
+            var parts = sb.ToString().Trim(',').Split(',');
+            for (int i = 0; i < parts.Length; i++)
+            {
+                if (parts[i].EndsWith("-")) parts[i] += "z";
+                if (parts[i].StartsWith("-")) parts[i] = "1" + parts[i];
+            }
+            var r = string.Join(",", parts);
             return r.Length == 0 ? null : r;
         }
 

@@ -1,8 +1,5 @@
 namespace SolvaLio.PdfHelper
 {
-    /// <summary>平铺疏密。</summary>
-    public enum WmDensity { Thin, Normal, Dense }
-
     /// <summary>一条「加（去）水印」任务的全部参数。</summary>
     public sealed class WatermarkOptions
     {

@@ -1,0 +1,50 @@
+using System.IO;
+using Xunit;
+
+namespace SolvaLio.PdfHelper.Tests
+{
+    /// <summary>无损压缩（qpdf）：变小的留下；没变小的删掉并记为 NoGain；批量里加密的按名跳过。</summary>
+    public class CompressTests
+    {
+        [Fact]
+        public void Lossless_KeepsSmaller_DiscardsNoGain()
+        {
+            string d = TestPdf.NewDir();
+            string src = TestPdf.Make(Path.Combine(d, "big.pdf"), 60);
+            string outPath = Path.Combine(d, "big_压缩.pdf");
+
+            CompressResult r = PdfCompress.Compress(src, null, CompressLevel.Lossless, outPath, null);
+            Assert.False(r.NoGain);
+            Assert.Equal(60, r.Pages);
+            Assert.True(File.Exists(outPath));
+            Assert.Equal(new FileInfo(outPath).Length, r.OutBytes);
+            Assert.True(r.OutBytes < r.SrcBytes);
+            Assert.Equal(60, PdfCompose.CountPages(outPath));
+
+            // 已经压过的再压一遍不会更小：产物删掉，OutBytes 归零
+            string again = Path.Combine(d, "again.pdf");
+            CompressResult r2 = PdfCompress.Compress(outPath, null, CompressLevel.Lossless, again, null);
+            Assert.True(r2.NoGain);
+            Assert.Equal(0, r2.OutBytes);
+            Assert.False(File.Exists(again));
+        }
+
+        [Fact]
+        public void LosslessFolder_SkipsEncryptedFileByName()
+        {
+            string d = TestPdf.NewDir();
+            TestPdf.Make(Path.Combine(d, "a.pdf"), 60);
+            string plain = TestPdf.Make(Path.Combine(TestPdf.NewDir(), "p.pdf"), 1);
+            SecureResult e = PdfSecure.Encrypt(plain, Path.Combine(d, "b.pdf"), "pw", true, null, null);
+            Assert.True(e.Ok, e.Error);
+            string outDir = Path.Combine(d, "_压缩结果");
+
+            CompressBatchResult r = PdfCompress.CompressFolder(d, CompressLevel.Lossless, outDir, null);
+            Assert.Equal(new[] { "b.pdf" }, r.Skipped);
+            Assert.Single(r.Items);
+            Assert.True(File.Exists(r.Items[0].OutPath));
+            Assert.Throws<PdfOpenException>(() =>
+                PdfCompress.Compress(Path.Combine(d, "b.pdf"), null, CompressLevel.Lossless, Path.Combine(d, "x.pdf"), null));
+        }
+    }
+}
