@@ -52,15 +52,9 @@ namespace SolvaLio.PdfHelper
         // 内容块宽度 620，上下各留白 18。
         private UIElement BuildDecryptPage(string glyph, string title, string desc)
         {
-            string filePath = null;
-            string folderPath = null;
-            List<string> batchFiles = new List<string>();
-            bool isBatch = false;
-            bool busy = false;
-            string outPath = null;
-            string outDir = null;
-            string lastOpenDir = null;
-            bool outPicked = false;
+            var tool = new DecryptTool();
+            tool.owner = this;
+            tool.batchFiles = new List<string>();
 
             // 内容块：垂直方向恒定留白 18
             Border card = new Border
@@ -202,7 +196,7 @@ namespace SolvaLio.PdfHelper
             pickFileB.Visibility = Visibility.Collapsed;   // 不常驻显示
             // The whole file row is the click target for picking a single file. pickFileB stays
             // collapsed but keeps the same handler, so either entry point behaves the same.
-            fileRow.MouseLeftButtonDown += DpOpenSingle;
+            fileRow.MouseLeftButtonDown += tool.PickFileSlabDown;
             Button pickDirB = SegButton("选文件夹", false);
             pickDirB.Height = 34;
             pickDirB.Width = 88;
@@ -215,7 +209,7 @@ namespace SolvaLio.PdfHelper
             heroDivider.Visibility = Visibility.Visible;
             // heroRight has a transparent background so the whole text box, including the gaps
             // between glyphs, takes the click rather than only the drawn strokes.
-            heroRight.MouseLeftButtonDown += DpOpenFolder;
+            heroRight.MouseLeftButtonDown += tool.PickDirSlabDown;
             grid.Children.Add(pickFileB);
             grid.Children.Add(pickDirB);
 
@@ -307,9 +301,8 @@ namespace SolvaLio.PdfHelper
                 Margin = new Thickness(0), Padding = new Thickness(0),
                 Visibility = Visibility.Collapsed,   // 不显示，入口是整块输出框
             };
-            // The bordered output box is the real entry for changing the save location. changeOut
-            // is collapsed but wired to the same DpOpenSave at line 362.
-            changeOutBorder.MouseLeftButtonDown += DpOpenSave;
+            // The bordered output box is the real entry for changing the save location.
+            changeOutBorder.MouseLeftButtonDown += tool.OutSlabDown;
             panel.Children.Add(grid);
 
             TextBlock decHint = new TextBlock
@@ -393,14 +386,27 @@ namespace SolvaLio.PdfHelper
             Grid.SetColumn(start, 2);
             outRow.Children.Add(start);
 
-            Action refreshOut = DpRefreshOut;
-            Action syncOut = DpSyncOut;
-            changeOut.Click    += DpOpenSave;
-            Action<string> afterPick = DpAfterPickFile;
-            pickFileB.Click   += DpOpenSingle;
-            pickDirB.Click     += DpOpenFolder;
-            outBtn.Click      += DpOpenOutFolder;
-            start.Click       += DpOnStart;
+            tool.filePlus = filePlus;
+            tool.fileText = fileText;
+            tool.pickFileB = pickFileB;
+            tool.pickDirB = pickDirB;
+            tool.pwBox = pwBox;
+            tool.outText = outText;
+            tool.changeOut = changeOut;
+            tool.bar = bar;
+            tool.track = track;
+            tool.fill = fill;
+            tool.status = status;
+            tool.outBtn = outBtn;
+            tool.start = start;
+            tool.refreshOut = tool.RefreshOut;
+            tool.syncOut = tool.SyncOut;
+            changeOut.Click    += tool.ChangeOutClick;
+            tool.afterPick = tool.AfterPick;
+            pickFileB.Click   += tool.PickFileClick;
+            pickDirB.Click     += tool.PickDirClick;
+            outBtn.Click      += tool.OpenFolderClick;
+            start.Click       += tool.StartClick;
 
             return card;
         }

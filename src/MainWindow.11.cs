@@ -14,16 +14,6 @@ namespace SolvaLio.PdfHelper
 {
     public partial class MainWindow : Window
     {
-        private const double RAIL_W_COLLAPSED = 20;
-
-        private const string OfficeFileFilter =
-            "Office 文档 (*.doc;*.docx;*.docm;*.rtf;*.xls;*.xlsx;*.xlsm;*.csv;*.ppt;*.pptx;*.ppsm;*.potx)|" +
-            "*.doc;*.docx;*.docm;*.rtf;*.xls;*.xlsx;*.xlsm;*.csv;*.ppt;*.pptx;*.ppsm;*.potx";
-        private static readonly string[] OfficeExts = new[]
-        {
-            ".doc",".docx",".docm",".rtf",".xls",".xlsx",".xlsm",".csv",".ppt",".pptx",".ppsm",".potx"
-        };
-
         UIElement BuildOfficePage(string glyph, string title, string desc)
         {
             string firstFile = null;                       // 单文件

@@ -57,54 +57,6 @@ namespace SolvaLio.PdfHelper
             return s.Length <= 120 ? s : s.Substring(0, 120) + "…";
         }
 
-        // 加密页的状态：选中的文件/文件夹、输出位置、权限选择，以及页面上要反复访问的控件。
-        private sealed partial class EncryptPageState
-        {
-            public MainWindow owner;
-            public string filePath;
-            public string folderPath;
-            public List<string> batchFiles;
-            public bool isBatch;
-            /// <summary>
-            /// This flag marks a running job, so handlers can check it before changing the
-            /// selection or starting a second run.
-            /// </summary>
-            public bool busy;
-            public string outPath;
-            public string outDir;
-            public string lastOpenDir;
-            /// <summary>
-            /// This flag records that the user picked an output location by hand. Default paths are
-            /// computed only while it is false, so an explicit choice is not overwritten.
-            /// </summary>
-            public bool outPicked;
-            public bool allowPrintCopy;
-
-            public Border filePlus;
-            public TextBlock fileText;
-            public Button pickFileB;
-            public Button pickDirB;
-            public PasswordBox pwBox;
-            public PasswordBox pwBox2;
-            public Button pmOpen;
-            public Button pmLock;
-            public TextBlock permHint;
-            public TextBlock outText;
-            public Button changeOut;
-            public TextBox hintBox;
-            public Grid bar;
-            public Border track;
-            public Border fill;
-            public TextBlock status;
-            public Button outBtn;
-            public Button start;
-
-            public Action refreshOut;
-            public Action syncOut;
-            public Action paintPerm;
-            public Action<string> afterPick;
-        }
-
         // PDF 加密页：卡片 + 标题/描述 + 文件/文件夹选择 + 两次密码 + 权限 + 密码提示 + 说明 +
         // 进度条 + 底部操作条（保存位置 / 打开输出文件夹 / 开始加密）。
         private UIElement BuildEncryptPage(string glyph, string title, string desc)
@@ -112,7 +64,7 @@ namespace SolvaLio.PdfHelper
             // All per-page state lives in this one object, and every handler is a method on it, so
             // two pages built by this method never share a selection, an output path or a busy
             // flag.
-            var st = new EncryptPageState();
+            var st = new EncryptPage();
             st.owner = this;
             st.filePath = null;
             st.folderPath = null;
@@ -265,7 +217,7 @@ namespace SolvaLio.PdfHelper
             st.pickFileB = SegButton("选 PDF", false);
             st.pickFileB.Visibility = Visibility.Collapsed;
             form.Children.Add(st.pickFileB);
-            fileBox.MouseLeftButtonDown += st.OnFileBoxClick;
+            fileBox.MouseLeftButtonDown += st.FilePlusMouseUp;
 
             // The "选文件夹" button also stays collapsed. Its role is taken by the in-box link and its
             // separator, which are made visible just below.
@@ -277,7 +229,7 @@ namespace SolvaLio.PdfHelper
             st.pickDirB.Visibility = Visibility.Collapsed;
             dirLink.Visibility = Visibility.Visible;
             sep.Visibility = Visibility.Visible;
-            dirLink.MouseLeftButtonDown += st.OnFolderLinkClick;
+            dirLink.MouseLeftButtonDown += st.PickDirMouseUp;
             form.Children.Add(st.pickDirB);
 
             // 密码
@@ -419,7 +371,7 @@ namespace SolvaLio.PdfHelper
             // The "更改" button starts collapsed; clicking the whole save-location box opens the
             // picker instead.
             st.changeOut.Visibility = Visibility.Collapsed;
-            outBox.MouseLeftButtonDown += st.OnOutBoxClick;
+            outBox.MouseLeftButtonDown += st.OutTextMouseUp;
 
             // 密码提示
             form.Children.Add(FormLabel("密码提示", 3));
@@ -554,14 +506,14 @@ namespace SolvaLio.PdfHelper
             st.refreshOut = st.RefreshOut;
             st.syncOut = st.SyncOut;
             st.paintPerm = st.PaintPerm;
-            st.pmOpen.Click += st.OnPermOpenClick;
-            st.pmLock.Click += st.OnPermLockClick;
-            st.changeOut.Click += st.OnChangeOutClick;
+            st.pmOpen.Click += st.OpenPermClick;
+            st.pmLock.Click += st.LockPermClick;
+            st.changeOut.Click += st.ChangeOutClick;
             st.afterPick = st.AfterPick;
-            st.pickFileB.Click += st.OnPickFileClick;
-            st.pickDirB.Click += st.OnPickDirClick;
-            st.outBtn.Click += st.OnOutBtnClick;
-            st.start.Click += st.OnStartClick;
+            st.pickFileB.Click += st.PickFileClick;
+            st.pickDirB.Click += st.PickDirClick;
+            st.outBtn.Click += st.OpenOutClick;
+            st.start.Click += st.StartClick;
             return card;
         }
 

@@ -277,12 +277,7 @@ namespace SolvaLio.PdfHelper
             var fmtBtns = new Button[] { SegButton("PNG", true), SegButton("JPG", false) };
             Action<int> paintFmt = sel =>
             {
-                for (int i = 0; i < fmtBtns.Length; i++)
-                {
-                    bool on = (i == sel);
-                    fmtBtns[i].Background = on ? Palette.BrushOrange : Palette.BrushWhite;
-                    fmtBtns[i].Foreground = on ? Palette.BrushWhite : Palette.BrushOrangeText;
-                }
+                for (int i = 0; i < fmtBtns.Length; i++) PaintSeg(fmtBtns[i], i == sel);
             };
             paintFmt(0);
             fmtBtns[0].Click += (_, __) => { jpeg = false; paintFmt(0); };
@@ -295,7 +290,8 @@ namespace SolvaLio.PdfHelper
             form.Children.Add(dpiPanel);
             var dpiBtns = new Button[] { SegButton("标准", true), SegButton("高清", false), SegButton("超清", false) };
             // These hints only describe each choice. Splitting of long images is decided in
-            // ExportLongImageAsync, so changing the limits there means changing this text too.
+            // RenderExport.ExportLongImage (MAX_LONG_PIXELS), so changing the limit there means
+            // changing this text too.
             var dpiNotes = longImage2 ? new[] { "150dpi · 11 页以内不分张", "200dpi · 6 页以内不分张", "300dpi · 2 页以内不分张" }
                                   : new[] { "150dpi · 手机、微信看够了", "200dpi · A4 打印清楚", "300dpi · 放大小字不糊" };
             var dpiHint = new TextBlock { FontFamily = Palette.FontMedium, FontSize = 13, Foreground = Palette.BrushFgFaint,
@@ -306,12 +302,7 @@ namespace SolvaLio.PdfHelper
                 : "dpi 越高越清晰、文件也越大：300dpi 的像素量约为 150dpi 的 4 倍。";
             Action<int> paintDpi = sel =>
             {
-                for (int i = 0; i < dpiBtns.Length; i++)
-                {
-                    bool on = (i == sel);
-                    dpiBtns[i].Background = on ? Palette.BrushOrange : Palette.BrushWhite;
-                    dpiBtns[i].Foreground = on ? Palette.BrushWhite : Palette.BrushOrangeText;
-                }
+                for (int i = 0; i < dpiBtns.Length; i++) PaintSeg(dpiBtns[i], i == sel);
                 dpiHint.Text = dpiNotes[sel];
             };
             paintDpi(0);
@@ -455,64 +446,107 @@ namespace SolvaLio.PdfHelper
             start.Click += (_, __) =>
             {
                 // This guards against a second click while an export is running; busy is cleared
-                // only by Enable.
+                // by the success and failure callbacks below.
                 if (busy) return;
-                if (string.IsNullOrEmpty(filePath)) { Say("先选择一个 PDF 文件"); return; }
-                PdfDoc doc;
-                // The first open uses the cached password, null for a new file. Any failure is
-                // treated as needing a password, so a damaged file also triggers the prompt.
-                try { doc = PdfDoc.Open(filePath, password); }
-                catch(Exception)
-                {
-                    password = PromptPassword(filePath);
-                    // The user cancelled the prompt, so the export stops quietly.
-                    if (password == null) return;
-                    try { doc = PdfDoc.Open(filePath, password); }
-                    catch(Exception ex2) { Say(ex2.Message); return; }
-                }
-                // Blank text selects all pages. Null or an empty array means the range is invalid
-                // or matches no page.
-                var pages = PdfRenderer.ParsePageSpec(specBox.Text, doc.PageCount);
-                if (pages == null || pages.Length == 0) { Say("页码范围不对，例如：1-5,8"); return; }
-                // 输出目录：有自定义就用它，没有就放在源文件旁边
-                var baseDir = outDirPicked ?? Path.GetDirectoryName(filePath) ?? Environment.CurrentDirectory;
-                busy = true; start.IsEnabled = false;
-                if (outBtn != null) { outBtn.Visibility = Visibility.Collapsed; }
-                start.Content = longImage ? "生成中…" : "转换中…";
+                if (string.IsNullOrEmpty(filePath) || !File.Exists(filePath))
+                { new InfoDialog(this, "还没选文件", "先选择一个 PDF 文件").ShowDialog(); return; }
+                if (!License.Activated && License.RemainingToday() <= 0)
+                { new ActivationDialog(this).ShowDialog(); return; }
 
+                List<int> pages;
+                // The document is opened only to settle the password and read the page count; the
+                // worker opens it again from the request.
+                using (var pdf = new PdfDoc())
+                {
+                    // The first open uses the cached password, null for a new file. A result of 4
+                    // leads to one password prompt and one retry; cancelling stops quietly.
+                    int rc = pdf.Open(filePath, password);
+                    if (rc == 4)
+                    {
+                        var pd = new PasswordDialog(this, filePath, false);
+                        if (pd.ShowDialog() != true) return;
+                        password = pd.Password;
+                        rc = pdf.Open(filePath, password);
+                    }
+                    if (rc != 0)
+                    {
+                        new InfoDialog(this, "打不开这个文件", RenderExport.OpenFailText(rc) + "\n" + filePath).ShowDialog();
+                        return;
+                    }
+                    // Blank text selects all pages.
+                    string err;
+                    pages = RenderExport.ParsePageSpec(specBox.Text, pdf.PageCount, out err);
+                    if (err != null) { new InfoDialog(this, "页码范围不对", err).ShowDialog(); return; }
+                }
+                // 输出目录：有自定义就用它，没有就放在源文件旁边
+                string outDir = outDirPicked ?? Path.GetDirectoryName(filePath);
+                var req = new ExportRequest
+                {
+                    SourcePath = filePath,
+                    Password = password,
+                    OutDir = outDir,
+                    BaseName = Path.GetFileNameWithoutExtension(filePath),
+                    Dpi = dpi,
+                    Jpeg = jpeg,
+                    JpegQuality = 92
+                };
+
+                busy = true; start.IsEnabled = false;
+                outBtn.Visibility = Visibility.Collapsed;
+                start.Content = longImage ? "生成中…" : "转换中…";
                 // The bar is reset to zero so a previous run's fill does not show.
                 fill.Width = 0; // 开始时归零
                 bar.Visibility = Visibility.Visible;
+                status.Foreground = Palette.BrushFgMuted;
+                status.Text = "正在准备…";
 
-                var progress = new Progress<double>(x =>
+                string failMsg = null;
+                var th = new System.Threading.Thread(() =>
                 {
-                    // Progress<T> posts back to the UI thread it was created on, so setting the
-                    // width here is allowed. x is a fraction from 0 to 1.
-                    fill.Width = track.ActualWidth * x;
-                });
-
-                // The export routine calls this on completion to unlock the start button.
-                Action Enable = () => { busy = false; start.IsEnabled = true; start.Content = longImage ? "开始生成长图" : "开始转换"; };
-
-                if (longImage)
-                {
-                    var outDir = baseDir;
-                    var format = jpeg ? ExportFormat.Jpeg : ExportFormat.Png;
-                    // The document is disposed on the UI thread after the long-image task ends,
-                    // whether it succeeded or failed.
-                    ExportLongImageAsync(doc, pages.ToList(), outDir, format, dpi, progress, status, Enable).ContinueWith(task =>
+                    try
                     {
-                        Dispatcher.Invoke(() => {
-                            try { doc?.Dispose(); } catch { }
-                        });
-                    });
-                }
-                else
-                {
-                    // The file stem names the per-page images. The document is handed over here
-                    // without being disposed at this point.
-                    ExportPdfToImageAsync(doc, pages.ToList(), baseDir, jpeg, dpi, Path.GetFileNameWithoutExtension(filePath), progress, status, Enable);
-                }
+                        // Progress arrives on the worker thread and is posted to the UI thread.
+                        Action<int, int> prog = (done, total) => Dispatcher.BeginInvoke((Action)(() =>
+                        {
+                            status.Text = "正在导出 " + done + " / " + total + " 页…";
+                            if (track.ActualWidth > 0) fill.Width = track.ActualWidth * done / total;
+                        }));
+                        var r = longImage ? RenderExport.ExportLongImage(req, pages, prog)
+                                          : RenderExport.ExportImages(req, pages, prog);
+                        Dispatcher.BeginInvoke((Action)(() =>
+                        {
+                            // Quota is consumed only after a successful export, on the UI thread.
+                            License.Consume();
+                            RefreshQuotaLine();
+                            lastOutDir = outDir;
+                            busy = false; start.IsEnabled = true; start.Content = longImage ? "开始生成长图" : "开始转换";
+                            fill.Width = track.ActualWidth;
+                            string msg = longImage
+                                ? (r.Chunks > 1 ? "已导出 " + r.Chunks + " 张长图（文档较长，自动分张）" : "已导出 1 张长图")
+                                : "已导出 " + r.Files.Count + " 张图片";
+                            status.Foreground = Palette.BrushGreen;
+                            status.Text = msg + " → " + Path.GetFileName(outDir);
+                            status.ToolTip = outDir;  // 悬停看完整路径
+                            outBtn.Visibility = Visibility.Visible;
+                            SetStatus(msg, 9000);
+                        }));
+                    }
+                    catch (Exception ex)
+                    {
+                        failMsg = ex.Message;
+                        Dispatcher.BeginInvoke((Action)(() =>
+                        {
+                            busy = false; start.IsEnabled = true; start.Content = longImage ? "开始生成长图" : "开始转换";
+                            status.Foreground = Palette.BrushError;
+                            status.Text = "转换失败";
+                            SetStatus("转换失败：" + failMsg, 15000, Palette.BrushError);
+                        }));
+                    }
+                });
+                // A background thread does not keep the process alive if the window closes
+                // mid-export.
+                th.IsBackground = true;
+                th.Start();
             };
             return host;
         }

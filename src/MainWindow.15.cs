@@ -143,11 +143,22 @@ namespace SolvaLio.PdfHelper
                 OpenFile(files[0]);
         }
 
+        private static bool IsPdfPath(string path)
+        {
+            return path.ToLower().EndsWith(".pdf");
+        }
+
         public void OpenFile(string path)
+        {
+            OpenFile(path, null);
+        }
+
+        /// <summary>password 为上次记下的密码（可空）；不对时仍走下面的密码框。</summary>
+        public void OpenFile(string path, string password)
         {
             try
             {
-                OpenFileCore(path);
+                OpenFileCore(path, password);
             }
             catch (InvalidOperationException iex)
             {
@@ -160,13 +171,13 @@ namespace SolvaLio.PdfHelper
             }
         }
 
-        private void OpenFileCore(string path)
+        private void OpenFileCore(string path, string password)
         {
             // Saved before Open replaces the document, so the position is written for the old path
             // and the old page index, not the new file's.
             SavePosition();  // 换文档前记下上一份读到哪，别抢在切换前
             if (_doc == null) _doc = new PdfDoc();
-            int rc = _doc.Open(path, null);
+            int rc = _doc.Open(path, password);
             if (rc == 4)
             {
                 _pwdTries = 0;

@@ -13,9 +13,9 @@ namespace SolvaLio.PdfHelper
     {
         // ─── 标签：解密 ────────────────────────────────────────────
 
-        private sealed partial class cn
+        private sealed partial class DecryptTool
         {
-            internal sealed partial class cq
+            internal sealed partial class DecryptJob
             {
                 // 后台线程：解密单个文件或整个文件夹
                 public void Run()
@@ -25,28 +25,28 @@ namespace SolvaLio.PdfHelper
                         if (!batch)
                         {
                             SecureResult r = PdfSecure.Decrypt(srcFile, targetFile, pw,
-                                delegate(int pct) { tn.sv.Dispatcher.BeginInvoke(new Action(delegate { if (tn.track.ActualWidth > 0) tn.fill.Width = tn.track.ActualWidth * pct / 100.0; })); });
-                            tn.sv.Dispatcher.BeginInvoke(new Action(delegate
+                                delegate(int pct) { tool.owner.Dispatcher.BeginInvoke(new Action(delegate { if (tool.track.ActualWidth > 0) tool.fill.Width = tool.track.ActualWidth * pct / 100.0; })); });
+                            tool.owner.Dispatcher.BeginInvoke(new Action(delegate
                             {
-                                tn.busy = false;
-                                tn.start.IsEnabled = true;
-                                tn.fill.Width = tn.track.ActualWidth;
-                                tn.bar.Visibility = Visibility.Collapsed;
+                                tool.busy = false;
+                                tool.start.IsEnabled = true;
+                                tool.fill.Width = tool.track.ActualWidth;
+                                tool.bar.Visibility = Visibility.Collapsed;
                                 if (!r.Ok)
                                 {
-                                    tn.status.Foreground = Palette.BrushError;
-                                    tn.status.Text = r.Error;
-                                    tn.sv.SetStatus("", 9000);
+                                    tool.status.Foreground = Palette.BrushError;
+                                    tool.status.Text = r.Error;
+                                    tool.owner.SetStatus("", 9000);
                                     return;
                                 }
                                 License.Consume();
-                                tn.sv.RefreshQuotaLine();
-                                tn.lastOpenDir = Path.GetDirectoryName(r.OutPath);
-                                tn.outBtn.Visibility = Visibility.Visible;
-                                tn.status.Foreground = Palette.BrushGreen;
-                                tn.status.Text = "已解密 · " + SizeText(r.SrcBytes) + " → " + SizeText(r.OutBytes) + (r.Note == null ? "" : "。" + r.Note);
-                                tn.status.ToolTip = r.OutPath;
-                                tn.sv.SetStatus("", 9000);
+                                tool.owner.RefreshQuotaLine();
+                                tool.lastOpenDir = Path.GetDirectoryName(r.OutPath);
+                                tool.outBtn.Visibility = Visibility.Visible;
+                                tool.status.Foreground = Palette.BrushGreen;
+                                tool.status.Text = "已解密 · " + SizeText(r.SrcBytes) + " → " + SizeText(r.OutBytes) + (r.Note == null ? "" : "。" + r.Note);
+                                tool.status.ToolTip = r.OutPath;
+                                tool.owner.SetStatus("", 9000);
                             }));
                             return;
                         }
@@ -62,53 +62,53 @@ namespace SolvaLio.PdfHelper
                             else if (r.Skipped) skip++;
                             else { bad++; if (fail == null) fail = Path.GetFileName(f) + "：" + r.Error; }
                             int done = i + 1;
-                            tn.sv.Dispatcher.BeginInvoke(new Action(delegate
+                            tool.owner.Dispatcher.BeginInvoke(new Action(delegate
                             {
-                                tn.status.Text = "正在解密 " + done + " / " + files.Count + " 个文件…";
-                                if (tn.track.ActualWidth > 0) tn.fill.Width = tn.track.ActualWidth * done / files.Count;
+                                tool.status.Text = "正在解密 " + done + " / " + files.Count + " 个文件…";
+                                if (tool.track.ActualWidth > 0) tool.fill.Width = tool.track.ActualWidth * done / files.Count;
                             }));
                         }
                         Action finish = delegate
                         {
-                            tn.busy = false;
-                            tn.start.IsEnabled = true;
-                            tn.fill.Width = tn.track.ActualWidth;
-                            tn.bar.Visibility = Visibility.Collapsed;
-                            tn.lastOpenDir = targetDir;
-                            if (ok > 0) { License.Consume(); tn.sv.RefreshQuotaLine(); tn.outBtn.Visibility = Visibility.Visible; }
+                            tool.busy = false;
+                            tool.start.IsEnabled = true;
+                            tool.fill.Width = tool.track.ActualWidth;
+                            tool.bar.Visibility = Visibility.Collapsed;
+                            tool.lastOpenDir = targetDir;
+                            if (ok > 0) { License.Consume(); tool.owner.RefreshQuotaLine(); tool.outBtn.Visibility = Visibility.Visible; }
                             if (ok == 0 && bad == 0)
                             {
-                                tn.status.Foreground = Palette.BrushWarn;
-                                tn.status.Text = "这 " + skip + " 个文件本来就没有密码，不用解密。";
-                                tn.sv.SetStatus("", 9000);
+                                tool.status.Foreground = Palette.BrushWarn;
+                                tool.status.Text = "这 " + skip + " 个文件本来就没有密码，不用解密。";
+                                tool.owner.SetStatus("", 9000);
                             }
                             else if (ok == 0)
                             {
-                                tn.status.Foreground = Palette.BrushError;
-                                tn.status.Text = "一个都没解成";
-                                tn.sv.SetStatus("一个都没解成。" + (fail == null ? "" : fail), 15000, Palette.BrushError);
-                                tn.sv.SetStatus("", 9000);
+                                tool.status.Foreground = Palette.BrushError;
+                                tool.status.Text = "一个都没解成";
+                                tool.owner.SetStatus("一个都没解成。" + (fail == null ? "" : fail), 15000, Palette.BrushError);
+                                tool.owner.SetStatus("", 9000);
                             }
                             else
                             {
-                                tn.status.Foreground = bad > 0 ? Palette.BrushWarn : Palette.BrushGreen;
-                                tn.status.Text = ok + " 个文件 · " + SizeText(sAll) + " → " + SizeText(oAll);
-                                tn.sv.SetStatus(bad > 0 ? ("有 " + bad + " 个没解成：" + fail) : (skip > 0 ? (skip + " 个本来就没密码，已跳过") : "密码已移除，输出已保存"), 9000, bad > 0 ? Palette.BrushWarn : null);
+                                tool.status.Foreground = bad > 0 ? Palette.BrushWarn : Palette.BrushGreen;
+                                tool.status.Text = ok + " 个文件 · " + SizeText(sAll) + " → " + SizeText(oAll);
+                                tool.owner.SetStatus(bad > 0 ? ("有 " + bad + " 个没解成：" + fail) : (skip > 0 ? (skip + " 个本来就没密码，已跳过") : "密码已移除，输出已保存"), 9000, bad > 0 ? Palette.BrushWarn : null);
                             }
                         };
-                        tn.sv.Dispatcher.BeginInvoke(finish);
+                        tool.owner.Dispatcher.BeginInvoke(finish);
                     }
                     catch (Exception ex)
                     {
                         string msg = ex.Message;
-                        tn.sv.Dispatcher.BeginInvoke(new Action(delegate
+                        tool.owner.Dispatcher.BeginInvoke(new Action(delegate
                         {
-                            tn.busy = false;
-                            tn.start.IsEnabled = true;
-                            tn.bar.Visibility = Visibility.Collapsed;
-                            tn.status.Foreground = Palette.BrushError;
-                            tn.status.Text = "处理出错";
-                            tn.sv.SetStatus("出错：" + msg, 15000, Palette.BrushError);
+                            tool.busy = false;
+                            tool.start.IsEnabled = true;
+                            tool.bar.Visibility = Visibility.Collapsed;
+                            tool.status.Foreground = Palette.BrushError;
+                            tool.status.Text = "处理出错";
+                            tool.owner.SetStatus("出错：" + msg, 15000, Palette.BrushError);
                         }));
                     }
                 }

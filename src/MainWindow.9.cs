@@ -134,7 +134,7 @@ namespace SolvaLio.PdfHelper
             grid.Children.Add(pickFileB);
             // The whole file box is the click target for picking a file. The hidden "选 PDF" button
             // only repeats the same action.
-            wmFileBox.MouseLeftButtonDown += (s, e) => PickFile();
+            wmFileBox.MouseLeftButtonDown += (s, e) => pickFileB.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             var pickDirB = SegButton("选文件夹", false);
             pickDirB.Height = 34; pickDirB.Width = 88;
             pickDirB.Margin = new Thickness(0, 0, 0, 14);
@@ -144,7 +144,9 @@ namespace SolvaLio.PdfHelper
             // shown here, so both entry points appear in the file box.
             wmDirBox.Visibility = Visibility.Visible;
             wmSepV.Visibility = Visibility.Visible;
-            wmDirBox.MouseLeftButtonDown += (s, e) => PickDir();
+            // Handled stops the click from bubbling on to the file box, which would open the file
+            // dialog as well.
+            wmDirBox.MouseLeftButtonDown += (s, e) => { e.Handled = true; pickDirB.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)); };
             grid.Children.Add(pickDirB);
 
             grid.Children.Add(FormLabel("文字", 1));
@@ -267,14 +269,6 @@ namespace SolvaLio.PdfHelper
             Grid.SetColumn(outHint, 1);
             outRow.Children.Add(outHint);
             outBox.Child = outRow;
-            // 输出框可点击更改
-            outBox.MouseLeftButtonDown += (s, e) => { var dlgO = new System.Windows.Forms.FolderBrowserDialog {
-                    Description = "选择输出文件夹",
-                    SelectedPath = outPath ?? outDir ?? mini.DefaultOutDir()
-                };
-                // outPath changes only when the dialog returns OK, so cancelling keeps the
-                // previous choice. RefreshOut runs before SyncOut writes the label.
-                if (dlgO.ShowDialog() == System.Windows.Forms.DialogResult.OK) { outPath = dlgO.SelectedPath; RefreshOut(); SyncOut(); } };
 
             // 更改按钮（默认隐藏），放在输出框右侧
             var changeOut = new Button
@@ -288,6 +282,8 @@ namespace SolvaLio.PdfHelper
             };
             changeOut.Margin = new Thickness(0); changeOut.Padding = new Thickness(0);
             changeOut.Visibility = Visibility.Collapsed;
+            // 输出框可点击更改
+            outBox.MouseLeftButtonDown += (s, e) => changeOut.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
 
             sp.Children.Add(grid);
 
@@ -313,8 +309,6 @@ namespace SolvaLio.PdfHelper
                 VerticalAlignment = VerticalAlignment.Center
             };
             pvHolder.Children.Add(pvEmpty);
-            // Uniform stretch keeps the aspect ratio of the 500 x 150 source inside the
-            // 142-pixel-high box, which can leave side margins.
             var pvImg = new Image { Stretch = Stretch.Uniform, Margin = new Thickness(6), Visibility = Visibility.Collapsed };
             pvHolder.Children.Add(pvImg);
 
@@ -379,69 +373,73 @@ namespace SolvaLio.PdfHelper
             Grid.SetColumn(start, 2);
             act.Children.Add(start);
 
-            // RefreshOut runs only when an output folder is known, whether picked by the user
-            // (outPath) or derived (outDir).
-            Action refreshOut = () => { string d = outPath ?? outDir; if (!string.IsNullOrEmpty(d)) RefreshOut(); };
-            // With no folder chosen, the label falls back to the same-folder text used at startup.
-            Action syncOut = () => { outText.Text = outPath ?? "与源文件同目录"; };
-            // 预览：纯 WPF 渲染，等比缩放
+            Action refreshOut = () =>
+            {
+                var shown = isBatch ? outDir : outPath;
+                outText.Text = shown == null ? (isBatch ? "选好文件夹后自动填这里" : "与源文件同目录") : shown;
+                outText.ToolTip = shown;
+                outText.Foreground = shown == null ? Palette.BrushFgFaint : Palette.BrushFgBody;
+            };
+            // Until the user picks an output, it follows the source: <name>_水印.pdf for one file,
+            // a default folder for a batch.
+            Action syncOut = () =>
+            {
+                if (!outPicked)
+                {
+                    if (isBatch) { outPath = null; outDir = folderPath == null ? null : DefaultWatermarkDir(folderPath); }
+                    else { outDir = null; outPath = filePath == null ? null : DefaultWatermarkPath(filePath); }
+                }
+                refreshOut();
+            };
+            // 预览：按首页尺寸渲染整页水印，截取页面中段局部放大
             Action renderPreview = null;
             Action schedulePreview = null;
 
             // This is a debounce timer. Every edit restarts it, so a burst of typing or clicks
             // produces one render 220 ms after the last change.
             var pvTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(220) };
-            // The timer is stopped first, so it fires once per burst instead of every 220 ms. The
-            // image is shown and its opacity animated to 1 only after the render.
-            pvTimer.Tick += (s2, e2) => { pvTimer.Stop(); renderPreview(); pvImg.Visibility = Visibility.Visible; var ea0 = new DoubleAnimation(1, TimeSpan.FromMilliseconds(200)); pvImg.BeginAnimation(Image.OpacityProperty, ea0); };
-            // The image is hidden and the placeholder shown before any work. If anything throws,
-            // the catch leaves that same empty state instead of a half-updated image.
+            pvTimer.Tick += (s2, e2) => { pvTimer.Stop(); if (renderPreview != null) renderPreview(); };
             renderPreview = () =>
             {
+                pvNote.Visibility = Visibility.Collapsed;
+                string text = (opt.Text ?? "").Trim();
+                if (text.Length == 0) { pvImg.Visibility = Visibility.Collapsed; pvEmpty.Visibility = Visibility.Visible; pvEmpty.Text = "水印文字不能为空"; return; }
+                if (!haveGeom) { pvImg.Visibility = Visibility.Collapsed; pvEmpty.Visibility = Visibility.Visible; pvEmpty.Text = "预览：选好文件后，这里显示页面中段的水印效果"; return; }
                 try
                 {
-                    pvImg.Visibility = Visibility.Collapsed; pvEmpty.Visibility = Visibility.Visible;
-                    // The text comes straight from the text box, not opt.Text. The preview
-                    // therefore matches what is on screen even if opt has not caught up yet.
-                    var popt = new WatermarkOptions {
-                        Text = txt.Text, Size = opt.Size, Alpha = opt.Alpha,
-                        Angle = opt.Angle, R = opt.R, G = opt.G, B = opt.B
-                    };
-                    // These are relative paths, so File.Exists resolves them against the process
-                    // working directory. The first file found wins, and the second is only tried
-                    // when the first is absent.
-                    string[] gradImg = new[]{"assets\\preview_note.png","assets\\preview_note2.png"}; bool has=false;
-                    foreach(var gr in gradImg){ if(File.Exists(gr)){ pvImg.Source = ImgCache.Load(gr); has=true; break; } }
-                    if (!has) {
-                        double cw2=500, ch2=150;
-                        // At 96 dpi one pixel equals one device-independent unit, so the 500 x 150
-                        // bitmap maps 1:1 to layout units. The casts to int keep these whole
-                        // numbers unchanged.
-                        var rtb0 = new RenderTargetBitmap((int)cw2,(int)ch2,96,96,PixelFormats.Pbgra32);
-                        var dv0 = new DrawingVisual();
-                        // Fills the whole bitmap with opaque white (alpha 255), so the preview
-                        // shows a blank page rather than a transparent area.
-                        using (var dc0 = dv0.RenderOpen()) { dc0.DrawRectangle(new SolidColorBrush(Color.FromArgb(255,255,255,255)),null,new Rect(0,0,cw2,ch2)); }
-                        // Freeze makes the bitmap immutable, which lets WPF share it without
-                        // change tracking once it is set as the image source.
-                        rtb0.Render(dv0); rtb0.Freeze();
-                        pvImg.Source = rtb0;
-                    }
-                    pvEmpty.Visibility = Visibility.Collapsed;
+                    var full = PdfWatermark.RenderPreview(wPt, hPt, opt, 160);
+                    int cw = (int)(full.PixelWidth * 0.24), chh = (int)(full.PixelHeight * 0.24);
+                    int cx = (full.PixelWidth - cw) / 2, cy = (int)(full.PixelHeight * 0.12);
+                    if (cy + chh > full.PixelHeight) cy = Math.Max(0, full.PixelHeight - chh);
+                    if (cw < 1) cw = 1; if (chh < 1) chh = 1;
+                    pvImg.Source = new CroppedBitmap(full, new Int32Rect(cx, cy, cw, chh));
+                    pvImg.Visibility = Visibility.Visible; pvEmpty.Visibility = Visibility.Collapsed; pvNote.Visibility = Visibility.Visible;
                 }
-                catch { pvImg.Visibility = Visibility.Collapsed; pvEmpty.Visibility = Visibility.Visible; }
+                catch (Exception)
+                { pvImg.Visibility = Visibility.Collapsed; pvEmpty.Visibility = Visibility.Visible; pvEmpty.Text = "预览渲染失败，不影响实际加水印"; }
             };
             // Stop followed by Start resets the interval. Without the Stop, a change made while
             // the timer is running would not push the render back.
-            schedulePreview = () => { pvTimer.Stop(); pvTimer.Start(); };
+            schedulePreview = () =>
+            {
+                if (busy) return;
+                pvTimer.Stop(); pvTimer.Start();
+            };
 
             Action paintOpts = () =>
             {
-                paintOneSeg(szS, opt.Size == S_0, S_0); paintOneSeg(szM, opt.Size == S_1, S_1); paintOneSeg(szL, opt.Size == S_2, S_2);
-                paintOneSeg(alL, opt.Alpha == D_0, S_3); paintOneSeg(alM, opt.Alpha == D_1, S_4); paintOneSeg(alD, opt.Alpha == D_2, S_5);
-                // The 45° button counts as selected for any angle from 44 to 46 inclusive, while
-                // the horizontal button needs an exact 0.
-                paintOneSeg(ang45, opt.Angle >= 44 && opt.Angle <= 46, S_6); paintOneSeg(ang0, opt.Angle == 0, S_7);
+                PaintSeg(szS, Math.Abs(opt.FontPt - 24) < 0.1); PaintSeg(szM, Math.Abs(opt.FontPt - 32) < 0.1); PaintSeg(szL, Math.Abs(opt.FontPt - 44) < 0.1);
+                PaintSeg(alL, opt.Alpha == 48); PaintSeg(alM, opt.Alpha == 80); PaintSeg(alD, opt.Alpha == 120);
+                PaintSeg(ang45, Math.Abs(opt.Angle - 45) < 0.1); PaintSeg(ang0, Math.Abs(opt.Angle) < 0.1);
+                PaintSeg(dnS, opt.Density == WmDensity.Sparse); PaintSeg(dnM, opt.Density == WmDensity.Normal); PaintSeg(dnD, opt.Density == WmDensity.Dense);
+                PaintSeg(rgAll, !rangeBox.IsEnabled); PaintSeg(rgSome, rangeBox.IsEnabled);
+                for (int i = 0; i < dots.Length; i++)
+                {
+                    bool on = opt.R == wmRgb[i][0] && opt.G == wmRgb[i][1] && opt.B == wmRgb[i][2];
+                    dots[i].BorderBrush = on ? Palette.BrushOrange : Palette.BrushWhite;
+                    dots[i].BorderThickness = new Thickness(on ? 2 : 1);
+                }
+                outBtn.Visibility = Visibility.Collapsed;
             };
             // Paints the buttons once at build time so their look matches opt's defaults before
             // any click.
@@ -449,17 +447,17 @@ namespace SolvaLio.PdfHelper
             // opt.Text is updated before the preview is scheduled, so later reads of opt see the
             // new text.
             txt.TextChanged += (s, e) => { opt.Text = txt.Text; schedulePreview(); };
-            szS.Click += (s, e) => { opt.Size = S_0; paintOpts(); schedulePreview(); };
-            szM.Click += (s, e) => { opt.Size = S_1; paintOpts(); schedulePreview(); };
-            szL.Click += (s, e) => { opt.Size = S_2; paintOpts(); schedulePreview(); };
-            alL.Click += (s, e) => { opt.Alpha = D_0; paintOpts(); schedulePreview(); };
-            alM.Click += (s, e) => { opt.Alpha = D_1; paintOpts(); schedulePreview(); };
-            alD.Click += (s, e) => { opt.Alpha = D_2; paintOpts(); schedulePreview(); };
-            ang45.Click += (s, e) => { opt.Angle = C_2; paintOpts(); schedulePreview(); };
+            szS.Click += (s, e) => { opt.FontPt = 24; paintOpts(); schedulePreview(); };
+            szM.Click += (s, e) => { opt.FontPt = 32; paintOpts(); schedulePreview(); };
+            szL.Click += (s, e) => { opt.FontPt = 44; paintOpts(); schedulePreview(); };
+            alL.Click += (s, e) => { opt.Alpha = 48; paintOpts(); schedulePreview(); };
+            alM.Click += (s, e) => { opt.Alpha = 80; paintOpts(); schedulePreview(); };
+            alD.Click += (s, e) => { opt.Alpha = 120; paintOpts(); schedulePreview(); };
+            ang45.Click += (s, e) => { opt.Angle = 45; paintOpts(); schedulePreview(); };
             ang0.Click += (s, e) => { opt.Angle = 0; paintOpts(); schedulePreview(); };
-            dnS.Click += (s, e) => { opt.Density = D_0; paintOpts(); schedulePreview(); };
-            dnM.Click += (s, e) => { opt.Density = D_1; paintOpts(); schedulePreview(); };
-            dnD.Click += (s, e) => { opt.Density = D_2; paintOpts(); schedulePreview(); };
+            dnS.Click += (s, e) => { opt.Density = WmDensity.Sparse; paintOpts(); schedulePreview(); };
+            dnM.Click += (s, e) => { opt.Density = WmDensity.Normal; paintOpts(); schedulePreview(); };
+            dnD.Click += (s, e) => { opt.Density = WmDensity.Dense; paintOpts(); schedulePreview(); };
             for (int i = 0; i < dots.Length; i++)
             {
                 // Copies the loop variable into idx so each closure keeps its own colour index. A
@@ -472,22 +470,278 @@ namespace SolvaLio.PdfHelper
                     // the same length and order. With idx 1, for example, the swatch #C0392B sets
                     // R,G,B = 192,57,43.
                     opt.R = wmRgb[idx][0]; opt.G = wmRgb[idx][1]; opt.B = wmRgb[idx][2];
-                    PaintColor(); schedulePreview();
+                    paintOpts(); schedulePreview();
                 };
             }
-            rgAll.Click += (s, e) => {  };
-            rgSome.Click += (s, e) => {  };
+            rgAll.Click += (s, e) => { rangeBox.IsEnabled = false; rangeHint.Text = "例：1-5,8"; paintOpts(); };
+            rgSome.Click += (s, e) => { rangeBox.IsEnabled = true; rangeBox.Focus(); rangeHint.Text = "留空＝全部页"; paintOpts(); };
 
             changeOut.Click += (s2, e2) =>
             {
+                if (busy) return;
+                if (isBatch)
+                {
+                    string d = outDir; if (d == null && folderPath != null) d = Path.GetDirectoryName(folderPath);
+                    var dirP = FolderPicker.Pick(this, "水印结果存到哪个文件夹", d);
+                    if (dirP == null) return;
+                    outDir = dirP; outPicked = true; refreshOut();
+                    return;
+                }
+                if (filePath == null) { new InfoDialog(this, "还没选择文件", "请先点「选 PDF」。").ShowDialog(); return; }
+                var dlg = new Microsoft.Win32.SaveFileDialog { Title = "加水印后的 PDF 存到哪里", Filter = "PDF 文件 (*.pdf)|*.pdf",
+                    DefaultExt = "pdf", AddExtension = true,
+                    FileName = outPath != null ? Path.GetFileName(outPath) : Path.GetFileNameWithoutExtension(filePath) + "_水印.pdf",
+                    InitialDirectory = outPath != null ? Path.GetDirectoryName(outPath) : Path.GetDirectoryName(filePath) };
+                if (dlg.ShowDialog(this) != true) return;
+                if (string.Equals(dlg.FileName, filePath, StringComparison.OrdinalIgnoreCase))
+                { new InfoDialog(this, "不能存成原文件", "加水印要另存一个名字，原文件保持原样不动。").ShowDialog(); return; }
+                outPath = dlg.FileName; outPicked = true;
+                refreshOut();
             };
-            Action<string> afterPick = path => { };
-            pickFileB.Click += (s, e) => PickFile();
-            pickDirB.Click += (s, e) => PickDir();
-            // The path is wrapped in quotes after /select, so paths with spaces still select the
-            // right file in Explorer. Nothing opens while mini.OutPath is null or empty.
-            outBtn.Click += (s, e) => { if (!string.IsNullOrEmpty(mini.OutPath)) Process.Start("explorer", "/select,\"" + mini.OutPath + "\""); };
-            start.Click += (s, e) => DoStart();
+            // Reads page count + first page size on a background thread; a stale answer for
+            // a file that is no longer the current one is thrown away.
+            Action<string> afterPick = fp => new System.Threading.Thread(() =>
+            {
+                int n = 0;
+                double w = 0d, h = 0d;
+                try
+                {
+                    using (var doc = new PdfDoc())
+                    {
+                        int rc = doc.Open(fp, null);
+                        if (rc == 0)
+                        {
+                            n = doc.PageCount;
+                            doc.GetPageSize(0, out w, out h);
+                        }
+                        else if (rc == 4) n = -2;   // needs an open password
+                    }
+                }
+                catch (Exception) { }
+                Dispatcher.BeginInvoke((Action)delegate
+                {
+                    if (isBatch && batchFiles.Count > 0 && batchFiles[0] != fp) return;
+                    if (!isBatch && filePath != fp) return;
+                    refreshOut();
+                    if (n == -2)
+                    {
+                        haveGeom = false;
+                        filePlus.Visibility = Visibility.Collapsed;
+                        fileText.Text = Path.GetFileName(fp) + " · 需要密码";
+                        SetStatus("这份 PDF 有打开密码。先到「PDF解密」去掉密码，再回来加水印。", 12000, Palette.BrushWarn);
+                        pvImg.Visibility = Visibility.Collapsed;
+                        pvEmpty.Visibility = Visibility.Visible;
+                        pvEmpty.Text = "有密码，没法预览";
+                        pvNote.Visibility = Visibility.Collapsed;
+                        return;
+                    }
+                    if (n <= 0 || w < 1d || h < 1d)
+                    {
+                        haveGeom = false;
+                        filePlus.Visibility = Visibility.Collapsed;
+                        fileText.Text = Path.GetFileName(fp) + " · 读取失败";
+                        SetStatus("读不出这份 PDF：可能已损坏，或不是标准 PDF。", 12000, Palette.BrushWarn);
+                        pvImg.Visibility = Visibility.Collapsed;
+                        pvEmpty.Visibility = Visibility.Visible;
+                        pvEmpty.Text = "这份文件读不出来，没法预览水印";
+                        pvNote.Visibility = Visibility.Collapsed;
+                        return;
+                    }
+                    wPt = w;
+                    hPt = h;
+                    haveGeom = true;
+                    if (!isBatch)
+                    {
+                        filePlus.Visibility = Visibility.Collapsed;
+                        fileText.Text = Path.GetFileName(fp) + " · " + n + " 页";
+                        if (!busy && status.Foreground != Palette.BrushError)
+                            status.Foreground = Palette.BrushFgMuted;
+                    }
+                    renderPreview();
+                });
+            }) { IsBackground = true }.Start();
+            pickFileB.Click += (s, e) =>
+            {
+                if (busy) return;
+                var picker = new Microsoft.Win32.OpenFileDialog { Title = "选择要加水印的 PDF" };
+                picker.Filter = "PDF 文件 (*.pdf)|*.pdf"; picker.Multiselect = false;
+                if (picker.ShowDialog(this) != true) return;
+                isBatch = false; outPicked = false; folderPath = null; batchFiles = new List<string>();
+                filePath = picker.FileName; haveGeom = false;
+                syncOut();
+                filePlus.Visibility = Visibility.Collapsed;
+                fileText.Text = Path.GetFileName(filePath) + " · 读取中…"; fileText.Foreground = Palette.BrushFgBody;
+                fileText.ToolTip = filePath;
+                outBtn.Visibility = Visibility.Collapsed;
+                status.Foreground = Palette.BrushFgMuted;
+                status.Text = "正在读取页面尺寸…";
+                afterPick(filePath);
+            };
+            pickDirB.Click += (s, e) =>
+            {
+                if (busy) return;
+                string from = folderPath;
+                if (from == null && filePath != null) from = Path.GetDirectoryName(filePath);
+                string dir = FolderPicker.Pick(this, "选择要批量加水印的文件夹", from);
+                if (dir == null) return;
+                isBatch = true; outPicked = false; filePath = null; folderPath = dir; haveGeom = false;
+                batchFiles = PdfCompose.ListPdfFiles(dir);
+                syncOut();
+                filePlus.Visibility = Visibility.Collapsed;
+                fileText.Text = Path.GetFileName(dir) + (batchFiles.Count > 0 ? " · " + batchFiles.Count + " 个 PDF" : " · 没有 PDF");
+                fileText.Foreground = Palette.BrushFgBody; fileText.ToolTip = dir;
+                outBtn.Visibility = Visibility.Collapsed;
+                if (batchFiles.Count == 0) SetStatus("这个文件夹里没有 PDF 文件，换一个试试。", 12000, Palette.BrushFgMuted);
+                if (batchFiles.Count > 0) { afterPick(batchFiles[0]); return; }
+                renderPreview();
+            };
+            outBtn.Click += (s, e) =>
+            {
+                try
+                {
+                    if (!string.IsNullOrEmpty(lastOpenDir)) Process.Start("explorer.exe", "\"" + lastOpenDir + "\"");
+                }
+                catch (Exception) { }
+            };
+            start.Click += (s, e) =>
+            {
+                if (busy) return;
+                if (isBatch && folderPath == null) { new InfoDialog(this, "还没选择文件夹", "请先点「选文件夹」。").ShowDialog(); return; }
+                if (!isBatch && filePath == null) { new InfoDialog(this, "还没选择文件", "请先点「选 PDF」。").ShowDialog(); return; }
+                if (isBatch && batchFiles.Count == 0) { status.Foreground = Palette.BrushError; status.Text = "这个文件夹里没有 PDF 文件。"; return; }
+                if (string.IsNullOrEmpty((opt.Text ?? "").Trim())) { status.Foreground = Palette.BrushError; status.Text = "水印文字不能为空。"; txt.Focus(); return; }
+                // page range: its own checkbox gates it
+                bool useRange = rangeBox.IsEnabled;
+                string rangeText = useRange ? rangeBox.Text : null;
+                string range2 = PdfWatermark.NormalizeRange(rangeText);
+                // if the box has text that did NOT parse, say so before creating the job
+                if (useRange && !string.IsNullOrEmpty((rangeText ?? "").Trim()) && range2 == null)
+                {
+                    status.Foreground = Palette.BrushError; status.Text = "页码范围写错了，用这种格式：1-5,8"; rangeBox.Focus(); return;
+                }
+                if (!License.Activated && License.RemainingToday() <= 0)
+                {
+                    new ActivationDialog(this).ShowDialog();
+                    return;
+                }
+                syncOut();
+
+                // a copy, not the live options object: the worker must not see later slider changes
+                var o = new WatermarkOptions
+                {
+                    Text = opt.Text.Trim(),
+                    FontPt = opt.FontPt,
+                    R = opt.R, G = opt.G, B = opt.B,
+                    Alpha = opt.Alpha,
+                    Angle = opt.Angle,
+                    Density = opt.Density,
+                    PageRange = range2,
+                };
+                busy = true;
+                start.IsEnabled = false;
+                fill.Width = 0;
+                bar.Visibility = Visibility.Visible;
+                outBtn.Visibility = Visibility.Collapsed;
+                status.Foreground = Palette.BrushFgMuted;
+                status.Text = "正在加水印…";
+                bool batchMode = isBatch; string srcFile = filePath, targetFile = outPath, targetDir = outDir;
+                List<string> files = new List<string>(batchFiles);
+                new System.Threading.Thread(delegate()
+                {
+                    try
+                    {
+                        if (!batchMode)
+                        {
+                            var wr = PdfWatermark.Apply(srcFile, targetFile, o, delegate(int pct)
+                            {
+                                Dispatcher.BeginInvoke((Action)delegate
+                                {
+                                    if (track.ActualWidth > 0) fill.Width = track.ActualWidth * pct / 100d;
+                                });
+                            });
+                            Dispatcher.BeginInvoke((Action)delegate
+                            {
+                                busy = false;
+                                start.IsEnabled = true;
+                                fill.Width = track.ActualWidth;
+                                bar.Visibility = Visibility.Collapsed;
+                                if (!wr.Ok)
+                                {
+                                    status.Foreground = Palette.BrushError;
+                                    status.Text = wr.Error;
+                                    SetStatus("", 9000);
+                                    return;
+                                }
+                                License.Consume();
+                                RefreshQuotaLine();
+                                lastOpenDir = Path.GetDirectoryName(wr.OutPath);
+                                outBtn.Visibility = Visibility.Visible;
+                                status.Foreground = Palette.BrushGreen;
+                                string pageNote = "";
+                                if (wr.MarkedPages > 0 && wr.MarkedPages < wr.Pages) pageNote = "（共 " + wr.Pages + " 页，只加指定页）";
+                                status.Text = "已加水印 " + wr.MarkedPages + " 页" + pageNote + " · " + SizeText(wr.SrcBytes) + " → " + SizeText(wr.OutBytes);
+                                status.ToolTip = wr.OutPath;
+                                SetStatus("", 9000);
+                            });
+                        }
+                        else
+                        {
+                            int ok = 0, bad = 0; string fail = null; long sAll = 0, oAll = 0;
+                            for (int i = 0; i < files.Count; i++)
+                            {
+                                string src = files[i];
+                                string dst = Path.Combine(targetDir, Path.GetFileNameWithoutExtension(src) + "_水印.pdf");
+                                var r = PdfWatermark.Apply(src, dst, o, null);
+                                if (r.Ok) { ok++; sAll += r.SrcBytes; oAll += r.OutBytes; }
+                                else
+                                {
+                                    bad++;
+                                    if (fail == null) fail = Path.GetFileName(src) + "：" + r.Error;
+                                }
+                                int done = i + 1;
+                                Dispatcher.BeginInvoke((Action)delegate
+                                {
+                                    status.Text = "正在加水印 " + done + " / " + files.Count + " 个文件…";
+                                    if (track.ActualWidth > 0) fill.Width = track.ActualWidth * done / files.Count;
+                                });
+                            }
+                            Dispatcher.BeginInvoke((Action)delegate
+                            {
+                                busy = false;
+                                start.IsEnabled = true;
+                                fill.Width = track.ActualWidth;
+                                bar.Visibility = Visibility.Collapsed;
+                                lastOpenDir = targetDir;
+                                if (ok > 0) { License.Consume(); RefreshQuotaLine(); outBtn.Visibility = Visibility.Visible; }
+                                if (ok == 0)
+                                {
+                                    status.Foreground = Palette.BrushError;
+                                    status.Text = "一个都没成功";
+                                    SetStatus("一个都没成功。" + (fail == null ? "" : fail), 15000, Palette.BrushError);
+                                    SetStatus("", 9000);
+                                }
+                                else
+                                {
+                                    status.Foreground = bad > 0 ? Palette.BrushWarn : Palette.BrushGreen;
+                                    status.Text = ok + " 个文件 · " + SizeText(sAll) + " → " + SizeText(oAll);
+                                    SetStatus(bad > 0 ? "有 " + bad + " 个没加成：" + fail : "水印已加上，输出已保存", 9000, bad > 0 ? Palette.BrushWarn : null);
+                                }
+                            });
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        string msg = ex.Message;
+                        Dispatcher.BeginInvoke((Action)delegate
+                        {
+                            busy = false; start.IsEnabled = true; bar.Visibility = Visibility.Collapsed;
+                            status.Foreground = Palette.BrushError; status.Text = "处理出错";
+                            SetStatus("出错：" + msg, 15000, Palette.BrushError);
+                        });
+                    }
+                })
+                { IsBackground = true }.Start();
+            };
 
             // 初始渲染预览
             renderPreview();

@@ -172,7 +172,7 @@ namespace SolvaLio.PdfHelper
             // If the DPI cannot be read, scaling falls back to 1.0, which means 96 DPI.
             try { _dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip; } catch { _dpi = 1; }
             // DPI/分辨率变化：不立即赶制（系统常连发多次），防抖后按视口重渲
-            DpiChanged += delegate(object s, DpiChangedEventArgs e) { ScheduleZoomRender(e.NewDpi.PixelsPerDip); };
+            var hooks = new WindowHooks { owner = this }; DpiChanged += hooks.OnDpiChanged;
 
             Loaded += OnLoaded;
             bool startupOpened = false;
@@ -181,7 +181,10 @@ namespace SolvaLio.PdfHelper
             // makes any later call return early.
             ContentRendered += delegate
             {
-                if (startupOpened) return;   // #49 已由启动参数路径打开
+                if (startupOpened) return;
+                startupOpened = true;
+                OpenStartupFile();
+                if (_mode == "read") return;   // #49 已由启动参数路径打开
                 if (!Config.Get("reopenLast", true)) return;
                 string last = Config.Get("lastFile", "");
                 // A stale path from a moved or deleted file, or a path that is not a PDF, is

@@ -12,6 +12,9 @@ namespace SolvaLio.PdfHelper
 {
     public partial class MainWindow : Window
     {
+        [STAThread]
+        public static void Main() { new Application().Run(new MainWindow()); }
+
         static string OutDirFor(string pdfPath, bool longImage)
         {
             string dir = Path.GetDirectoryName(pdfPath);
