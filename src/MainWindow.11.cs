@@ -429,15 +429,15 @@ namespace SolvaLio.PdfHelper
             start.Click += delegate
             {
                 if (busy) return;
-                if (pickedFiles.Count == 0)
-                {
-                    new InfoDialog(this, "还没选择文件", "请先点「选文件」或「选文件夹」。").ShowDialog();
-                    return;
-                }
                 if (isBatch && pickedFiles.Count == 0)
                 {
                     status.Foreground = Palette.BrushError;
                     status.Text = "这个文件夹里没有 Office 文档。";
+                    return;
+                }
+                if (pickedFiles.Count == 0)
+                {
+                    new InfoDialog(this, "还没选择文件", "请先点「选文件」或「选文件夹」。").ShowDialog();
                     return;
                 }
                 // 本机没装这个文档类型的 Office 程序就不开始转换
@@ -473,7 +473,13 @@ namespace SolvaLio.PdfHelper
                 {
                     string d;
                     if (!isM) d = sp; else if (od != null) d = Path.Combine(od, Path.GetFileNameWithoutExtension(pair) + ".pdf"); else d = Path.ChangeExtension(pair, ".pdf");
-                    if (File.Exists(d) || dstMap.ContainsValue(d)) d = Path.Combine(Path.GetDirectoryName(d), Path.GetFileNameWithoutExtension(d) + "_" + DateTime.Now.ToString("HHmmss") + ".pdf");
+                    // 重名就加时间，仍重名再加序号：永远不覆盖，也不让两份源文件落到同一个目标。
+                    if (File.Exists(d) || dstMap.ContainsValue(d))
+                    {
+                        string stem = Path.Combine(Path.GetDirectoryName(d), Path.GetFileNameWithoutExtension(d) + "_" + DateTime.Now.ToString("HHmmss"));
+                        d = stem + ".pdf";
+                        for (int n = 2; File.Exists(d) || dstMap.ContainsValue(d); n++) d = stem + "_" + n + ".pdf";
+                    }
                     dstMap[pair] = d;
                 }
 
@@ -537,7 +543,6 @@ namespace SolvaLio.PdfHelper
                             status.Foreground = Palette.BrushError;
                             status.Text = "一个都没转成";
                             SetStatus("一个都没转成。" + (failName == null ? "" : failName), 15000, Palette.BrushError);
-                            SetStatus("", 9000);
                             return;
                         }
                         License.Consume();

@@ -176,8 +176,9 @@ namespace SolvaLio.PdfHelper
             // Saved before Open replaces the document, so the position is written for the old path
             // and the old page index, not the new file's.
             SavePosition();  // 换文档前记下上一份读到哪，别抢在切换前
-            if (_doc == null) _doc = new PdfDoc();
-            int rc = _doc.Open(path, password);
+            // 打开成功才换上 _doc：首次打开失败时不留下一个空文档给「返回阅读」。
+            PdfDoc doc = _doc ?? new PdfDoc();
+            int rc = doc.Open(path, password);
             if (rc == 4)
             {
                 _pwdTries = 0;
@@ -188,7 +189,7 @@ namespace SolvaLio.PdfHelper
                 {
                     var pwdDlg = new PasswordDialog(this, path, _pwdTries > 0);
                     if (pwdDlg.ShowDialog() != true) return;
-                    rc = _doc.Open(path, pwdDlg.Password);
+                    rc = doc.Open(path, pwdDlg.Password);
                     if (rc == 0) break;
                     // _pwdTries counts wrong answers. It reaches 1 after the first and 2 after the
                     // second, and 2 is the cap named in the message below.
@@ -209,10 +210,12 @@ namespace SolvaLio.PdfHelper
                 return;
             }
 
-            // Privacy mode keeps the file out of the recent list, and it also skips the saved
-            // position below. SavePosition likewise writes nothing, so a private session leaves no
-            // trace of where the reader was.
-            if (!_privacy) RecentDocs.Push(path);
+            _doc = doc;
+
+            // Privacy mode keeps the file out of the recent list and the reopen-last keys, and it
+            // also skips the saved position below. SavePosition likewise writes nothing, so a
+            // private session leaves no trace of where the reader was.
+            if (!_privacy) { RecentDocs.Push(path); Config.Set("lastFile", path); Config.Set("lastFilePw", _doc.Password ?? ""); }
             _pageIndex = 0;
             _pageW = null;
             _zoom = 1.0;
@@ -248,7 +251,7 @@ namespace SolvaLio.PdfHelper
         private void FlipPage(int delta)
         {
             if (_doc == null) return;
-            int n = _pageIndex + delta;
+            int n = _flowVisiblePage + delta;
             if (n < 0 || n >= _doc.PageCount) return;
             _pageIndex = n;
             // 连续流里「翻页」是跳到对应的滚动位置，而不是换整块页面。
@@ -281,7 +284,7 @@ namespace SolvaLio.PdfHelper
                 {
                     Interval = TimeSpan.FromMilliseconds(250)
                 };
-                _zoomTimer.Tick += (s, _) => { _zoomTimer.Stop(); RebuildFlow(); };
+                _zoomTimer.Tick += (s, _) => { _zoomTimer.Stop(); _pageIndex = _flowVisiblePage; RebuildFlow(); };
             }
             // Stopping and restarting the timer pushes the rebuild back to 250 ms after the last
             // change. Ten quick key presses lead to a single RebuildFlow.
@@ -370,6 +373,7 @@ namespace SolvaLio.PdfHelper
                 // returned to the current value during the 300 ms wait.
                 if (Math.Abs(pendingDpi - owner._dpi) < 0.01) return;
                 owner._dpi = pendingDpi;
+                owner._pageIndex = owner._flowVisiblePage;
                 owner.RebuildFlow();
             }
         }

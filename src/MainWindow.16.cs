@@ -49,7 +49,8 @@ namespace SolvaLio.PdfHelper
                                 try
                                 {
                                     CompressResult stat = PdfCompress.Compress(src, null, lv, dst, null);
-                                    var item = new CompressBatchItem { SrcPath = src, SrcBytes = srcBytes, Stat = stat };
+                                    // 无损档不扫图片，图片统计是空的：不拿它来解释为什么没变小。
+                                    var item = new CompressBatchItem { SrcPath = src, SrcBytes = srcBytes, Stat = lv == CompressLevel.Lossless ? null : stat };
                                     if (stat.NoGain)
                                     {
                                         item.NoGain = true;
@@ -120,7 +121,7 @@ namespace SolvaLio.PdfHelper
                                 if (r.NoGain)
                                 {
                                     panel.status.Foreground = Palette.BrushWarn;
-                                    panel.status.Text = CompressNoGainReason(r) + "，所以原文件没动。";
+                                    panel.status.Text = CompressNoGainReason(lv == CompressLevel.Lossless ? null : r) + "，所以原文件没动。";
                                     panel.status.ToolTip = null;
                                     panel.owner.SetStatus("", 9000);
                                     return;
@@ -130,7 +131,7 @@ namespace SolvaLio.PdfHelper
                                 if (r.SavedPercent < 2)
                                 {
                                     panel.status.Foreground = Palette.BrushWarn;
-                                    panel.status.Text = "已处理 " + r.Pages + " 页 · " + SizeText(r.SrcBytes) + " → " + SizeText(r.OutBytes) + "（几乎没变小：" + CompressNoGainReason(r) + "）";
+                                    panel.status.Text = "已处理 " + r.Pages + " 页 · " + SizeText(r.SrcBytes) + " → " + SizeText(r.OutBytes) + "（几乎没变小：" + CompressNoGainReason(lv == CompressLevel.Lossless ? null : r) + "）";
                                     panel.status.ToolTip = r.OutPath;
                                     panel.owner.SetStatus("", 9000);
                                     return;

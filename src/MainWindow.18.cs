@@ -87,7 +87,6 @@ namespace SolvaLio.PdfHelper
                                 tool.status.Foreground = Palette.BrushError;
                                 tool.status.Text = "一个都没解成";
                                 tool.owner.SetStatus("一个都没解成。" + (fail == null ? "" : fail), 15000, Palette.BrushError);
-                                tool.owner.SetStatus("", 9000);
                             }
                             else
                             {
@@ -427,7 +426,6 @@ namespace SolvaLio.PdfHelper
                                 status.Foreground = Palette.BrushError;
                                 status.Text = "一个都没加密成功";
                                 owner.SetStatus("一个都没加密成功。" + (fail == null ? "" : fail), 15000, Palette.BrushError);
-                                owner.SetStatus("", 9000);
                             }
                             else
                             {

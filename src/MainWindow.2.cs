@@ -17,7 +17,7 @@ namespace SolvaLio.PdfHelper
             tools.Children.Add(IconBtn("\uE76C", (s, e) => FlipPage(1), 32));
             // Rotation cycles through four quarter-turn steps, 0 to 3, and wraps back to 0 after
             // 3.
-            tools.Children.Add(IconBtn("\uE72C", (s, e) => { _rotate = (_rotate + 1) % 4; RebuildFlow(); }, 32));
+            tools.Children.Add(IconBtn("\uE72C", (s, e) => { _rotate = (_rotate + 1) % 4; _pageIndex = _flowVisiblePage; RebuildFlow(); }, 32));
             tools.Children.Add(TBtn("适合宽度", (s, e) => FitWidth(), 74));
             tools.Children.Add(TBtn("实际大小", (s, e) => SetZoomExact(1), 74));
             tools.Children.Add(TBtn("首页", (s, e) => GoEdge(false), 50));

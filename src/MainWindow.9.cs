@@ -718,7 +718,6 @@ namespace SolvaLio.PdfHelper
                                     status.Foreground = Palette.BrushError;
                                     status.Text = "一个都没成功";
                                     SetStatus("一个都没成功。" + (fail == null ? "" : fail), 15000, Palette.BrushError);
-                                    SetStatus("", 9000);
                                 }
                                 else
                                 {

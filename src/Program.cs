@@ -298,6 +298,8 @@ namespace SolvaLio.PdfHelper
             // can't overwrite the new status text.
             if (_statusTimer != null) _statusTimer.Stop();
             _statusText.Text = mode == "read" ? "阅读中 · 全部处理在本机完成，文件不上传" : STATUS_IDLE;
+            _statusText.Foreground = Palette.BrushFgFaint;
+            _statusText.ToolTip = null;
         }
 
         UIElement BuildReaderHost()
@@ -770,6 +772,8 @@ namespace SolvaLio.PdfHelper
                     if (!ConfirmClearHistory()) return;
                     RecentDocs.Clear();
                     Positions.Clear();
+                    Config.Set("lastFile", "");
+                    Config.Set("lastFilePw", "");
                 }
                 _privacy = true;
             }
