@@ -69,18 +69,9 @@ namespace SolvaLio.PdfHelper
         /// </summary>
         public static int CountPages(string path)
         {
-            try
-            {
-                Pdfium.EnsureLibrary();
-                lock (_gate)
-                {
-                    IntPtr doc = Pdfium.FPDF_LoadDocument(Pdfium.Utf8(path), null);
-                    if (doc == IntPtr.Zero) return 0;
-                    try { return Pdfium.FPDF_GetPageCount(doc); }
-                    finally { Pdfium.FPDF_CloseDocument(doc); }
-                }
-            }
+            try { Pdfium.EnsureLibrary(); }
             catch (Exception) { return 0; }
+            return PdfCompress.CountPagesSafe(path, null);
         }
 
         /// <summary>每 per 页一组，{首, 尾} 都从 0 起、含尾。25 页每 10 页 → 1-10、11-20、21-25。</summary>
@@ -105,7 +96,7 @@ namespace SolvaLio.PdfHelper
                 for (int i = 0; i < pageCount; i++) each.Add(new int[] { i, i });
                 return each;
             }
-            return ParseParts(text, pageCount, out why);
+            return RenderExport.ParseParts(text, pageCount, out why);
         }
 
         /// <summary>
@@ -113,47 +104,12 @@ namespace SolvaLio.PdfHelper
         /// </summary>
         public static List<int> ParsePageOrder(string text, int pageCount, out string error)
         {
-            List<int[]> parts = ParseParts(text, pageCount, out error);
+            List<int[]> parts = RenderExport.ParseParts(text, pageCount, out error);
             if (parts == null) return null;
             var order = new List<int>();
             foreach (int[] g in parts)
                 for (int p = g[0]; p <= g[1]; p++) order.Add(p);
             return order;
-        }
-
-        /// <summary>逗号（全角、顿号、空格同）分段，每段 "n" 或 "a-b"，1 起；结果是 0 起的 {首, 尾}。</summary>
-        private static List<int[]> ParseParts(string text, int pageCount, out string error)
-        {
-            error = null;
-            var list = new List<int[]>();
-            string s = (text ?? "").Trim().Replace('，', ',').Replace('、', ',').Replace(' ', ',');
-            foreach (string p in s.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                int dash = p.IndexOf('-');
-                int a, b;
-                if (dash > 0)
-                {
-                    if (!int.TryParse(p.Substring(0, dash), out a) || !int.TryParse(p.Substring(dash + 1), out b)
-                        || a < 1 || b < a || b > pageCount)
-                    {
-                        error = "页码范围写法不对：" + p + "（本文件共 " + pageCount + " 页）";
-                        return null;
-                    }
-                }
-                else
-                {
-                    // 开头的 "-" 也落到这里，按写错处理。
-                    if (!int.TryParse(p, out a) || a < 1 || a > pageCount)
-                    {
-                        error = "页码超出范围：" + p + "（本文件共 " + pageCount + " 页）";
-                        return null;
-                    }
-                    b = a;
-                }
-                list.Add(new int[] { a - 1, b - 1 });
-            }
-            if (list.Count == 0) { error = "没有解析出任何页码。"; return null; }
-            return list;
         }
 
         /// <summary>
@@ -225,7 +181,7 @@ namespace SolvaLio.PdfHelper
                     {
                         string name = Path.GetFileName(files[i]);
                         string pw = (passwords != null && i < passwords.Count) ? passwords[i] : null;
-                        IntPtr src = Pdfium.FPDF_LoadDocument(Pdfium.Utf8(files[i]), Pwd(pw));
+                        IntPtr src = Pdfium.FPDF_LoadDocument(Pdfium.Utf8(files[i]), PdfCompress.Pwd(pw));
                         if (src == IntPtr.Zero)
                             throw new PdfOpenException(name + "：" + RenderExport.OpenFailText(Pdfium.FPDF_GetLastError()));
                         try
@@ -391,7 +347,7 @@ namespace SolvaLio.PdfHelper
         /// <summary>打开源文件；打不开 → PdfOpenException（原因同阅读器）。调用方已持锁。</summary>
         private static IntPtr Open(string path, string password)
         {
-            IntPtr doc = Pdfium.FPDF_LoadDocument(Pdfium.Utf8(path), Pwd(password));
+            IntPtr doc = Pdfium.FPDF_LoadDocument(Pdfium.Utf8(path), PdfCompress.Pwd(password));
             if (doc == IntPtr.Zero) throw new PdfOpenException(RenderExport.OpenFailText(Pdfium.FPDF_GetLastError()));
             return doc;
         }
@@ -401,11 +357,6 @@ namespace SolvaLio.PdfHelper
             IntPtr doc = Pdfium.FPDF_CreateNewDocument();
             if (doc == IntPtr.Zero) throw new IOException("无法创建新文档。");
             return doc;
-        }
-
-        private static byte[] Pwd(string p)
-        {
-            return string.IsNullOrEmpty(p) ? null : Pdfium.Utf8(p);
         }
     }
 }

@@ -288,7 +288,7 @@ namespace SolvaLio.PdfHelper
             return p;
         }
 
-        private static int CountPagesSafe(string src, string password)
+        internal static int CountPagesSafe(string src, string password)
         {
             lock (_gate)
             {
@@ -304,7 +304,7 @@ namespace SolvaLio.PdfHelper
             }
         }
 
-        private static byte[] Pwd(string p)
+        internal static byte[] Pwd(string p)
         {
             return (!string.IsNullOrEmpty(p)) ? Pdfium.Utf8(p) : null;
         }

@@ -25,9 +25,25 @@ namespace SolvaLio.PdfHelper
                 for (int i = 0; i < pageCount; i++) list.Add(i);
                 return list;
             }
+            List<int[]> parts = ParseParts(s, pageCount, out error);
+            if (parts == null) return null;
+            // The user's 1-based numbers are stored as 0-based indices. Contains keeps each page
+            // only once, at an O(n) cost per insert.
+            foreach (int[] g in parts)
+                for (int v = g[0]; v <= g[1]; v++) if (!list.Contains(v)) list.Add(v);
+            list.Sort();
+            return list;
+        }
+
+        // 逗号分段，每段 "n" 或 "a-b"（1 起）→ 0 起的 {首, 尾}，照写的顺序、不去重；错误返回 null。
+        // 拆分、提取页面（PdfCompose）也用它。
+        internal static List<int[]> ParseParts(string s, int pageCount, out string error)
+        {
+            error = null;
+            var list = new List<int[]>();
             // Full-width commas, enumeration commas and spaces all act as separators before the
             // split.
-            s = s.Replace('，', ',').Replace('、', ',').Replace(' ', ',');
+            s = (s ?? "").Replace('，', ',').Replace('、', ',').Replace(' ', ',');
             foreach (string part in s.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 string p = part.Trim();
@@ -44,9 +60,7 @@ namespace SolvaLio.PdfHelper
                         error = "页码范围写法不对：" + p + "（本文件共 " + pageCount + " 页）";
                         return null;
                     }
-                    // The user's 1-based numbers are stored as 0-based indices. Contains keeps
-                    // each page only once, at an O(n) cost per insert.
-                    for (int v = a; v <= b; v++) if (!list.Contains(v - 1)) list.Add(v - 1);
+                    list.Add(new int[] { a - 1, b - 1 });
                 }
                 else
                 {
@@ -56,12 +70,11 @@ namespace SolvaLio.PdfHelper
                         error = "页码超出范围：" + p + "（本文件共 " + pageCount + " 页）";
                         return null;
                     }
-                    if (!list.Contains(v - 1)) list.Add(v - 1);
+                    list.Add(new int[] { v - 1, v - 1 });
                 }
             }
             // A spec made only of separators ends up here.
             if (list.Count == 0) { error = "没有解析出任何页码。"; return null; }
-            list.Sort();
             return list;
         }
 
