@@ -139,7 +139,12 @@ namespace SolvaLio.PdfHelper
             result.Margin = new Thickness(0, 8, 0, 0);
             var buy = AddText("还没有兑换码？购买授权", Palette.BrushOrange);
             buy.Cursor = Cursors.Hand;
-            buy.MouseLeftButtonUp += delegate { License.OpenBuyPage(); };
+            buy.MouseLeftButtonUp += delegate
+            {
+                if (License.OpenBuyPage()) return;
+                result.Foreground = Palette.BrushError;
+                result.Text = License.NoBuyPage;
+            };
             AddButton("取消", false, null);
             Button ok = null;
             ok = AddButton("激活", true, delegate

@@ -55,13 +55,16 @@ namespace SolvaLio.PdfHelper
             return Config.Get("licenseServer", "").Trim().TrimEnd('/');
         }
 
-        /// <summary>在浏览器打开购买页 {licenseServer}/buy；没设置地址或打不开时什么也不做。</summary>
-        public static void OpenBuyPage()
+        /// <summary>没设置购买页地址时给用户看的提示。</summary>
+        public const string NoBuyPage = "没有设置购买页地址（设置项 licenseServer），暂时无法打开购买页面。";
+
+        /// <summary>在浏览器打开购买页 {licenseServer}/buy；没设置地址或打不开时返回 false。</summary>
+        public static bool OpenBuyPage()
         {
             string server = Server();
-            if (server.Length == 0) return;
-            try { Process.Start(new ProcessStartInfo(server + "/buy") { UseShellExecute = true }); }
-            catch (Exception) { }
+            if (server.Length == 0) return false;
+            try { Process.Start(new ProcessStartInfo(server + "/buy") { UseShellExecute = true }); return true; }
+            catch (Exception) { return false; }
         }
 
         /// <summary>把兑换码交给授权服务核验（阻塞至多 15 秒，别在界面线程上调）。message 是给用户看的结果。</summary>

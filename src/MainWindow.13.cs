@@ -352,15 +352,13 @@ namespace SolvaLio.PdfHelper
             }
         };
 
-        pickFile.Click += (s, e) =>
+        // 选 PDF 和拖进来的 PDF 都走这里。
+        Action<string> useFile = picked =>
         {
-            var dlg = new Microsoft.Win32.OpenFileDialog { Title = "选择要旋转的 PDF", Filter = "PDF 文件 (*.pdf)|*.pdf", Multiselect = false };
-            if (dlg.ShowDialog(this) != true) return;
-
             // Switching to single-file mode clears all folder state and the manual output choice;
             // pageCount -1 marks the count as not read yet.
             isBatch = false; outPicked = false; folderPath = null; batchFiles = new List<string>();
-            filePath = dlg.FileName; pageCount = -1;
+            filePath = picked; pageCount = -1;
             syncOut();
             pickPlus.Visibility = Visibility.Collapsed;
             fileText.Text = Path.GetFileName(filePath) + " · 读取页数…";
@@ -386,6 +384,28 @@ namespace SolvaLio.PdfHelper
                     if (n <= 0) SetStatus("读不出页数：文件可能已损坏或需要密码。", 12000, Palette.BrushFgMuted);
                 }));
             }) { IsBackground = true }.Start();
+        };
+        pickFile.Click += (s, e) =>
+        {
+            var dlg = new Microsoft.Win32.OpenFileDialog { Title = "选择要旋转的 PDF", Filter = "PDF 文件 (*.pdf)|*.pdf", Multiselect = false };
+            if (dlg.ShowDialog(this) == true) useFile(dlg.FileName);
+        };
+
+        // Dropped files are handled here so the window does not open them in the reader; a drop
+        // while busy is ignored.
+        card.AllowDrop = true;
+        card.DragOver += (s, e) =>
+        {
+            e.Effects = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None;
+            e.Handled = true;
+        };
+        card.Drop += (s, e) =>
+        {
+            e.Handled = true;
+            string[] dropped = e.Data.GetData(DataFormats.FileDrop) as string[];
+            if (busy || dropped == null) return;
+            string[] pdfs = KeepByExt(dropped, PDF_EXTS);
+            if (pdfs.Length > 0) useFile(pdfs[0]);
         };
 
         pickDir.Click += (s, e) =>

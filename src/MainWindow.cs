@@ -396,7 +396,7 @@ namespace SolvaLio.PdfHelper
         /// <summary>打开购买页；付款后兑换码邮件发到下单邮箱。</summary>
         private void GoBuy()
         {
-            License.OpenBuyPage();
+            if (!License.OpenBuyPage()) { SetStatus(License.NoBuyPage, 9000); return; }
             SetStatus("已在浏览器打开购买页面 · 付款后兑换码发到下单邮箱", 9000);
         }
 

@@ -32,6 +32,14 @@ namespace SolvaLio.PdfHelper.Tests
             Assert.Equal(0, PdfSecure.ProbeWith(outPath, "pw 密码", out pages));
             Assert.Equal(3, pages);
             Assert.Equal(Pdfium.ERR_PASSWORD, PdfSecure.Probe(outPath, out pages));
+            // 权限：放行打印和复制，禁止修改
+            string pwFile = Path.Combine(dir, "pw.txt");
+            File.WriteAllText(pwFile, "pw 密码", new UTF8Encoding(false));
+            int rc; string err, show;
+            Qpdf.RunOut("--password-file=\"" + pwFile + "\" --show-encryption \"" + outPath + "\"", 60000, out rc, out err, out show);
+            Assert.Contains("print high resolution: allowed", show);
+            Assert.Contains("extract for any purpose: allowed", show);
+            Assert.Contains("modify anything: not allowed", show);
             // 提示文件在产物旁边：带 BOM 的 UTF-8，写着提示，不含密码
             byte[] hint = File.ReadAllBytes(Path.Combine(dir, "a_加密_密码提示.txt"));
             Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, hint[..3]);
