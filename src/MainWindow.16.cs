@@ -68,6 +68,7 @@ namespace SolvaLio.PdfHelper
                                     r.Items.Add(item);
                                 }
                                 catch (PdfOpenException) { r.Skipped.Add(name); }
+                                catch (IOException) { r.Skipped.Add(name); }   // 无损档 qpdf 处理不了的损坏文件
                             }
                             panel.owner.Dispatcher.BeginInvoke(new Action(() =>
                             {

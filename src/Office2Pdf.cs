@@ -168,6 +168,9 @@ namespace SolvaLio.PdfHelper
                     // own instance.
                     int h = FindNewPid(suite, before);
                     if (h > 0) { hostPid[0] = h; Log("Office2Pdf: pid=" + h + " (" + launched + ")"); }
+                    // A reused instance is marked -1, so no window lookup in CapturePid can fill
+                    // in the user's own pid later.
+                    else if (before.Count > 0) hostPid[0] = -1;
                     // Resetting the counter per group keeps dialogs closed for earlier kinds from
                     // relabelling errors in this one.
                     Interlocked.Exchange(ref dialogKills, 0);
@@ -314,8 +317,8 @@ namespace SolvaLio.PdfHelper
         static void CapturePid(int[] holder, object hwnd)
         {
             // The first pid found wins. Later captures never overwrite it, so the pid found by the
-            // process snapshot keeps priority over window lookups.
-            if (holder == null || holder[0] > 0 || hwnd == null) return;
+            // process snapshot keeps priority over window lookups; -1 marks a reused instance.
+            if (holder == null || holder[0] != 0 || hwnd == null) return;
             try
             {
                 // Hwnd comes back through COM as a boxed integer of varying width, so it goes
@@ -329,6 +332,8 @@ namespace SolvaLio.PdfHelper
         static Office2PdfItem ConvertOne(string kind, object app, string src, int[] hostPid, Dictionary<string, string> dstMap)
         {
             var r = new Office2PdfItem { SrcPath = src, SrcBytes = File.Exists(src) ? new FileInfo(src).Length : 0 };
+            // Only dialogs closed while this file converts may relabel its error.
+            Interlocked.Exchange(ref dialogKills, 0);
             // A dstMap entry is looked up by the exact source string, so a key spelled differently
             // from the list entry falls back to the sibling .pdf path.
             if (dstMap != null && dstMap.ContainsKey(src)) r.DstPath = dstMap[src];

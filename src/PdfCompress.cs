@@ -242,6 +242,11 @@ namespace SolvaLio.PdfHelper
                     {
                         res.Skipped.Add(name);
                     }
+                    // 无损档 qpdf 处理不了的损坏文件同样跳过，不让整批中断。
+                    catch (IOException)
+                    {
+                        res.Skipped.Add(name);
+                    }
                     // Progress is reported both before and after each file, so the callback sees i
                     // of n with the current name and then i+1 of n.
                     if (onProgress != null) onProgress(i + 1, files.Count, name);

@@ -98,8 +98,9 @@ namespace SolvaLio.PdfHelper
                 Qpdf.Run(args, 600000, out code, out stderr);
                 Progress(onProgress, 92);
 
-                // The exit code is not trusted here. Only a missing output counts as failure.
-                if (!File.Exists(finalPdf))
+                // Warnings exit with 0 (--warning-exit-0), so any other code is an error, and an
+                // output qpdf had already begun writing is a partial file; a missing output fails too.
+                if (code != 0 || !File.Exists(finalPdf))
                 { res.Error = ExplainFail(code, stderr); return res; }
 
                 // 4) 落到目标位置（先放一份到目标旁再替换）
@@ -319,10 +320,10 @@ namespace SolvaLio.PdfHelper
                 Pdfium.EnsureLibrary();
                 var doc = Pdfium.FPDF_CreateNewDocument();
                 if (doc == IntPtr.Zero) { err = "无法创建水印文档。"; return false; }
-                GCHandle pin = default; IntPtr bmp = IntPtr.Zero, held = IntPtr.Zero;
+                GCHandle pin = default; IntPtr bmp = IntPtr.Zero, held = IntPtr.Zero, pg = IntPtr.Zero;
                 try
                 {
-                    IntPtr pg = Pdfium.FPDFPage_New(doc, 0, wPt, hPt);
+                    pg = Pdfium.FPDFPage_New(doc, 0, wPt, hPt);
                     if (pg == IntPtr.Zero) { err = "无法创建水印页面。"; return false; }
 
                     pin = GCHandle.Alloc(pixels, GCHandleType.Pinned);
@@ -340,7 +341,8 @@ namespace SolvaLio.PdfHelper
                     held = Marshal.AllocHGlobal(IntPtr.Size);
                     Marshal.WriteIntPtr(held, pg);
                     // A return value of 0 means failure. Every early return still goes through the
-                    // finally block, which frees the buffer, the bitmap, the pin and the document.
+                    // finally block, which frees the buffer, the bitmap, the pin, the page and the
+                    // document.
                     if (Pdfium.FPDFImageObj_SetBitmap(held, 1, imgObj, bmp) == 0)
                     { err = "水印图挂不到页面上。"; return false; }
 
@@ -350,11 +352,11 @@ namespace SolvaLio.PdfHelper
                     Pdfium.FPDFPage_GenerateContent(pg);
 
                     if (!SaveDoc(doc, path)) { err = "水印文件保存失败。"; return false; }
-                    Pdfium.FPDF_ClosePage(pg);
                     return true;
                 }
                 finally
                 {
+                    if (pg != IntPtr.Zero) Pdfium.FPDF_ClosePage(pg);
                     if (held != IntPtr.Zero) Marshal.FreeHGlobal(held);
                     if (bmp != IntPtr.Zero) Pdfium.FPDFBitmap_Destroy(bmp);
                     if (pin.IsAllocated) pin.Free();
@@ -449,10 +451,11 @@ namespace SolvaLio.PdfHelper
                 if (a == "z") from = total;
                 if (b.Length > 0 && b != "z" && !int.TryParse(b, out to)) continue;
                 if (b == "z") to = total;
+                // A reversed range such as "5-3" marks the same pages as "3-5", as qpdf applies it.
+                if (from > to) { x = from; from = to; to = x; }
                 if (from < 1) from = 1;
                 if (to > total) to = total;
-                // A reversed range such as "5-3" marks nothing here. Marks are a set, so duplicate
-                // or overlapping parts are counted only once.
+                // Marks are a set, so duplicate or overlapping parts are counted only once.
                 for (x = from; x <= to; x++) mark[x - 1] = true;
             }
             int count = 0;

@@ -109,7 +109,7 @@ namespace SolvaLio.PdfHelper
         [DllImport("pdfium.dll", CallingConvention = CallingConvention.Cdecl)] public static extern int FPDFPage_CountObjects(IntPtr page);
         [DllImport("pdfium.dll", CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr FPDFPage_GetObject(IntPtr page, int index);
         [DllImport("pdfium.dll", CallingConvention = CallingConvention.Cdecl)] public static extern int FPDFPageObj_GetType(IntPtr pageObj);
-        [DllImport("pdfium.dll", CallingConvention = CallingConvention.Cdecl)] public static extern int FPDFPageObj_GetBounds(IntPtr pageObj, out double left, out double bottom, out double right, out double top);
+        [DllImport("pdfium.dll", CallingConvention = CallingConvention.Cdecl)] public static extern int FPDFPageObj_GetBounds(IntPtr pageObj, out float left, out float bottom, out float right, out float top);
         // bitmap of the image object; the caller destroys it
         [DllImport("pdfium.dll", CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr FPDFImageObj_GetBitmap(IntPtr imageObj);
         [DllImport("pdfium.dll", CallingConvention = CallingConvention.Cdecl)] public static extern int FPDFBitmap_GetWidth(IntPtr bitmap);

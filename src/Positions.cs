@@ -35,11 +35,12 @@ namespace SolvaLio.PdfHelper
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "元圭PDF助手", "positions.txt");
         }
 
-        static List<KeyValuePair<string, ReadPos>> LoadRaw()
+        static List<KeyValuePair<string, ReadPos>> LoadRaw(bool forWrite = false)
         {
             var list = new List<KeyValuePair<string, ReadPos>>();
             // Any read error yields whatever was parsed so far, so a damaged store never blocks
-            // opening a file.
+            // opening a file. A read before a rewrite rethrows instead, so Set never replaces a
+            // store it could not read (for example while another instance holds it).
             try
             {
                 string f = StorePath();
@@ -60,7 +61,7 @@ namespace SolvaLio.PdfHelper
                     list.Add(new KeyValuePair<string, ReadPos>(path, rp));
                 }
             }
-            catch (Exception) { }
+            catch (Exception) { if (forWrite) throw; }
             return list;
         }
 
@@ -79,7 +80,7 @@ namespace SolvaLio.PdfHelper
             if (string.IsNullOrEmpty(path)) return;
             try
             {
-                var list = LoadRaw();
+                var list = LoadRaw(true);
                 var others = new List<string>();
                 foreach (var kv in list)
                     if (!string.Equals(kv.Key, path, StringComparison.OrdinalIgnoreCase))

@@ -79,8 +79,9 @@ namespace SolvaLio.PdfHelper
                 bool ok = Run(args, 300000, out code, out err);
                 r.Stderr = err;
 
-                // qpdf 退出码：0 成功；2 出错；3 警告（带 --warning-exit-0 时警告也返回 0）
-                if (!ok && !File.Exists(tmpOut))
+                // qpdf 退出码：0 成功；2 出错；3 警告（带 --warning-exit-0 时警告也返回 0）。
+                // 出错或超时时即使已建了输出文件也不要它：那是写了一半的残缺文件。
+                if (!ok)
                 {
                     r.Message = ExplainQpdfFailure(code, err);
                     return r;

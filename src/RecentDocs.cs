@@ -21,7 +21,7 @@ namespace SolvaLio.PdfHelper
             try { return Path.GetFullPath(p); } catch (Exception) { return p; }
         }
 
-        public static List<string> Load()
+        public static List<string> Load(bool forWrite = false)
         {
             var list = new List<string>();
             try
@@ -36,7 +36,9 @@ namespace SolvaLio.PdfHelper
                         if (!list.Contains(n)) list.Add(n);
                     }
             }
-            catch (Exception) { }
+            // A store that cannot be read (for example while another instance holds it) reads as
+            // empty, except before a rewrite, so that Push never replaces it with one entry.
+            catch (Exception) { if (forWrite) throw; }
             return list;
         }
 
@@ -45,7 +47,7 @@ namespace SolvaLio.PdfHelper
             try
             {
                 path = Norm(path);
-                var list = Load();
+                var list = Load(true);
                 list.Remove(path);
                 // Newest first; re-pushing a path moves it to the top.
                 list.Insert(0, path);

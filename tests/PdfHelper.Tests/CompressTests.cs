@@ -3,7 +3,7 @@ using Xunit;
 
 namespace SolvaLio.PdfHelper.Tests
 {
-    /// <summary>无损压缩（qpdf）：变小的留下；没变小的删掉并记为 NoGain；批量里加密的按名跳过。</summary>
+    /// <summary>无损压缩（qpdf）：变小的留下；没变小的删掉并记为 NoGain；批量里加密的、损坏的按名跳过。</summary>
     public class CompressTests
     {
         [Fact]
@@ -30,21 +30,30 @@ namespace SolvaLio.PdfHelper.Tests
         }
 
         [Fact]
-        public void LosslessFolder_SkipsEncryptedFileByName()
+        public void LosslessFolder_SkipsEncryptedAndDamagedFilesByName()
         {
             string d = TestPdf.NewDir();
             TestPdf.Make(Path.Combine(d, "a.pdf"), 60);
             string plain = TestPdf.Make(Path.Combine(TestPdf.NewDir(), "p.pdf"), 1);
             SecureResult e = PdfSecure.Encrypt(plain, Path.Combine(d, "b.pdf"), "pw", true, null, null);
             Assert.True(e.Ok, e.Error);
+            // c.pdf：页面内容对象的 xref 指到文件外。pdfium 照样打得开，qpdf 却先建好空的输出文件再报错退出
+            string c = TestPdf.Make(Path.Combine(d, "c.pdf"), 1);
+            string text = File.ReadAllText(c);
+            File.WriteAllText(c, text.Replace(text.IndexOf("5 0 obj").ToString("D10") + " 00000 n", "0000099999 00000 n"));
             string outDir = Path.Combine(d, "_压缩结果");
 
             CompressBatchResult r = PdfCompress.CompressFolder(d, CompressLevel.Lossless, outDir, null);
-            Assert.Equal(new[] { "b.pdf" }, r.Skipped);
+            Assert.Equal(new[] { "b.pdf", "c.pdf" }, r.Skipped);
             Assert.Single(r.Items);
             Assert.True(File.Exists(r.Items[0].OutPath));
             Assert.Throws<PdfOpenException>(() =>
                 PdfCompress.Compress(Path.Combine(d, "b.pdf"), null, CompressLevel.Lossless, Path.Combine(d, "x.pdf"), null));
+            // 失败的残缺产物不能顶替目标处已有的文件
+            string kept = Path.Combine(d, "kept.txt");
+            File.WriteAllText(kept, "keep");
+            Assert.Throws<IOException>(() => PdfCompress.Compress(c, null, CompressLevel.Lossless, kept, null));
+            Assert.Equal("keep", File.ReadAllText(kept));
         }
     }
 }
