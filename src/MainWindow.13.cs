@@ -292,11 +292,10 @@ namespace SolvaLio.PdfHelper
                 preview.Text = batchFiles.Count + " 个 PDF → 全部顺时针旋转 " + degrees + "°，逐个另存到「" + Path.GetFileName(outDir) + "」";
                 return;
             }
-            // pageCount stays -1 until the background read finishes, and a failed read gives 0 or
-            // less, so both show the reading text here.
+            // pageCount stays -1 until the background read finishes, and a failed read gives 0.
             if (pageCount <= 0)
             {
-                preview.Foreground = Palette.BrushFgFaint; preview.Text = "正在读取页数…";
+                preview.Foreground = Palette.BrushFgFaint; preview.Text = pageCount < 0 ? "正在读取页数…" : "读取页数失败";
                 return;
             }
             preview.Foreground = Palette.BrushFgMuted;
@@ -378,7 +377,7 @@ namespace SolvaLio.PdfHelper
                     // picked another file (or a folder, which nulls filePath) since, this result
                     // is stale and dropped so it never overwrites the newer count.
                     if (asked != filePath) return;
-                    pageCount = n; syncOut(); pickPlus.Visibility = Visibility.Collapsed;
+                    pageCount = n; syncOut(); pickPlus.Visibility = Visibility.Collapsed; status.Text = "";
                     fileText.Text = Path.GetFileName(asked) + (n > 0 ? " · " + n + " 页" : " · 读取页数失败");
                     updatePreview();
                     if (n <= 0) SetStatus("读不出页数：文件可能已损坏或需要密码。", 12000, Palette.BrushFgMuted);

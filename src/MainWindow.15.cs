@@ -486,12 +486,12 @@ namespace SolvaLio.PdfHelper
                                    " → 逐个压到「" + Path.GetFileName(outDir) + "」";
                     return;
                 }
-                // A pageCount of -1 means the background count has not finished yet. It stays at 0
-                // or below when the count failed.
+                // A pageCount of -1 means the background count has not finished yet. It is 0 when
+                // the count failed.
                 if (pageCount <= 0)
                 {
                     preview.Foreground = Palette.BrushFgFaint;
-                    preview.Text = "正在读取页数…";
+                    preview.Text = pageCount < 0 ? "正在读取页数…" : "读取页数失败";
                     return;
                 }
                 preview.Foreground = Palette.BrushFgMuted;
@@ -560,6 +560,7 @@ namespace SolvaLio.PdfHelper
                     {
                         if (fp != filePath) return;
                         pageCount = n;
+                        status.Text = "";
                         syncOut();
                         filePlus.Visibility = Visibility.Collapsed;
                         fileText.Text = Path.GetFileName(fp) +

@@ -257,6 +257,7 @@ namespace SolvaLio.PdfHelper
                         if (isBatch && batchFiles.Count > 0 && batchFiles[0] != first) return;   // 用户已经换了
                         if (!isBatch && filePath != first) return;
                         refreshOut();
+                        if (!isBatch) status.Text = "";   // 检查完了，不再说「正在检查」
                         if (pr == 4)
                         {
                             filePlus.Visibility = Visibility.Collapsed;

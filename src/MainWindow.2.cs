@@ -289,7 +289,10 @@ namespace SolvaLio.PdfHelper
                 BorderThickness = new Thickness(0),
                 Cursor = Cursors.Hand,
                 Foreground = Palette.BrushFgMuted,
-                ToolTip = "查看更多工具"
+                ToolTip = "查看更多工具",
+                // The collapsed scroll viewer raises no ScrollChanged, so a rail that starts
+                // collapsed hides the button here.
+                Visibility = _railCollapsed ? Visibility.Collapsed : Visibility.Visible
             };
             navBtn.Click += (s, e) =>
             {

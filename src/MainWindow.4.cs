@@ -57,9 +57,9 @@ namespace SolvaLio.PdfHelper {
             // ---- 图片列表 / 拖放区（无图时整块就是拖放区，有图时换成列表）----
             // 整块可拖放；点击弹出选择框（Background 设成透明才接得到点击）
             var dropHost = new Border { Height = 156, Background = System.Windows.Media.Brushes.Transparent, BorderThickness = new Thickness(0) };
-            // Clicking anywhere in the drop area goes through the same handler as the "添加图片"
-            // button.
-            dropHost.MouseLeftButtonDown += (s, e) => pick.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+            // While the list is empty, clicking anywhere in the drop area goes through the same
+            // handler as the "添加图片" button; clicks on a listed row do not.
+            dropHost.MouseLeftButtonDown += (s, e) => { if (images.Count == 0) pick.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent)); };
             panel.Children.Add(dropHost);
             var rows = new StackPanel();                // 列表行挂在这里
             var listScroll = new ScrollViewer {
@@ -156,9 +156,9 @@ namespace SolvaLio.PdfHelper {
             // ---------------- 逻辑 ----------------
             var outCustom = false;
             Action syncOut = () => {
-                // An empty list always clears the path. A non-empty list only gets a default when
-                // no path is set, so a custom path survives here.
-                if (images.Count == 0) { outPath = null; }
+                // An empty list always clears the path and the custom choice. A non-empty list only
+                // gets a default when no path is set, so a custom path survives here.
+                if (images.Count == 0) { outPath = null; outCustom = false; }
                 else if (outPath == null) { outPath = DefaultImagesToPdfPath(images); }
                 outText.Text = outPath == null ? "选好图片后自动填这里" : System.IO.Path.GetFileName(outPath);
                 outText.Foreground = outPath == null ? Palette.BrushFgFaint : Palette.BrushFgBody;

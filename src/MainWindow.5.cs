@@ -90,11 +90,11 @@ namespace SolvaLio.PdfHelper
             dropHost.Height = 156;
             dropHost.Background = Brushes.Transparent;
             dropHost.BorderThickness = new Thickness(0);
-            // The whole drop area forwards clicks to the add button by raising its Click event
-            // directly.
+            // While the list is empty, the whole drop area forwards clicks to the add button by
+            // raising its Click event directly; clicks on a listed row do not.
             dropHost.MouseLeftButtonDown += (ds, ev) =>
             {
-                pick.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+                if (files.Count == 0) pick.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             };
             panel.Children.Add(dropHost);
 
@@ -246,11 +246,12 @@ namespace SolvaLio.PdfHelper
 
             Action syncOut = () =>
             {
-                // With no files the output is always cleared, even a user-chosen one; with files
-                // and no path a default is derived from the list.
+                // With no files the output is always cleared, even a user-chosen one, and so is the
+                // custom choice; with files and no path a default is derived from the list.
                 if (files.Count == 0)
                 {
                     outPath = null;
+                    outCustom = false;
                 }
                 else if (outPath == null)
                 {

@@ -569,8 +569,8 @@ namespace SolvaLio.PdfHelper
         // 流视图渲染回调（在 UI 线程）：记录已渲染页并累计字节，适时回收远离可视区的页
         void OnFlowPageRendered(int index, long bytes)
         {
-            _flowRendered.Add(index);
-            _renderedBytes += bytes;
+            // A page that was queued again while rendering arrives twice; its bytes count once.
+            if (_flowRendered.Add(index)) _renderedBytes += bytes;
             EvictFarPages(_flowVisiblePage);
         }
 
