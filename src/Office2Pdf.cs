@@ -215,7 +215,8 @@ namespace SolvaLio.PdfHelper
                 if (pump != null) { try { pump.Dispose(); } catch { } }
                 if (app != null)
                 {
-                    try { app.Quit(); } catch { }
+                    // A reused instance (-1) is the user's own; it stays open with their documents.
+                    if (hostPid[0] != -1) { try { app.Quit(); } catch { } }
                     try { Marshal.FinalReleaseComObject(app); } catch { }
                     app = null;
                     // Collect and wait for finalizers so that stray runtime wrappers drop their

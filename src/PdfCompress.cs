@@ -343,7 +343,7 @@ namespace SolvaLio.PdfHelper
                         {
                             // Content is regenerated only for pages where an image was replaced;
                             // untouched pages keep their original content stream.
-                            if (CompressPage(page, targetDpi, quality, res, pins))
+                            if (CompressPage(doc, page, targetDpi, quality, res, pins))
                                 Pdfium.FPDFPage_GenerateContent(page);
                             Pdfium.FPDF_ClosePage(page);
                         }
@@ -362,7 +362,7 @@ namespace SolvaLio.PdfHelper
         }
 
         /// <returns>本页至少替换过一幅图片 → 需要 GenerateContent</returns>
-        private static bool CompressPage(IntPtr page, int targetDpi, int quality,
+        private static bool CompressPage(IntPtr doc, IntPtr page, int targetDpi, int quality,
                                          CompressResult res, List<JpegPin> pins)
         {
             int count = Pdfium.FPDFPage_CountObjects(page);
@@ -374,13 +374,13 @@ namespace SolvaLio.PdfHelper
                 if (Pdfium.FPDFPageObj_GetType(obj) != Pdfium.PAGEOBJ_IMAGE) continue;
 
                 res.ImagesTotal++;
-                if (TryShrinkImage(page, obj, targetDpi, quality, res, pins))
+                if (TryShrinkImage(doc, page, obj, targetDpi, quality, res, pins))
                     changed = true;
             }
             return changed;
         }
 
-        private static bool TryShrinkImage(IntPtr page, IntPtr obj, int targetDpi, int quality,
+        private static bool TryShrinkImage(IntPtr doc, IntPtr page, IntPtr obj, int targetDpi, int quality,
                                            CompressResult res, List<JpegPin> pins)
         {
             Pdfium.FS_MATRIX m;
@@ -390,6 +390,23 @@ namespace SolvaLio.PdfHelper
             double wPt = Math.Sqrt((double)m.a * m.a + (double)m.b * m.b);
             double hPt = Math.Sqrt((double)m.c * m.c + (double)m.d * m.d);
             if (wPt < 1 || hPt < 1) { res.ImagesSkipped++; return false; }
+
+            // GetBitmap below leaves out the image's mask, and the JPEG that replaces the image
+            // carries none, so an image drawn with any transparent pixel (a seal or logo over
+            // text) is kept as it is.
+            IntPtr shown = Pdfium.FPDFImageObj_GetRenderedBitmap(doc, page, obj);
+            bool masked = shown == IntPtr.Zero;
+            if (!masked && Pdfium.FPDFBitmap_GetFormat(shown) == 4)
+            {
+                int sw = Pdfium.FPDFBitmap_GetWidth(shown), sh = Pdfium.FPDFBitmap_GetHeight(shown);
+                int ss = Pdfium.FPDFBitmap_GetStride(shown);
+                var px = new byte[ss * sh];
+                Marshal.Copy(Pdfium.FPDFBitmap_GetBuffer(shown), px, 0, px.Length);
+                for (int y = 0; y < sh && !masked; y++)
+                    for (int x = 0; x < sw; x++) if (px[y * ss + x * 4 + 3] < 255) { masked = true; break; }
+            }
+            if (shown != IntPtr.Zero) Pdfium.FPDFBitmap_Destroy(shown);
+            if (masked) { res.ImagesSkipped++; return false; }
 
             // ② 像素：把解码位图复制出来再编码
             IntPtr bitmap = Pdfium.FPDFImageObj_GetBitmap(obj);

@@ -112,6 +112,8 @@ namespace SolvaLio.PdfHelper
         [DllImport("pdfium.dll", CallingConvention = CallingConvention.Cdecl)] public static extern int FPDFPageObj_GetBounds(IntPtr pageObj, out float left, out float bottom, out float right, out float top);
         // bitmap of the image object; the caller destroys it
         [DllImport("pdfium.dll", CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr FPDFImageObj_GetBitmap(IntPtr imageObj);
+        // the image as drawn on the page, mask applied; the caller destroys it
+        [DllImport("pdfium.dll", CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr FPDFImageObj_GetRenderedBitmap(IntPtr doc, IntPtr page, IntPtr imageObj);
         [DllImport("pdfium.dll", CallingConvention = CallingConvention.Cdecl)] public static extern int FPDFBitmap_GetWidth(IntPtr bitmap);
         [DllImport("pdfium.dll", CallingConvention = CallingConvention.Cdecl)] public static extern int FPDFBitmap_GetHeight(IntPtr bitmap);
         [DllImport("pdfium.dll", CallingConvention = CallingConvention.Cdecl)] public static extern int FPDFBitmap_GetStride(IntPtr bitmap);

@@ -1,9 +1,11 @@
 using System.IO;
+using System.Text;
 using Xunit;
 
 namespace SolvaLio.PdfHelper.Tests
 {
-    /// <summary>无损压缩（qpdf）：变小的留下；没变小的删掉并记为 NoGain；批量里加密的、损坏的按名跳过。</summary>
+    /// <summary>无损压缩（qpdf）：变小的留下；没变小的删掉并记为 NoGain；批量里加密的、损坏的按名跳过；
+    /// 标准档不替换带透明遮罩的图片。</summary>
     public class CompressTests
     {
         [Fact]
@@ -27,6 +29,42 @@ namespace SolvaLio.PdfHelper.Tests
             Assert.True(r2.NoGain);
             Assert.Equal(0, r2.OutBytes);
             Assert.False(File.Exists(again));
+        }
+
+        [Fact]
+        public void Standard_KeepsImageWithSoftMask()
+        {
+            // 一页：50×50 的红图画成 20pt 见方（180 dpi，高过标准档的 150），左半边被 /SMask 挖空——像盖在字上的公章
+            string red = new StringBuilder().Insert(0, "FF0000", 2500).Append('>').ToString();
+            var mask = new StringBuilder();
+            for (int i = 0; i < 2500; i++) mask.Append(i % 50 < 25 ? "00" : "FF");
+            mask.Append('>');
+            string draw = "q 20 0 0 20 10 10 cm /Im1 Do Q";
+            string[] objs =
+            {
+                "<< /Type /Catalog /Pages 2 0 R >>",
+                "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 200 200] /Resources << /XObject << /Im1 5 0 R >> >> /Contents 4 0 R >>",
+                "<< /Length " + draw.Length + " >>\nstream\n" + draw + "\nendstream",
+                "<< /Type /XObject /Subtype /Image /Width 50 /Height 50 /ColorSpace /DeviceRGB /BitsPerComponent 8 /SMask 6 0 R /Filter /ASCIIHexDecode /Length " + red.Length + " >>\nstream\n" + red + "\nendstream",
+                "<< /Type /XObject /Subtype /Image /Width 50 /Height 50 /ColorSpace /DeviceGray /BitsPerComponent 8 /Filter /ASCIIHexDecode /Length " + mask.Length + " >>\nstream\n" + mask + "\nendstream",
+            };
+            var pdf = new StringBuilder("%PDF-1.4\n");
+            var xref = new StringBuilder("xref\n0 7\n0000000000 65535 f \n");
+            for (int i = 0; i < objs.Length; i++)
+            {
+                xref.Append(pdf.Length.ToString("D10")).Append(" 00000 n \n");
+                pdf.Append(i + 1).Append(" 0 obj\n").Append(objs[i]).Append("\nendobj\n");
+            }
+            int at = pdf.Length;
+            pdf.Append(xref).Append("trailer\n<< /Size 7 /Root 1 0 R >>\nstartxref\n").Append(at).Append("\n%%EOF\n");
+            string d = TestPdf.NewDir(), src = Path.Combine(d, "seal.pdf");
+            File.WriteAllText(src, pdf.ToString());
+
+            CompressResult r = PdfCompress.Compress(src, null, CompressLevel.Standard, Path.Combine(d, "out.pdf"), null, false);
+            Assert.Equal(1, r.ImagesTotal);
+            Assert.Equal(1, r.ImagesSkipped);
+            Assert.Equal(0, r.ImagesRecompressed);
         }
 
         [Fact]
