@@ -148,6 +148,12 @@ namespace SolvaLio.PdfHelper
                     // Max(1, …) stops zero-sized pages.
                     wOf[k] = Math.Max(1, (int)Math.Round(pw / 72.0 * 96.0 * scale));
                     hOf[k] = Math.Max(1, (int)Math.Round(ph / 72.0 * 96.0 * scale));
+                    // RenderPageBytes caps a page at 8192 px a side and 12 M px in all; a capped
+                    // slot is worked out the same way, so a large page (A3 at 300 DPI) fills it.
+                    int cw = Math.Max(1, (int)(pw / 72.0 * 96.0 * scale)), ch = Math.Max(1, (int)(ph / 72.0 * 96.0 * scale));
+                    double f = Math.Min(1.0, Math.Min(8192.0 / cw, 8192.0 / ch));
+                    if ((long)cw * ch * f * f > 1.2e7) f = Math.Sqrt(1.2e7 / ((double)cw * ch));
+                    if (f < 1) { wOf[k] = Math.Max(1, (int)(cw * f)); hOf[k] = Math.Max(1, (int)(ch * f)); }
                     if (wOf[k] > cellW) cellW = wOf[k];
                 }
 
@@ -214,6 +220,8 @@ namespace SolvaLio.PdfHelper
                     string suffix = chunks.Count > 1 ? "_" + (ci + 1).ToString("D2") : "";
                     string name = req.BaseName + suffix + (req.Jpeg ? ".jpg" : ".png");
                     string path = Path.Combine(req.OutDir, name);
+                    // 同名图片已在（比如转成这份 PDF 的原图）就加时间，不覆盖它
+                    if (File.Exists(path)) path = Path.Combine(req.OutDir, req.BaseName + suffix + "_" + DateTime.Now.ToString("HHmmss") + (req.Jpeg ? ".jpg" : ".png"));
                     SaveBitmap(canvas, cellW, totalH, req.Dpi, path, req.Jpeg, req.JpegQuality);
                     res.Files.Add(path);
                 }
