@@ -391,23 +391,6 @@ namespace SolvaLio.PdfHelper
             double hPt = Math.Sqrt((double)m.c * m.c + (double)m.d * m.d);
             if (wPt < 1 || hPt < 1) { res.ImagesSkipped++; return false; }
 
-            // GetBitmap below leaves out the image's mask, and the JPEG that replaces the image
-            // carries none, so an image drawn with any transparent pixel (a seal or logo over
-            // text) is kept as it is.
-            IntPtr shown = Pdfium.FPDFImageObj_GetRenderedBitmap(doc, page, obj);
-            bool masked = shown == IntPtr.Zero;
-            if (!masked && Pdfium.FPDFBitmap_GetFormat(shown) == 4)
-            {
-                int sw = Pdfium.FPDFBitmap_GetWidth(shown), sh = Pdfium.FPDFBitmap_GetHeight(shown);
-                int ss = Pdfium.FPDFBitmap_GetStride(shown);
-                var px = new byte[ss * sh];
-                Marshal.Copy(Pdfium.FPDFBitmap_GetBuffer(shown), px, 0, px.Length);
-                for (int y = 0; y < sh && !masked; y++)
-                    for (int x = 0; x < sw; x++) if (px[y * ss + x * 4 + 3] < 255) { masked = true; break; }
-            }
-            if (shown != IntPtr.Zero) Pdfium.FPDFBitmap_Destroy(shown);
-            if (masked) { res.ImagesSkipped++; return false; }
-
             // ② 像素：把解码位图复制出来再编码
             IntPtr bitmap = Pdfium.FPDFImageObj_GetBitmap(obj);
             if (bitmap == IntPtr.Zero) { res.ImagesSkipped++; return false; }
@@ -451,6 +434,23 @@ namespace SolvaLio.PdfHelper
             int dh = Math.Max(1, (int)Math.Round(h * scale));
             // Results this small are kept as they are rather than crushed into icon-sized images.
             if (dw < 24 || dh < 24) { res.ImagesKept++; return false; }
+
+            // GetBitmap above leaves out the image's mask, and the JPEG that replaces the image
+            // carries none, so an image drawn with any transparent pixel (a seal or logo over
+            // text) is kept as it is.
+            IntPtr shown = Pdfium.FPDFImageObj_GetRenderedBitmap(doc, page, obj);
+            bool masked = shown == IntPtr.Zero;
+            if (!masked && Pdfium.FPDFBitmap_GetFormat(shown) == 4)
+            {
+                int sw = Pdfium.FPDFBitmap_GetWidth(shown), sh = Pdfium.FPDFBitmap_GetHeight(shown);
+                int ss = Pdfium.FPDFBitmap_GetStride(shown);
+                var px = new byte[ss * sh];
+                Marshal.Copy(Pdfium.FPDFBitmap_GetBuffer(shown), px, 0, px.Length);
+                for (int y = 0; y < sh && !masked; y++)
+                    for (int x = 0; x < sw; x++) if (px[y * ss + x * 4 + 3] < 255) { masked = true; break; }
+            }
+            if (shown != IntPtr.Zero) Pdfium.FPDFBitmap_Destroy(shown);
+            if (masked) { res.ImagesSkipped++; return false; }
 
             // ④ 区域平均降采样 + JPEG 编码
             byte[] jpg = EncodeJpeg(buf, w, h, stride, channels, dw, dh, quality);

@@ -90,6 +90,17 @@ namespace SolvaLio.PdfHelper
             return rp;
         }
 
+        /// <summary>每边不超过 8192，总像素不超过 1200 万：返回要乘的缩小系数（不用缩时为 1）。</summary>
+        internal static double CapFactor(int pixW, int pixH)
+        {
+            double f = Math.Min(1.0, Math.Min(8192.0 / pixW, 8192.0 / pixH));
+            // Example: 6000×4000 = 24 M px exceeds 12 M, so f = √(12e6 / 24e6) ≈ 0.707,
+            // giving about 4242×2828.
+            if ((long)pixW * pixH * f * f > 1.2e7)
+                f = Math.Sqrt(1.2e7 / ((double)pixW * pixH));
+            return f;
+        }
+
         /// <summary>
         /// 把一页渲染成 Bgr32 字节：每边不超过 8192 像素、总像素不超过 1200 万；
         /// 超过 16000 像素或失败时返回 null。
@@ -111,12 +122,7 @@ namespace SolvaLio.PdfHelper
                     int pixW = Math.Max(1, (int)(eW / 72.0 * 96.0 * scale));
                     int pixH = Math.Max(1, (int)(eH / 72.0 * 96.0 * scale));
 
-                    // 每边不超过 8192，总像素不超过 1200 万。
-                    double f = Math.Min(1.0, Math.Min(8192.0 / pixW, 8192.0 / pixH));
-                    // Example: 6000×4000 = 24 M px exceeds 12 M, so f = √(12e6 / 24e6) ≈ 0.707,
-                    // giving about 4242×2828.
-                    if ((long)pixW * pixH * f * f > 1.2e7)
-                        f = Math.Sqrt(1.2e7 / ((double)pixW * pixH));
+                    double f = CapFactor(pixW, pixH);
                     pixW = Math.Max(1, (int)(pixW * f));
                     pixH = Math.Max(1, (int)(pixH * f));
 

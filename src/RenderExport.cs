@@ -151,8 +151,7 @@ namespace SolvaLio.PdfHelper
                     // RenderPageBytes caps a page at 8192 px a side and 12 M px in all; a capped
                     // slot is worked out the same way, so a large page (A3 at 300 DPI) fills it.
                     int cw = Math.Max(1, (int)(pw / 72.0 * 96.0 * scale)), ch = Math.Max(1, (int)(ph / 72.0 * 96.0 * scale));
-                    double f = Math.Min(1.0, Math.Min(8192.0 / cw, 8192.0 / ch));
-                    if ((long)cw * ch * f * f > 1.2e7) f = Math.Sqrt(1.2e7 / ((double)cw * ch));
+                    double f = PdfDoc.CapFactor(cw, ch);
                     if (f < 1) { wOf[k] = Math.Max(1, (int)(cw * f)); hOf[k] = Math.Max(1, (int)(ch * f)); }
                     if (wOf[k] > cellW) cellW = wOf[k];
                 }

@@ -49,17 +49,7 @@ namespace SolvaLio.PdfHelper.Tests
                 "<< /Type /XObject /Subtype /Image /Width 50 /Height 50 /ColorSpace /DeviceRGB /BitsPerComponent 8 /SMask 6 0 R /Filter /ASCIIHexDecode /Length " + red.Length + " >>\nstream\n" + red + "\nendstream",
                 "<< /Type /XObject /Subtype /Image /Width 50 /Height 50 /ColorSpace /DeviceGray /BitsPerComponent 8 /Filter /ASCIIHexDecode /Length " + mask.Length + " >>\nstream\n" + mask + "\nendstream",
             };
-            var pdf = new StringBuilder("%PDF-1.4\n");
-            var xref = new StringBuilder("xref\n0 7\n0000000000 65535 f \n");
-            for (int i = 0; i < objs.Length; i++)
-            {
-                xref.Append(pdf.Length.ToString("D10")).Append(" 00000 n \n");
-                pdf.Append(i + 1).Append(" 0 obj\n").Append(objs[i]).Append("\nendobj\n");
-            }
-            int at = pdf.Length;
-            pdf.Append(xref).Append("trailer\n<< /Size 7 /Root 1 0 R >>\nstartxref\n").Append(at).Append("\n%%EOF\n");
-            string d = TestPdf.NewDir(), src = Path.Combine(d, "seal.pdf");
-            File.WriteAllText(src, pdf.ToString());
+            string d = TestPdf.NewDir(), src = TestPdf.Write(Path.Combine(d, "seal.pdf"), objs);
 
             CompressResult r = PdfCompress.Compress(src, null, CompressLevel.Standard, Path.Combine(d, "out.pdf"), null, false);
             Assert.Equal(1, r.ImagesTotal);

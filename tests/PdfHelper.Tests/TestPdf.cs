@@ -30,6 +30,12 @@ namespace SolvaLio.PdfHelper.Tests
                 string text = "BT /F1 12 Tf 20 150 Td (Page " + (i + 1) + ") Tj ET";
                 objs.Add("<< /Length " + text.Length + " >>\nstream\n" + text + "\nendstream");
             }
+            return Write(path, objs);
+        }
+
+        /// <summary>对象依次编号 1、2、3…，写成带 xref 的 PDF；1 号是目录。</summary>
+        public static string Write(string path, IList<string> objs)
+        {
             var sb = new StringBuilder("%PDF-1.4\n");
             var offsets = new List<int>();
             for (int i = 0; i < objs.Count; i++)
