@@ -136,7 +136,7 @@ namespace SolvaLio.PdfHelper
                 card.BorderBrush = Palette.BrushBorder;
                 card.BorderThickness = new Thickness(1);
                 card.CornerRadius = new CornerRadius(12);
-                card.Padding = new Thickness(26, LIC_ROLL_H, 26, LIC_ROLL_H);
+                card.Padding = new Thickness(26, 22, 26, 22);
                 card.HorizontalAlignment = HorizontalAlignment.Center;
                 card.VerticalAlignment = VerticalAlignment.Top;
                 card.Margin = new Thickness(0, 18, 0, 18);

@@ -85,9 +85,7 @@ namespace SolvaLio.PdfHelper
             card.BorderBrush = Palette.BrushBorder;
             card.BorderThickness = new Thickness(1);
             card.CornerRadius = new CornerRadius(12);
-            // The vertical padding reuses the rail's collapsed width so the spacing tracks that
-            // constant. The same value sets the separator height and the note line height.
-            card.Padding = new Thickness(26, RAIL_W_COLLAPSED, 26, RAIL_W_COLLAPSED);
+            card.Padding = new Thickness(26, 20, 26, 20);
             card.HorizontalAlignment = HorizontalAlignment.Center;
             card.VerticalAlignment = VerticalAlignment.Top;
             card.Margin = new Thickness(0, 18, 0, 18);
@@ -163,7 +161,7 @@ namespace SolvaLio.PdfHelper
 
             var sep = new Border();
             sep.Width = 1;
-            sep.Height = RAIL_W_COLLAPSED;
+            sep.Height = 20;
             sep.Background = Palette.BrushBorder;
             sep.VerticalAlignment = VerticalAlignment.Center;
             sep.Margin = new Thickness(0, 0, 12, 0);
@@ -417,7 +415,7 @@ namespace SolvaLio.PdfHelper
             note.TextWrapping = TextWrapping.Wrap;
             // With BlockLineHeight, every wrapped line of the note takes exactly this height,
             // whatever font metrics apply.
-            note.LineHeight = RAIL_W_COLLAPSED;
+            note.LineHeight = 20;
             note.LineStackingStrategy = LineStackingStrategy.BlockLineHeight;
             root.Children.Add(note);
 

@@ -33,7 +33,7 @@ namespace SolvaLio.PdfHelper
                 Width = 620, Background = Palette.BrushCard,
                 BorderBrush = Palette.BrushBorder, BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(12),
-                Padding = new Thickness(26, LIC_ROLL_H, 26, LIC_ROLL_H),
+                Padding = new Thickness(26, 22, 26, 22),
                 HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Top,
                 Margin = new Thickness(0, 18, 0, 18)
             };
@@ -98,7 +98,7 @@ namespace SolvaLio.PdfHelper
             fileRow.Children.Add(fileContent);
             var fileDivider = new Border
             {
-                Width = 1, Height = RAIL_W_COLLAPSED, Background = Palette.BrushBorder,
+                Width = 1, Height = 20, Background = Palette.BrushBorder,
                 VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0),
                 Visibility = Visibility.Collapsed
             };

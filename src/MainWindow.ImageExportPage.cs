@@ -166,10 +166,7 @@ namespace SolvaLio.PdfHelper
             bool longImage2 = longImage;
             string filePath = _doc?.Path;
             string password = null;
-            // dpi starts at LOW_DPI, but the buttons set literal values. The first button's
-            // caption says 150dpi, so LOW_DPI has to match it for the label to agree with the
-            // value used before any click.
-            bool jpeg = false; int dpi = LOW_DPI; bool busy = false;
+            bool jpeg = false; int dpi = 150; bool busy = false;
             string lastOutDir = null;  // 上次的输出目录, 用来一键打开
             // A null value means output follows the source file's folder. refreshOut and the start
             // handler both depend on that null.
@@ -185,7 +182,7 @@ namespace SolvaLio.PdfHelper
                 BorderBrush = Palette.BrushBorder,
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(12),
-                Padding = new Thickness(26, LIC_ROLL_H, 26, LIC_ROLL_H),
+                Padding = new Thickness(26, 22, 26, 22),
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Top,
                 Margin = new Thickness(0, 18, 0, 18)
@@ -230,7 +227,7 @@ namespace SolvaLio.PdfHelper
             // 竖分隔线
             var fileRail = new Border
             {
-                Width = 1, Height = RAIL_W_COLLAPSED,
+                Width = 1, Height = 20,
                 Background = Palette.BrushBorder,
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 12, 0),
@@ -375,7 +372,7 @@ namespace SolvaLio.PdfHelper
             body.Children.Add(form);
             Action refreshOut = () => { outText.Text = outDirPicked ?? "与源文件同目录"; };
             // 进度条：统一灰轨+橙色进度
-            var bar = new Grid { Height = 6, Margin = new Thickness(0, RAIL_W_COLLAPSED, 0, 0), Visibility = Visibility.Collapsed };
+            var bar = new Grid { Height = 6, Margin = new Thickness(0, 20, 0, 0), Visibility = Visibility.Collapsed };
             var track = new Border { Background = Palette.BrushBorder, CornerRadius = new CornerRadius(3) }; bar.Children.Add(track);
             var fill = new Border { Background = Palette.BrushOrange, CornerRadius = new CornerRadius(3),
                 HorizontalAlignment = HorizontalAlignment.Left, Width = 0 }; bar.Children.Add(fill);

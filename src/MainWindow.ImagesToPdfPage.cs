@@ -29,7 +29,7 @@ namespace SolvaLio.PdfHelper {
 
             var wrap = new Border {
                 Width = 620, Background = Palette.BrushCard, BorderBrush = Palette.BrushBorder, BorderThickness = new Thickness(1),
-                CornerRadius = new CornerRadius(12), Padding = new Thickness(26, LIC_ROLL_H, 26, LIC_ROLL_H), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 18, 0, 18)
+                CornerRadius = new CornerRadius(12), Padding = new Thickness(26, 22, 26, 22), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 18, 0, 18)
             };
             var panel = new StackPanel(); wrap.Child = panel;
             var head = new StackPanel { Orientation = Orientation.Horizontal };

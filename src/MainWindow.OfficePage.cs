@@ -30,7 +30,7 @@ namespace SolvaLio.PdfHelper
             {
                 Width = 620,
                 Background = Palette.BrushCard, BorderBrush = Palette.BrushBorder,
-                BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(26, RAIL_W_COLLAPSED, 26, RAIL_W_COLLAPSED),
+                BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(26, 20, 26, 20),
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Top,
                 Margin = new Thickness(0, 18, 0, 18)
@@ -100,7 +100,7 @@ namespace SolvaLio.PdfHelper
             // 文件选择区域
             var fileDividerBorder = new Border
             {
-                Width = 1, Height = RAIL_W_COLLAPSED,
+                Width = 1, Height = 20,
                 Background = Palette.BrushBorder,
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 12, 0),

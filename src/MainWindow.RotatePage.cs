@@ -32,7 +32,7 @@ namespace SolvaLio.PdfHelper
             BorderBrush = Palette.BrushBorder,
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(12),
-            Padding = new Thickness(26, LIC_ROLL_H, 26, LIC_ROLL_H),
+            Padding = new Thickness(26, 22, 26, 22),
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Top,
             Margin = new Thickness(0, 18, 0, 18)
@@ -86,7 +86,7 @@ namespace SolvaLio.PdfHelper
         fileRow.Children.Add(filePlaceholder);
         var pickDivider = new Border
         {
-            Width = 1, Height = RAIL_W_COLLAPSED, Background = Palette.BrushBorder, VerticalAlignment = VerticalAlignment.Center,
+            Width = 1, Height = 20, Background = Palette.BrushBorder, VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 12, 0), Visibility = Visibility.Collapsed
         };
         Grid.SetColumn(pickDivider, 1);

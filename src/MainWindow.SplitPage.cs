@@ -27,7 +27,7 @@ namespace SolvaLio.PdfHelper
     // 用户手动点过「更改」= 已指定。
     bool outPicked = false;
     List<int[]> groups = new List<int[]>();
-    var card = new Border { Width = 620, Background = Palette.BrushCard, BorderBrush = Palette.BrushBorder, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(26, LIC_ROLL_H, 26, LIC_ROLL_H), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 18, 0, 18) };
+    var card = new Border { Width = 620, Background = Palette.BrushCard, BorderBrush = Palette.BrushBorder, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(26, 22, 26, 22), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 18, 0, 18) };
     var v = new StackPanel(); card.Child = v;
     var head = new StackPanel { Orientation = Orientation.Horizontal }; var heading = new StackPanel { Margin = new Thickness(0), VerticalAlignment = VerticalAlignment.Center, Orientation = Orientation.Horizontal };
     heading.Children.Add(new TextBlock { Text = title, FontSize = 16, FontFamily = Palette.FontMedium, Foreground = Palette.BrushFgStrong });
@@ -50,7 +50,7 @@ namespace SolvaLio.PdfHelper
     fileLine.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
     fileLine.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
     fileLine.Children.Add(fileRow);
-    var fileDivider = new Border { Width = 1, Height = RAIL_W_COLLAPSED, Background = Palette.BrushBorder, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0), Visibility = Visibility.Hidden };
+    var fileDivider = new Border { Width = 1, Height = 20, Background = Palette.BrushBorder, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0), Visibility = Visibility.Hidden };
     Grid.SetColumn(fileDivider, 1); fileLine.Children.Add(fileDivider);
     var folderText = new TextBlock { Text = "点这里选择文件夹", FontFamily = Palette.FontMedium, FontSize = 13, Foreground = Palette.BrushOrangeText, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0), Cursor = Cursors.Hand, Background = Brushes.Transparent, Visibility = Visibility.Hidden, ToolTip = "选一个文件夹，里面的 PDF 一起处理" };
     Grid.SetColumn(folderText, 2); fileLine.Children.Add(folderText);

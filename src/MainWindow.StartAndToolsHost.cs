@@ -73,7 +73,7 @@ namespace SolvaLio.PdfHelper {
             var actRow = new StackPanel {
                 Orientation = Orientation.Horizontal,
                 HorizontalAlignment = HorizontalAlignment.Center,
-                Margin = new Thickness(0, LIC_ROLL_H, 0, 0),
+                Margin = new Thickness(0, 22, 0, 0),
                 Cursor = Cursors.Hand,
                 Background = Brushes.Transparent,
                 ToolTip = "查看试用状态 / 输入兑换码激活"
@@ -108,8 +108,8 @@ namespace SolvaLio.PdfHelper {
                 if (License.Activated) OpenActivationDialog(); else GoBuy();
             };
             actRow.Children.Add(_buyLink);
-            // In card mode, actRow keeps its own top margin of LIC_ROLL_H inside the border, and
-            // buyBrd adds another LIC_ROLL_H above itself.
+            // In card mode, actRow keeps its own top margin of 22 inside the border, and
+            // buyBrd adds another 22 above itself.
             if (TRIAL_AS_CARD) {
                 var buyBrd = new Border {
                     Background = Palette.BrushOrangeLight,
@@ -118,7 +118,7 @@ namespace SolvaLio.PdfHelper {
                     CornerRadius = new CornerRadius(999),
                     Padding = new Thickness(16, 6, 16, 6),
                     HorizontalAlignment = HorizontalAlignment.Center,
-                    Margin = new Thickness(0, LIC_ROLL_H, 0, 0),
+                    Margin = new Thickness(0, 22, 0, 0),
                     Child = actRow,
                     Cursor = Cursors.Hand,
                     ToolTip = "查看试用状态 / 购买授权"
@@ -296,7 +296,7 @@ namespace SolvaLio.PdfHelper {
             var host = new Grid();
             var scroll = new ScrollViewer {
                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-                Padding = new Thickness(RAIL_W_COLLAPSED, 12, RAIL_W_COLLAPSED, 12)
+                Padding = new Thickness(20, 12, 20, 12)
             };
             var inner = new Grid();
             _toolsCards = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Center };

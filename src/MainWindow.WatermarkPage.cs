@@ -40,7 +40,7 @@ namespace SolvaLio.PdfHelper
             {
                 Width = 620, Background = Palette.BrushCard,
                 BorderBrush = Palette.BrushBorder, BorderThickness = new Thickness(1),
-                CornerRadius = new CornerRadius(12), Padding = new Thickness(26, RAIL_W_COLLAPSED, 26, RAIL_W_COLLAPSED),
+                CornerRadius = new CornerRadius(12), Padding = new Thickness(26, 20, 26, 20),
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 18, 0, 18)
             };
@@ -96,7 +96,7 @@ namespace SolvaLio.PdfHelper
             wmFileRow.Children.Add(wmFileStack);
             var wmSepV = new Border
             {
-                Width = 1, Height = RAIL_W_COLLAPSED, Background = Palette.BrushBorder,
+                Width = 1, Height = 20, Background = Palette.BrushBorder,
                 VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0,0,12,0),
                 Visibility = Visibility.Collapsed
             };

@@ -100,10 +100,7 @@ namespace SolvaLio.PdfHelper
         private TextBox _pageBox;
         private ScrollViewer _scroll;
         private readonly HashSet<int> _flowRendered = new HashSet<int>();
-        /// <summary>
-        /// LOW_DPI is a resolution value, not a multiplier in the sense of _zoom.
-        /// </summary>
-        private const int LOW_DPI = 150;                 // 整图低清占位倍率
+        private const int LOW_DPI = 150;                 // 铺满 A4 打印的最低 dpi，低于它打印会糊
         /// <summary>
         /// The cap is 160 × 1024 × 1024 = 167,772,160 bytes, counting the low-res and high-res
         /// bitmaps together.

@@ -465,11 +465,11 @@ namespace SolvaLio.PdfHelper
                 bool rot90 = (_rotate == 1 || _rotate == 3);
                 double w = rot90 ? _pageH[i] : _pageW[i];
                 double h = rot90 ? _pageW[i] : _pageH[i];
-                // Points are converted to device pixels as pt / 72 * RAIL_W * zoom * dpi, clamped
+                // Points are converted to device pixels as pt / 72 * 96 * zoom * dpi, clamped
                 // to at least 1. The Image size in DIPs is then pixels / dpi. For example, a 612
-                // pt width with RAIL_W 96, zoom 1 and dpi 1.5 gives 1224 px and 816 DIP.
-                int pw = System.Math.Max(1, (int)(w / 72.0 * RAIL_W * _zoom * _dpi));
-                int ph = System.Math.Max(1, (int)(h / 72.0 * RAIL_W * _zoom * _dpi));
+                // pt width with zoom 1 and dpi 1.5 gives 1224 px and 816 DIP.
+                int pw = System.Math.Max(1, (int)(w / 72.0 * 96.0 * _zoom * _dpi));
+                int ph = System.Math.Max(1, (int)(h / 72.0 * 96.0 * _zoom * _dpi));
                 System.Windows.Controls.Image im = new System.Windows.Controls.Image();
                 im.Width = System.Math.Max(1, pw / _dpi);
                 im.Height = System.Math.Max(1, ph / _dpi);
@@ -704,7 +704,7 @@ namespace SolvaLio.PdfHelper
                             // EvictFarPages subtracts, which keeps _renderedBytes balanced. For
                             // example, 1000 x 1400 gives 5,600,000 bytes.
                             System.Windows.Media.Imaging.WriteableBitmap wb = new System.Windows.Media.Imaging.WriteableBitmap(
-                                captured.Width, captured.Height, RAIL_W, RAIL_W,
+                                captured.Width, captured.Height, 96.0, 96.0,
                                 System.Windows.Media.PixelFormats.Bgr32, null);
                             wb.WritePixels(new System.Windows.Int32Rect(0, 0, captured.Width, captured.Height),
                                 captured.Pixels, captured.Width * 4, 0);
@@ -738,8 +738,8 @@ namespace SolvaLio.PdfHelper
             if (vw <= 0) return;
             // This inverts the pixel formula from RebuildFlowCore, so the page width in DIPs
             // equals the viewport width, with dpi cancelling out. For example, a 800 viewport with
-            // a 612 pt page and RAIL_W 96 gives 800 * 72 / (96 * 612) ≈ 0.98.
-            SetZoomExact(vw * 72.0 / (RAIL_W * _lastPageWidthPt));
+            // a 612 pt page gives 800 * 72 / (96 * 612) ≈ 0.98.
+            SetZoomExact(vw * 72.0 / (96.0 * _lastPageWidthPt));
         }
 
         void SetZoomExact(double z)
