@@ -258,7 +258,7 @@ namespace SolvaLio.PdfHelper
                         if (!isBatch && filePath != first) return;
                         refreshOut();
                         if (!isBatch) status.Text = "";   // 检查完了，不再说「正在检查」
-                        if (pr == 4)
+                        if (pr == Pdfium.ERR_PASSWORD)
                         {
                             filePlus.Visibility = Visibility.Collapsed;
                             fileText.Text = Path.GetFileName(first) + " · 已有密码";

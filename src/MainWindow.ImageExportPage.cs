@@ -455,10 +455,10 @@ namespace SolvaLio.PdfHelper
                 // worker opens it again from the request.
                 using (var pdf = new PdfDoc())
                 {
-                    // The first open uses the cached password, null for a new file. A result of 4
+                    // The first open uses the cached password, null for a new file. A password error
                     // leads to one password prompt and one retry; cancelling stops quietly.
                     int rc = pdf.Open(filePath, password);
-                    if (rc == 4)
+                    if (rc == Pdfium.ERR_PASSWORD)
                     {
                         var pd = new PasswordDialog(this, filePath, false);
                         if (pd.ShowDialog() != true) return;

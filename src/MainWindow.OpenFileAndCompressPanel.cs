@@ -179,10 +179,10 @@ namespace SolvaLio.PdfHelper
             // 打开成功才换上 _doc：首次打开失败时不留下一个空文档给「返回阅读」。
             PdfDoc doc = _doc ?? new PdfDoc();
             int rc = doc.Open(path, password);
-            if (rc == 4)
+            if (rc == Pdfium.ERR_PASSWORD)
             {
                 _pwdTries = 0;
-                // Password loop: one wrong password (rc 4) reopens the dialog in its "retry" form;
+                // Password loop: one wrong password reopens the dialog in its "retry" form;
                 // a second wrong one ends the attempt. Cancelling the dialog returns with nothing
                 // shown. Any other nonzero code is reported through ShowOpenError.
                 for (; ; )
@@ -193,8 +193,8 @@ namespace SolvaLio.PdfHelper
                     if (rc == 0) break;
                     // _pwdTries counts wrong answers. It reaches 1 after the first and 2 after the
                     // second, and 2 is the cap named in the message below.
-                    if (rc == 4 && ++_pwdTries < 2) continue;
-                    if (rc == 4)
+                    if (rc == Pdfium.ERR_PASSWORD && ++_pwdTries < 2) continue;
+                    if (rc == Pdfium.ERR_PASSWORD)
                     {
                         new InfoDialog(this, "密码错误次数过多",
                             "密码错误次数已达上限（2 次）。\n请确认密码后重新打开文档。\n" + path).ShowDialog();
@@ -241,9 +241,9 @@ namespace SolvaLio.PdfHelper
         private void ShowOpenError(int err, string path)
         {
             string reason;
-            if (err == 2) reason = "文件不存在或无法读取。";
-            else if (err == 3) reason = "不是有效的 PDF 文档。";
-            else if (err == 5) reason = "文档受安全策略限制，无法打开。";
+            if (err == Pdfium.ERR_FILE) reason = "文件不存在或无法读取。";
+            else if (err == Pdfium.ERR_FORMAT) reason = "不是有效的 PDF 文档。";
+            else if (err == Pdfium.ERR_SECURITY) reason = "文档受安全策略限制，无法打开。";
             else reason = "打开失败（错误码 " + err + "）。";
             new InfoDialog(this, "打不开这个文件", reason + "\n" + path).ShowDialog();
         }

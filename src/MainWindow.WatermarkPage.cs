@@ -514,7 +514,7 @@ namespace SolvaLio.PdfHelper
                             n = doc.PageCount;
                             doc.GetPageSize(0, out w, out h);
                         }
-                        else if (rc == 4) n = -2;   // needs an open password
+                        else if (rc == Pdfium.ERR_PASSWORD) n = -2;   // needs an open password
                     }
                 }
                 catch (Exception) { }

@@ -416,7 +416,7 @@ namespace SolvaLio.PdfHelper
             Pdfium.FPDFBitmap_Destroy(bitmap);
             if (buf == null) { res.ImagesSkipped++; return false; }
 
-            if (format == 4) { res.ImagesSkipped++; return false; }   // 格式 4 不处理，保持原图
+            if (format == Pdfium.FPDFBitmap_BGRA) { res.ImagesSkipped++; return false; }   // BGRA 不处理，保持原图
 
             // 格式 2（BGR）每像素 3 字节，1（Gray）1 字节，其余按 4 字节
             int channels = (format == 2) ? 3 : (format == 1) ? 1 : 4;
@@ -440,7 +440,7 @@ namespace SolvaLio.PdfHelper
             // text) is kept as it is.
             IntPtr shown = Pdfium.FPDFImageObj_GetRenderedBitmap(doc, page, obj);
             bool masked = shown == IntPtr.Zero;
-            if (!masked && Pdfium.FPDFBitmap_GetFormat(shown) == 4)
+            if (!masked && Pdfium.FPDFBitmap_GetFormat(shown) == Pdfium.FPDFBitmap_BGRA)
             {
                 int sw = Pdfium.FPDFBitmap_GetWidth(shown), sh = Pdfium.FPDFBitmap_GetHeight(shown);
                 int ss = Pdfium.FPDFBitmap_GetStride(shown);

@@ -75,11 +75,11 @@ namespace SolvaLio.PdfHelper
                 int open = Probe(tmpIn, out pages);
                 // Only 0 (opens with no password) and 4 (needs a password) go on; any other pdfium
                 // code means the file cannot be processed at all.
-                if (open != 0 && open != 4) { res.Error = "打不开这个文件（可能已损坏，或被占用）。"; return res; }
+                if (open != 0 && open != Pdfium.ERR_PASSWORD) { res.Error = "打不开这个文件（可能已损坏，或被占用）。"; return res; }
                 res.Pages = pages;
 
                 // 不需要密码但带限制标记 → 只做 --decrypt(该命令解除所有限制)。
-                string pwText = (open == 4) ? password : null;
+                string pwText = (open == Pdfium.ERR_PASSWORD) ? password : null;
                 string pwFile = null;
                 if (!string.IsNullOrEmpty(pwText))
                 {
@@ -184,7 +184,7 @@ namespace SolvaLio.PdfHelper
                 int open = Probe(tmpIn, out pages);
                 // A file that already has an open password is marked Skipped, so the user removes
                 // the old password first instead of stacking a second one.
-                if (open == 4) { res.Error = "这份 PDF 已经有打开密码。先用「PDF解密」去掉旧密码，再重新加密。"; res.Skipped = true; return res; }
+                if (open == Pdfium.ERR_PASSWORD) { res.Error = "这份 PDF 已经有打开密码。先用「PDF解密」去掉旧密码，再重新加密。"; res.Skipped = true; return res; }
                 if (open != 0) { res.Error = "打不开这个文件（可能已损坏，或被占用）。"; return res; }
                 res.Pages = pages;
                 Progress(onProgress, 30);

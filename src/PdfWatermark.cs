@@ -145,10 +145,8 @@ namespace SolvaLio.PdfHelper
                 if (doc == IntPtr.Zero)
                 {
                     int e = Pdfium.FPDF_GetLastError();
-                    // Error 4 from pdfium is a password error and error 2 is a file error.
-                    // Anything else is reported as damaged.
-                    err = e == 4 ? "这份 PDF 有打开密码，请先解密再加水印。"
-                        : e == 2 ? "打不开这个文件（可能被占用或没有权限）。"
+                    err = e == Pdfium.ERR_PASSWORD ? "这份 PDF 有打开密码，请先解密再加水印。"
+                        : e == Pdfium.ERR_FILE ? "打不开这个文件（可能被占用或没有权限）。"
                         : "这份 PDF 打不开或已损坏。";
                     return false;
                 }
@@ -330,7 +328,7 @@ namespace SolvaLio.PdfHelper
                     // The pixels are pinned and handed over as an external buffer, so the pin must
                     // outlive the bitmap. The finally block destroys the bitmap before it frees
                     // the pin.
-                    bmp = Pdfium.FPDFBitmap_CreateEx(w, h, 4, pin.AddrOfPinnedObject(), stride);
+                    bmp = Pdfium.FPDFBitmap_CreateEx(w, h, Pdfium.FPDFBitmap_BGRA, pin.AddrOfPinnedObject(), stride);
                     if (bmp == IntPtr.Zero) { err = "水印图初始化失败。"; return false; }
 
                     IntPtr imgObj = Pdfium.FPDFPageObj_NewImageObj(doc);

@@ -82,10 +82,10 @@ namespace SolvaLio.PdfHelper
         {
             switch (err)
             {
-                case 4: return "该文档已加密，需要密码才能处理。";
-                case 2: return "文件不存在或无法读取。";
-                case 3: return "不是有效的 PDF 文档。";
-                case 5: return "文档受安全策略限制，无法处理。";
+                case Pdfium.ERR_PASSWORD: return "该文档已加密，需要密码才能处理。";
+                case Pdfium.ERR_FILE: return "文件不存在或无法读取。";
+                case Pdfium.ERR_FORMAT: return "不是有效的 PDF 文档。";
+                case Pdfium.ERR_SECURITY: return "文档受安全策略限制，无法处理。";
                 default: return "打开失败（错误码 " + err + "）。";
             }
         }
