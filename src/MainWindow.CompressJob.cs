@@ -33,11 +33,10 @@ namespace SolvaLio.PdfHelper
                             {
                                 string src = files[i];
                                 string name = Path.GetFileName(src);
-                                string shown = name;
                                 int idx = i;
                                 panel.owner.Dispatcher.BeginInvoke(new Action(() =>
                                 {
-                                    panel.status.Text = "正在压缩 " + (idx + 1) + " / " + files.Count + " 个文件 · " + shown;
+                                    panel.status.Text = "正在压缩 " + (idx + 1) + " / " + files.Count + " 个文件 · " + name;
                                     if (panel.track.ActualWidth > 0) panel.fill.Width = panel.track.ActualWidth * idx / files.Count;
                                 }));
                                 long srcBytes = 0;

@@ -152,18 +152,18 @@ namespace SolvaLio.PdfHelper
             public Action<string> afterPick;
             public MainWindow owner;
 
-            public void FilePlusMouseUp(object s, MouseButtonEventArgs e)
+            public void FileBoxMouseDown(object s, MouseButtonEventArgs e)
             {
                 pickFileB.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             }
 
-            public void PickDirMouseUp(object s, MouseButtonEventArgs e)
+            public void PickDirMouseDown(object s, MouseButtonEventArgs e)
             {
                 e.Handled = true;
                 pickDirB.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             }
 
-            public void OutTextMouseUp(object s, MouseButtonEventArgs e)
+            public void OutBoxMouseDown(object s, MouseButtonEventArgs e)
             {
                 changeOut.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             }
@@ -456,7 +456,7 @@ namespace SolvaLio.PdfHelper
 
         // ─── 标签：PDF转图片 ────────────────────────────────────────
 
-        private sealed partial class dx
+        private sealed partial class ConvertImagePage
         {
             public string filePath;
             public string password;

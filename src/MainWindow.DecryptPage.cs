@@ -139,17 +139,17 @@ namespace SolvaLio.PdfHelper
             rowInner.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto }); // 右路
             rowInner.Children.Add(fileRowContent);
 
-            Border heroDivider = new Border
+            Border folderDivider = new Border
             {
                 Width = 1, Height = 20, Background = Palette.BrushBorder,
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 12, 0),
                 Visibility = Visibility.Collapsed,
             };
-            Grid.SetColumn(heroDivider, 1);
-            rowInner.Children.Add(heroDivider);
+            Grid.SetColumn(folderDivider, 1);
+            rowInner.Children.Add(folderDivider);
 
-            TextBlock heroRight = new TextBlock
+            TextBlock folderLink = new TextBlock
             {
                 Text = "点这里选择文件夹",
                 FontFamily = Palette.FontMedium, FontSize = 13,
@@ -161,8 +161,8 @@ namespace SolvaLio.PdfHelper
                 Visibility = Visibility.Collapsed,
                 ToolTip = "选一个文件夹，里面的 PDF 一起处理",
             };
-            Grid.SetColumn(heroRight, 2);
-            rowInner.Children.Add(heroRight);
+            Grid.SetColumn(folderLink, 2);
+            rowInner.Children.Add(folderLink);
 
             fileRow.Child = rowInner;
 
@@ -196,7 +196,7 @@ namespace SolvaLio.PdfHelper
             pickFileB.Visibility = Visibility.Collapsed;   // 不常驻显示
             // The whole file row is the click target for picking a single file. pickFileB stays
             // collapsed but keeps the same handler, so either entry point behaves the same.
-            fileRow.MouseLeftButtonDown += tool.PickFileSlabDown;
+            fileRow.MouseLeftButtonDown += tool.PickFileMouseDown;
             Button pickDirB = SegButton("选文件夹", false);
             pickDirB.Height = 34;
             pickDirB.Width = 88;
@@ -205,11 +205,11 @@ namespace SolvaLio.PdfHelper
             pickDirB.Visibility = Visibility.Collapsed;
             // The divider and the folder link start collapsed and are made visible here. The
             // folder entry moves inside the file row while pickDirB stays hidden.
-            heroRight.Visibility = Visibility.Visible;
-            heroDivider.Visibility = Visibility.Visible;
-            // heroRight has a transparent background so the whole text box, including the gaps
+            folderLink.Visibility = Visibility.Visible;
+            folderDivider.Visibility = Visibility.Visible;
+            // folderLink has a transparent background so the whole text box, including the gaps
             // between glyphs, takes the click rather than only the drawn strokes.
-            heroRight.MouseLeftButtonDown += tool.PickDirSlabDown;
+            folderLink.MouseLeftButtonDown += tool.PickDirMouseDown;
             grid.Children.Add(pickFileB);
             grid.Children.Add(pickDirB);
 
@@ -302,7 +302,7 @@ namespace SolvaLio.PdfHelper
                 Visibility = Visibility.Collapsed,   // 不显示，入口是整块输出框
             };
             // The bordered output box is the real entry for changing the save location.
-            changeOutBorder.MouseLeftButtonDown += tool.OutSlabDown;
+            changeOutBorder.MouseLeftButtonDown += tool.OutMouseDown;
             panel.Children.Add(grid);
 
             TextBlock decHint = new TextBlock
@@ -331,7 +331,7 @@ namespace SolvaLio.PdfHelper
             // optional open-folder button and the start button.
             panel.Children.Add(HDivider(16, 12));
 
-            // Column 1 is Auto, so the collapsed outBtn takes no space. loft in column 0 then gets
+            // Column 1 is Auto, so the collapsed outBtn takes no space. saveRow in column 0 then gets
             // all the width left beside the 132-wide start button.
             Grid outRow = new Grid();
             outRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -339,13 +339,13 @@ namespace SolvaLio.PdfHelper
             outRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             panel.Children.Add(outRow);
 
-            Grid loft = new Grid();
-            loft.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            loft.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            loft.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            loft.VerticalAlignment = VerticalAlignment.Center;
+            Grid saveRow = new Grid();
+            saveRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            saveRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            saveRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            saveRow.VerticalAlignment = VerticalAlignment.Center;
             // The right margin of 12 keeps the output box from touching the next column's button.
-            loft.Margin = new Thickness(0, 0, 12, 0);
+            saveRow.Margin = new Thickness(0, 0, 12, 0);
 
             TextBlock outLabel = new TextBlock
             {
@@ -355,15 +355,15 @@ namespace SolvaLio.PdfHelper
                 VerticalAlignment = VerticalAlignment.Center,
                 Width = 68, Margin = new Thickness(0, 0, 8, 0),
             };
-            loft.Children.Add(outLabel);
+            saveRow.Children.Add(outLabel);
             // changeOutBorder was built earlier but is only placed here, in the star column of
-            // loft, so it stretches between the fixed 保存到 label and the Auto column.
+            // saveRow, so it stretches between the fixed 保存到 label and the Auto column.
             Grid.SetColumn(changeOutBorder, 1);
-            loft.Children.Add(changeOutBorder);
+            saveRow.Children.Add(changeOutBorder);
             Grid.SetColumn(changeOut, 2);
-            loft.Children.Add(changeOut);
-            Grid.SetColumn(loft, 0);
-            outRow.Children.Add(loft);
+            saveRow.Children.Add(changeOut);
+            Grid.SetColumn(saveRow, 0);
+            outRow.Children.Add(saveRow);
 
             Button outBtn = SegButton("打开输出文件夹", false);
             outBtn.Margin = new Thickness(0);

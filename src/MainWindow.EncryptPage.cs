@@ -215,7 +215,7 @@ namespace SolvaLio.PdfHelper
             st.pickFileB = SegButton("选 PDF", false);
             st.pickFileB.Visibility = Visibility.Collapsed;
             form.Children.Add(st.pickFileB);
-            fileBox.MouseLeftButtonDown += st.FilePlusMouseUp;
+            fileBox.MouseLeftButtonDown += st.FileBoxMouseDown;
 
             // The "选文件夹" button also stays collapsed. Its role is taken by the in-box link and its
             // separator, which are made visible just below.
@@ -227,7 +227,7 @@ namespace SolvaLio.PdfHelper
             st.pickDirB.Visibility = Visibility.Collapsed;
             dirLink.Visibility = Visibility.Visible;
             sep.Visibility = Visibility.Visible;
-            dirLink.MouseLeftButtonDown += st.PickDirMouseUp;
+            dirLink.MouseLeftButtonDown += st.PickDirMouseDown;
             form.Children.Add(st.pickDirB);
 
             // 密码
@@ -369,7 +369,7 @@ namespace SolvaLio.PdfHelper
             // The "更改" button starts collapsed; clicking the whole save-location box opens the
             // picker instead.
             st.changeOut.Visibility = Visibility.Collapsed;
-            outBox.MouseLeftButtonDown += st.OutTextMouseUp;
+            outBox.MouseLeftButtonDown += st.OutBoxMouseDown;
 
             // 密码提示
             form.Children.Add(FormLabel("密码提示", 3));

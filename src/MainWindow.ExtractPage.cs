@@ -104,7 +104,7 @@ namespace SolvaLio.PdfHelper
             };
             Grid.SetColumn(fileDivider, 1);
             fileRow.Children.Add(fileDivider);
-            var addFolderBtn = new TextBlock
+            var folderText = new TextBlock
             {
                 Text = "\u70b9\u8fd9\u91cc\u9009\u62e9\u6587\u4ef6\u5939", FontFamily = Palette.FontMedium, FontSize = 13,
                 Foreground = Palette.BrushOrangeText, VerticalAlignment = VerticalAlignment.Center,
@@ -113,8 +113,8 @@ namespace SolvaLio.PdfHelper
                 Visibility = Visibility.Collapsed,
                 ToolTip = "\u9009\u4e00\u4e2a\u6587\u4ef6\u5939\uff0c\u91cc\u9762\u7684 PDF \u4e00\u8d77\u5904\u7406"
             };
-            Grid.SetColumn(addFolderBtn, 2);
-            fileRow.Children.Add(addFolderBtn);
+            Grid.SetColumn(folderText, 2);
+            fileRow.Children.Add(folderText);
             filePicker.Child = fileRow;
 
             var filePlus = new Border
@@ -470,9 +470,7 @@ namespace SolvaLio.PdfHelper
                         ? System.IO.Path.GetDirectoryName(outPath)
                         : System.IO.Path.GetDirectoryName(filePath)
                 };
-                var r = dlg.ShowDialog(this);
-
-                if (r != true) return;
+                if (dlg.ShowDialog(this) != true) return;
 
                 // 不允许把输出存成和原文件一模一样的名字，原文件保持不动。
                 if (string.Equals(dlg.FileName, filePath, StringComparison.OrdinalIgnoreCase))
@@ -565,12 +563,12 @@ namespace SolvaLio.PdfHelper
                             busy = false;
                             start.IsEnabled = true;
                             fill.Width = track.ActualWidth;
-                            string done2 = "已提取 " + r.Pages + " 页";
+                            string summary = "已提取 " + r.Pages + " 页";
                             status.Foreground = Palette.BrushGreen;
-                            status.Text = done2 + " → " + Path.GetFileName(r.OutPath);
+                            status.Text = summary + " → " + Path.GetFileName(r.OutPath);
                             status.ToolTip = r.OutPath;
                             outBtn.Visibility = Visibility.Visible;
-                            SetStatus(done2, 9000);
+                            SetStatus(summary, 9000);
                         }));
                     }
                     catch (Exception e)

@@ -29,12 +29,12 @@ namespace SolvaLio.PdfHelper
         {
             // The result folder sits inside the source folder, so batch output never lands next to
             // the originals with the same names.
-            var dir = "_旋转结果";
-            var p = Path.Combine(sourceDir, dir);
+            var sub = "_旋转结果";
+            var p = Path.Combine(sourceDir, sub);
             // Reuse the folder when it is missing or holds no PDFs; files of other types in it do
             // not count as a clash.
             if (Directory.Exists(p) && Directory.GetFiles(p, "*.pdf").Length > 0)
-                p = Path.Combine(sourceDir, dir + "_" + DateTime.Now.ToString("HHmmss"));
+                p = Path.Combine(sourceDir, sub + "_" + DateTime.Now.ToString("HHmmss"));
             return p;
         }
         /// <summary>提取，弹"另存为"窗口的默认名。</summary>
@@ -163,7 +163,6 @@ namespace SolvaLio.PdfHelper
         {
             // Every handler below captures these locals, so each built page keeps its own file,
             // password, format, dpi and busy state.
-            bool longImage2 = longImage;
             string filePath = _doc?.Path;
             string password = null;
             bool jpeg = false; int dpi = 150; bool busy = false;
@@ -219,13 +218,13 @@ namespace SolvaLio.PdfHelper
             form.Children.Add(fileBtn);
             var fileInner = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(12, 0, 12, 0), IsHitTestVisible = true };
-            var railGrid = new Grid();
-            railGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            railGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            railGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            railGrid.Children.Add(fileInner);
+            var fileGrid = new Grid();
+            fileGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            fileGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            fileGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            fileGrid.Children.Add(fileInner);
             // 竖分隔线
-            var fileRail = new Border
+            var fileDivider = new Border
             {
                 Width = 1, Height = 20,
                 Background = Palette.BrushBorder,
@@ -233,9 +232,9 @@ namespace SolvaLio.PdfHelper
                 Margin = new Thickness(0, 0, 12, 0),
                 Visibility = Visibility.Collapsed
             };
-            Grid.SetColumn(fileRail, 1);
-            railGrid.Children.Add(fileRail);
-            var outFileBtn = new TextBlock
+            Grid.SetColumn(fileDivider, 1);
+            fileGrid.Children.Add(fileDivider);
+            var pickDirLink = new TextBlock
             {
                 Text = "点这里选择文件夹",
                 FontFamily = Palette.FontMedium, FontSize = 13,
@@ -246,9 +245,9 @@ namespace SolvaLio.PdfHelper
                 Visibility = Visibility.Collapsed,
                 ToolTip = "选一个文件夹，里面的 PDF 一起处理"
             };
-            Grid.SetColumn(outFileBtn, 2);
-            railGrid.Children.Add(outFileBtn);
-            fileBtn.Child = railGrid;
+            Grid.SetColumn(pickDirLink, 2);
+            fileGrid.Children.Add(pickDirLink);
+            fileBtn.Child = fileGrid;
             var filePlus = new Border { Width = 16, Height = 16, CornerRadius = new CornerRadius(8), Background = Palette.BrushOrange,
                 VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
             filePlus.Child = new TextBlock { Text = "+", FontSize = 13, FontFamily = Palette.FontMedium, Foreground = Palette.BrushWhite,
@@ -289,12 +288,12 @@ namespace SolvaLio.PdfHelper
             // These hints only describe each choice. Splitting of long images is decided in
             // RenderExport.ExportLongImage (MAX_LONG_PIXELS), so changing the limit there means
             // changing this text too.
-            var dpiNotes = longImage2 ? new[] { "150dpi · 11 页以内不分张", "200dpi · 6 页以内不分张", "300dpi · 2 页以内不分张" }
+            var dpiNotes = longImage ? new[] { "150dpi · 11 页以内不分张", "200dpi · 6 页以内不分张", "300dpi · 2 页以内不分张" }
                                   : new[] { "150dpi · 手机、微信看够了", "200dpi · A4 打印清楚", "300dpi · 放大小字不糊" };
             var dpiHint = new TextBlock { FontFamily = Palette.FontMedium, FontSize = 13, Foreground = Palette.BrushFgFaint,
                 VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10,0,0,12), MaxWidth = 260,
                 TextTrimming = TextTrimming.CharacterEllipsis };
-            dpiHint.ToolTip = longImage2
+            dpiHint.ToolTip = longImage
                 ? "按 A4 单页估算：页面更大时能放的页数更少。单张长图最多约 2400 万像素，超了按页边界分成 报告.png / 报告_01.png。"
                 : "dpi 越高越清晰、文件也越大：300dpi 的像素量约为 150dpi 的 4 倍。";
             Action<int> paintDpi = sel =>
@@ -321,10 +320,10 @@ namespace SolvaLio.PdfHelper
             StyleInput(specBox);
             specPanel.Children.Add(specBox);
             // 页码范围提示
-            var specHint = new TextBlock { Text = longImage2 ? "留空＝全部页；过长自动分张" : "留空＝全部页，也可写 1-5,8",
+            var specHint = new TextBlock { Text = longImage ? "留空＝全部页；过长自动分张" : "留空＝全部页，也可写 1-5,8",
                 FontFamily = Palette.FontMedium, FontSize = 13, Foreground = Palette.BrushFgFaint,
                 VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 0, 0) };
-            if (longImage2) specHint.ToolTip = "单张长图最多约 2400 万像素：150dpi 约 11 页、200dpi 约 6 页、300dpi 约 2 页，超出这么多就按页边界分成几个文件（名字后加 _01、_02）。";
+            if (longImage) specHint.ToolTip = "单张长图最多约 2400 万像素：150dpi 约 11 页、200dpi 约 6 页、300dpi 约 2 页，超出这么多就按页边界分成几个文件（名字后加 _01、_02）。";
             specPanel.Children.Add(specHint);
             var outText = new TextBlock
             {

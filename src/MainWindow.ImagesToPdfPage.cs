@@ -182,17 +182,17 @@ namespace SolvaLio.PdfHelper {
                     var row = new Border { Height = 28, CornerRadius = new CornerRadius(6), Background = System.Windows.Media.Brushes.Transparent };
                     row.MouseEnter += (s, e) => row.Background = Palette.BrushHoverSubtle;
                     row.MouseLeave += (s, e) => row.Background = System.Windows.Media.Brushes.Transparent;
-                    var rg = new Grid();
-                    rg.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(26) });
-                    rg.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-                    rg.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });  // 打印偏糊提示
+                    var rowGrid = new Grid();
+                    rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(26) });
+                    rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                    rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });  // 打印偏糊提示
                     var num = new TextBlock { Text = (idx + 1).ToString(), FontFamily = Palette.FontMedium, FontSize = 13, Foreground = Palette.BrushFgFaint, VerticalAlignment = VerticalAlignment.Center };
-                    Grid.SetColumn(num, 0); rg.Children.Add(num);
-                    var nm = new TextBlock { Text = System.IO.Path.GetFileName(images[idx]), FontFamily = Palette.FontMedium, FontSize = 13, Foreground = Palette.BrushFgBody, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0), ToolTip = images[idx] };
-                    Grid.SetColumn(nm, 1); rg.Children.Add(nm);
+                    Grid.SetColumn(num, 0); rowGrid.Children.Add(num);
+                    var nameText = new TextBlock { Text = System.IO.Path.GetFileName(images[idx]), FontFamily = Palette.FontMedium, FontSize = 13, Foreground = Palette.BrushFgBody, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0), ToolTip = images[idx] };
+                    Grid.SetColumn(nameText, 1); rowGrid.Children.Add(nameText);
 
                     // 列表行靠右是上下移、删的小按钮
-                    rg.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                    rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
                     // 「打印偏糊」：铺满 A4 后 dpi 偏低的图片打印会糊
                     var warn = new TextBlock { FontFamily = Palette.FontMedium, FontSize = 13, Foreground = Palette.BrushWarn, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
@@ -202,7 +202,7 @@ namespace SolvaLio.PdfHelper {
                     var lowDpi = a4 && dpis.TryGetValue(images[idx], out dpi) && dpi > 0 && dpi < LOW_DPI;
                     if (lowDpi) { warn.Text = "打印偏糊"; warn.ToolTip = "原图分辨率偏低，铺满 A4 只有约 " + dpi + " dpi（低于 " + LOW_DPI + " dpi 打印会糊）。建议换更大的原图，或改成「跟随图片尺寸」。"; }
                     warn.Visibility = lowDpi ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
-                    Grid.SetColumn(warn, 2); rg.Children.Add(warn);
+                    Grid.SetColumn(warn, 2); rowGrid.Children.Add(warn);
                     // Keyed by path, so the loader can update this label directly without a full
                     // refresh.
                     warnLabels[images[idx]] = warn;
@@ -239,9 +239,9 @@ namespace SolvaLio.PdfHelper {
                         if (images.Count == 0) SetStatus("还没有选择图片。点右上角「选择图片」，可按住 Ctrl 多选。", 12000, Palette.BrushFgMuted);
                     };
                     moveBtns.Children.Add(up); moveBtns.Children.Add(down); moveBtns.Children.Add(rm);
-                    Grid.SetColumn(moveBtns, 3); rg.Children.Add(moveBtns);
+                    Grid.SetColumn(moveBtns, 3); rowGrid.Children.Add(moveBtns);
 
-                    row.Child = rg;
+                    row.Child = rowGrid;
                     rows.Children.Add(row);
                 }
                 // This guard matters only if `refresh` runs before `updateTitle` is assigned

@@ -20,8 +20,8 @@ namespace SolvaLio.PdfHelper
             System.Windows.Shapes.Rectangle dzFrame;
             TextBlock dzTip;
             List<string> files = new List<string>();
-            Dictionary<string, int> pcs = new Dictionary<string, int>();
-            Dictionary<string, TextBlock> pcLabels = new Dictionary<string, TextBlock>();
+            Dictionary<string, int> pageCounts = new Dictionary<string, int>();
+            Dictionary<string, TextBlock> pageCountLabels = new Dictionary<string, TextBlock>();
             string outPath = null;
             bool outCustom = false;
             bool busy = false;
@@ -267,7 +267,7 @@ namespace SolvaLio.PdfHelper
                 int count;
                 // No entry means the count is still being read; a stored 0 or less means reading
                 // failed and shows a dash instead.
-                if (!pcs.TryGetValue(p, out count)) return "…";
+                if (!pageCounts.TryGetValue(p, out count)) return "…";
                 return count > 0 ? count + " 页" : "—";
             };
 
@@ -282,7 +282,7 @@ namespace SolvaLio.PdfHelper
                 for (int i = 0; i < files.Count; i++)
                 {
                     int pages;
-                    if (pcs.TryGetValue(files[i], out pages) && pages > 0)
+                    if (pageCounts.TryGetValue(files[i], out pages) && pages > 0)
                     {
                         pageSum += pages;
                     }
@@ -300,7 +300,7 @@ namespace SolvaLio.PdfHelper
             refresh = () =>
             {
                 rows.Children.Clear();
-                pcLabels.Clear();
+                pageCountLabels.Clear();
                 bool hasFiles = files.Count > 0;
                 listHead.Visibility = hasFiles ? Visibility.Visible : Visibility.Collapsed;
                 dz.Visibility = hasFiles ? Visibility.Collapsed : Visibility.Visible;
@@ -356,7 +356,7 @@ namespace SolvaLio.PdfHelper
                     pageText.Margin = new Thickness(0, 0, 10, 0);
                     Grid.SetColumn(pageText, 2);
                     rowGrid.Children.Add(pageText);
-                    pcLabels[files[idx]] = pageText;
+                    pageCountLabels[files[idx]] = pageText;
 
                     StackPanel btnPanel = new StackPanel();
                     btnPanel.Orientation = Orientation.Horizontal;
@@ -424,7 +424,7 @@ namespace SolvaLio.PdfHelper
                 {
                     // Only paths with no cached count are read, and duplicates in the list are
                     // skipped so each path is read at most once per call.
-                    if (!pcs.ContainsKey(files[i]) && !pending.Contains(files[i]))
+                    if (!pageCounts.ContainsKey(files[i]) && !pending.Contains(files[i]))
                     {
                         pending.Add(files[i]);
                     }
@@ -446,14 +446,14 @@ namespace SolvaLio.PdfHelper
                         this.Dispatcher.BeginInvoke(new Action(() =>
                         {
                             // The count is stored even if the file has since been removed from the
-                            // list; pcs is keyed by path, so re-adding the same file later reuses
+                            // list; pageCounts is keyed by path, so re-adding the same file later reuses
                             // it without reading again.
-                            pcs[p] = n;
+                            pageCounts[p] = n;
                             TextBlock label;
-                            // refresh rebuilds pcLabels every time, so the label is looked up by
+                            // refresh rebuilds pageCountLabels every time, so the label is looked up by
                             // path at the moment the result arrives; a row rebuilt or removed
                             // since the thread started still gets the right label or none.
-                            if (pcLabels.TryGetValue(p, out label))
+                            if (pageCountLabels.TryGetValue(p, out label))
                             {
                                 label.Text = n > 0 ? n + " 页" : "—";
                             }

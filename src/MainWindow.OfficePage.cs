@@ -225,15 +225,15 @@ namespace SolvaLio.PdfHelper
 
             inner.Children.Add(fileRow);
 
-            // 文件夹提示
-            var filePlusHint = new TextBlock
+            // 转换说明
+            var convertNote = new TextBlock
             {
                 Text = "PDF 与原文件同名，Word / Excel / PowerPoint / WPS 都支持；原文件保持不动。",
                 FontFamily = Palette.FontMedium,
                 FontSize = 13, Foreground = Palette.BrushFgFaint,
                 Margin = new Thickness(0, 2, 0, 0), TextWrapping = TextWrapping.Wrap
             };
-            inner.Children.Add(filePlusHint);
+            inner.Children.Add(convertNote);
 
             // 进度条
             var bar = new Grid { Height = 6, Margin = new Thickness(0, 10, 0, 0), Visibility = Visibility.Collapsed };
@@ -244,17 +244,16 @@ namespace SolvaLio.PdfHelper
             inner.Children.Add(bar);
 
             // 分隔线
-            var divider = HDivider(16, 12);
-            inner.Children.Add(divider);
+            inner.Children.Add(HDivider(16, 12));
 
             // 底部行
-            var qualityRow = new Grid();
-            qualityRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            qualityRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            qualityRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            inner.Children.Add(qualityRow);
+            var actionRow = new Grid();
+            actionRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            actionRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            actionRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            inner.Children.Add(actionRow);
 
-            var buildNameBox = new Grid
+            var saveRow = new Grid
             {
                 ColumnDefinitions =
                 {
@@ -265,22 +264,22 @@ namespace SolvaLio.PdfHelper
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 12, 0)
             };
-            var buildD = new TextBlock
+            var outLabel = new TextBlock
             {
                 Text = "保存到", FontFamily = Palette.FontMedium,
                 FontSize = 13, Foreground = Palette.BrushFgMuted,
                 VerticalAlignment = VerticalAlignment.Center,
                 Width = 68, Margin = new Thickness(0, 0, 8, 0)
             };
-            buildNameBox.Children.Add(buildD);
+            saveRow.Children.Add(outLabel);
 
             Grid.SetColumn(outPick, 1);
-            buildNameBox.Children.Add(outPick);
+            saveRow.Children.Add(outPick);
             Grid.SetColumn(changeOut, 2);
-            buildNameBox.Children.Add(changeOut);
+            saveRow.Children.Add(changeOut);
 
-            Grid.SetColumn(buildNameBox, 0);
-            qualityRow.Children.Add(buildNameBox);
+            Grid.SetColumn(saveRow, 0);
+            actionRow.Children.Add(saveRow);
 
             var outBtn = SegButton("打开输出文件夹", false);
             outBtn.Margin = new Thickness(0);
@@ -290,7 +289,7 @@ namespace SolvaLio.PdfHelper
             Grid.SetColumn(outBtn, 1);
             outBtn.HorizontalAlignment = HorizontalAlignment.Right;
             outBtn.Margin = new Thickness(0, 0, 12, 0);
-            qualityRow.Children.Add(outBtn);
+            actionRow.Children.Add(outBtn);
 
             var start = new Button
             {
@@ -300,7 +299,7 @@ namespace SolvaLio.PdfHelper
                 Template = FlatButtonTemplate(8), Cursor = Cursors.Hand
             };
             Grid.SetColumn(start, 2);
-            qualityRow.Children.Add(start);
+            actionRow.Children.Add(start);
 
             var status = outText;
 
@@ -341,9 +340,9 @@ namespace SolvaLio.PdfHelper
                     string dir = outDir;
                     if (dir == null && pickedFiles.Count > 0) dir = Path.GetDirectoryName(pickedFiles[0]);
                     if (dir == null && folderPath != null) dir = folderPath;
-                    string picked2 = FolderPicker.Pick(this, "转换结果存到哪个文件夹", dir);
-                    if (picked2 == null) return;
-                    outDir = picked2; outPath = null; outPicked = true;
+                    string pickedDir = FolderPicker.Pick(this, "转换结果存到哪个文件夹", dir);
+                    if (pickedDir == null) return;
+                    outDir = pickedDir; outPath = null; outPicked = true;
                     refreshOut();
                     return;
                 }
@@ -464,15 +463,13 @@ namespace SolvaLio.PdfHelper
                 }
                 syncOut();
 
-                bool isM = isBatch || pickedFiles.Count > 1;
-                string sp = outPath;
-                string od = outDir;
+                bool isMulti = isBatch || pickedFiles.Count > 1;
                 var files = new List<string>(pickedFiles);
                 var dstMap = new Dictionary<string, string>();
-                foreach (var pair in files)
+                foreach (var src in files)
                 {
                     string d;
-                    if (!isM) d = sp; else if (od != null) d = Path.Combine(od, Path.GetFileNameWithoutExtension(pair) + ".pdf"); else d = Path.ChangeExtension(pair, ".pdf");
+                    if (!isMulti) d = outPath; else if (outDir != null) d = Path.Combine(outDir, Path.GetFileNameWithoutExtension(src) + ".pdf"); else d = Path.ChangeExtension(src, ".pdf");
                     // 重名就加时间，仍重名再加序号：永远不覆盖，也不让两份源文件落到同一个目标。
                     if (File.Exists(d) || dstMap.ContainsValue(d))
                     {
@@ -480,7 +477,7 @@ namespace SolvaLio.PdfHelper
                         d = stem + ".pdf";
                         for (int n = 2; File.Exists(d) || dstMap.ContainsValue(d); n++) d = stem + "_" + n + ".pdf";
                     }
-                    dstMap[pair] = d;
+                    dstMap[src] = d;
                 }
 
                 busy = true;
@@ -497,7 +494,7 @@ namespace SolvaLio.PdfHelper
                     Exception fail = null;
                     try
                     {
-                        var _files = files; results = Office2Pdf.ConvertAll(_files,
+                        results = Office2Pdf.ConvertAll(files,
                             delegate(int done, int total, string cur)
                             {
                                 Dispatcher.BeginInvoke(new Action(delegate
@@ -508,24 +505,23 @@ namespace SolvaLio.PdfHelper
                             }, dstMap);
                     }
                     catch (Exception ex) { fail = ex; }
-                    var R = results; var Fx = fail;
                     Dispatcher.BeginInvoke(new Action(delegate
                     {
                         busy = false;
                         start.IsEnabled = true;
                         fill.Width = track.ActualWidth;
                         bar.Visibility = Visibility.Collapsed;
-                        if (Fx != null)
+                        if (fail != null)
                         {
                             status.Foreground = Palette.BrushError;
                             status.Text = "处理出错";
-                            SetStatus("出错：" + ShortMsg(Fx.Message), 15000, Palette.BrushError);
+                            SetStatus("出错：" + ShortMsg(fail.Message), 15000, Palette.BrushError);
                             return;
                         }
                         int ok = 0, skip = 0, fail2 = 0;
                         long totalBytes = 0;
                         string failName = null, skipName = null, lastDir = null;
-                        foreach (var it in R)
+                        foreach (var it in results)
                         {
                             if (it.Ok) { ok++; totalBytes += it.OutBytes; lastDir = Path.GetDirectoryName(it.DstPath); }
                             else if (it.Skipped) { skip++; if (skipName == null) skipName = Path.GetFileName(it.SrcPath) + "：" + it.Error; }

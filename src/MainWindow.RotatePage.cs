@@ -139,12 +139,12 @@ namespace SolvaLio.PdfHelper
         dirPanel.Children.Add(seg180);
         seg270.Margin = new Thickness(0, 0, 14, 0);
         dirPanel.Children.Add(seg270);
-        var dirGap = new TextBlock
+        var angleHint = new TextBlock
         {
             Text = "顺时针为 90°，逆时针选 270°", Margin = new Thickness(4, 0, 0, 0),
             FontFamily = Palette.FontMedium, FontSize = 13, Foreground = Palette.BrushFgFaint, VerticalAlignment = VerticalAlignment.Center
         };
-        dirPanel.Children.Add(dirGap);
+        dirPanel.Children.Add(angleHint);
 
         var outText = new TextBlock { FontFamily = Palette.FontMedium, FontSize = 13, Foreground = Palette.BrushFgMuted, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center, Text = "与源文件同目录", ToolTip = "默认输出到源文件所在文件夹" };
         var outBox = new Border
@@ -157,14 +157,14 @@ namespace SolvaLio.PdfHelper
         outGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         outGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         outGrid.Children.Add(outText);
-        var hintBtn = new TextBlock
+        var changeHint = new TextBlock
         {
             Text = "点击更改", FontFamily = Palette.FontMedium, FontSize = 13,
             Foreground = Palette.BrushFgFaint, VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(12, 0, 0, 0)
         };
-        Grid.SetColumn(hintBtn, 1);
-        outGrid.Children.Add(hintBtn);
+        Grid.SetColumn(changeHint, 1);
+        outGrid.Children.Add(changeHint);
         outBox.Child = outGrid;
         outBox.ToolTip = "点这里更换保存位置";
         var changeOut = new Button
@@ -222,13 +222,13 @@ namespace SolvaLio.PdfHelper
         leftRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         leftRow.VerticalAlignment = VerticalAlignment.Center;
         leftRow.Margin = new Thickness(0, 0, 12, 0);
-        var dirHint = new TextBlock
+        var saveLabel = new TextBlock
         {
             Text = "保存到", FontFamily = Palette.FontMedium, FontSize = 13, Foreground = Palette.BrushFgMuted,
             VerticalAlignment = VerticalAlignment.Center, Width = 68, Margin = new Thickness(0, 0, 8, 0)
         };
 
-        leftRow.Children.Add(dirHint);
+        leftRow.Children.Add(saveLabel);
        
         Grid.SetColumn(outBox, 1);
         leftRow.Children.Add(outBox);

@@ -126,22 +126,22 @@ namespace SolvaLio.PdfHelper
     var status = outText;
     v.Children.Add(HDivider(16, 12));
 
-    var dh = new Grid();
-    dh.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-    dh.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-    dh.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-    v.Children.Add(dh);
-    var outGrid3 = new Grid();
-    outGrid3.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-    outGrid3.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-    outGrid3.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-    outGrid3.VerticalAlignment = VerticalAlignment.Center;
-    outGrid3.Margin = new Thickness(0, 0, 12, 0);
+    var footer = new Grid();
+    footer.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+    footer.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+    footer.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+    v.Children.Add(footer);
+    var outRow = new Grid();
+    outRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+    outRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+    outRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+    outRow.VerticalAlignment = VerticalAlignment.Center;
+    outRow.Margin = new Thickness(0, 0, 12, 0);
     var outLabel = new TextBlock { Text = "保存到", FontFamily = Palette.FontMedium, FontSize = 13, Foreground = Palette.BrushFgMuted, VerticalAlignment = VerticalAlignment.Center, Width = 68, Margin = new Thickness(0, 0, 8, 0) };
-    outGrid3.Children.Add(outLabel);
-    Grid.SetColumn(outBox, 1); outGrid3.Children.Add(outBox);
-    Grid.SetColumn(changeOut, 2); outGrid3.Children.Add(changeOut);
-    Grid.SetColumn(outGrid3, 0); dh.Children.Add(outGrid3);
+    outRow.Children.Add(outLabel);
+    Grid.SetColumn(outBox, 1); outRow.Children.Add(outBox);
+    Grid.SetColumn(changeOut, 2); outRow.Children.Add(changeOut);
+    Grid.SetColumn(outRow, 0); footer.Children.Add(outRow);
     var outBtn = SegButton("打开输出文件夹", false);
     outBtn.Margin = new Thickness(0);
     outBtn.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
@@ -150,10 +150,10 @@ namespace SolvaLio.PdfHelper
     Grid.SetColumn(outBtn, 1);
     outBtn.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
     outBtn.Margin = new Thickness(0, 0, 12, 0);
-    dh.Children.Add(outBtn);
+    footer.Children.Add(outBtn);
 
     var start = new Button { Content = "开始拆分", FontSize = 14, FontFamily = Palette.FontMedium, Foreground = Palette.BrushWhite, Background = Palette.BrushOrange, BorderThickness = new Thickness(0), Width = 132, Height = 36, Template = FlatButtonTemplate(8), Cursor = Cursors.Hand };
-    Grid.SetColumn(start, 2); dh.Children.Add(start);
+    Grid.SetColumn(start, 2); footer.Children.Add(start);
 
     Action refreshOut = () =>
     {
@@ -193,11 +193,11 @@ namespace SolvaLio.PdfHelper
         }
         // At most three groups are listed, then an ellipsis and the last group. Seven groups show
         // groups 1, 2, 3 … 7.
-        string how = ""; int show = Math.Min(groups.Count, 3);
-        for (int i = 0; i < show; i++) { if (i > 0) how += " · "; how += RangeText(groups[i]); }
-        if (groups.Count > show) how += " … " + RangeText(groups[groups.Count - 1]);
+        string rangesText = ""; int show = Math.Min(groups.Count, 3);
+        for (int i = 0; i < show; i++) { if (i > 0) rangesText += " · "; rangesText += RangeText(groups[i]); }
+        if (groups.Count > show) rangesText += " … " + RangeText(groups[groups.Count - 1]);
         preview.Foreground = Palette.BrushFgMuted;
-        preview.Text = "共 " + pageCount + " 页 → 生成 " + groups.Count + " 个文件（" + how + "）" + (groups.Count == 1 ? "\u3000只有 1 个文件，相当于原样复制" : "");
+        preview.Text = "共 " + pageCount + " 页 → 生成 " + groups.Count + " 个文件（" + rangesText + "）" + (groups.Count == 1 ? "\u3000只有 1 个文件，相当于原样复制" : "");
     };
     Action paintMode = () =>
     {
@@ -329,10 +329,10 @@ namespace SolvaLio.PdfHelper
                     // The bar is set to full width on success, covering the case where the last
                     // progress update was skipped or arrived late.
                     busy = false; start.IsEnabled = true; fill.Width = track.ActualWidth;
-                    string act2 = "已拆成 " + r.Parts.Count + " 个文件";
-                    status.Foreground = Palette.BrushGreen; status.Text = act2 + " → " + Path.GetFileName(r.OutDir); status.ToolTip = r.OutDir;
+                    string summary = "已拆成 " + r.Parts.Count + " 个文件";
+                    status.Foreground = Palette.BrushGreen; status.Text = summary + " → " + Path.GetFileName(r.OutDir); status.ToolTip = r.OutDir;
                     outBtn.Visibility = Visibility.Visible;
-                    SetStatus(act2, 9000);
+                    SetStatus(summary, 9000);
                 }));
             }
             catch (Exception ex)

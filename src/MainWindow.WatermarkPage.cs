@@ -613,9 +613,9 @@ namespace SolvaLio.PdfHelper
                 // page range: its own checkbox gates it
                 bool useRange = rangeBox.IsEnabled;
                 string rangeText = useRange ? rangeBox.Text : null;
-                string range2 = PdfWatermark.NormalizeRange(rangeText);
+                string normalizedRange = PdfWatermark.NormalizeRange(rangeText);
                 // if the box has text that did NOT parse, say so before creating the job
-                if (useRange && !string.IsNullOrEmpty((rangeText ?? "").Trim()) && range2 == null)
+                if (useRange && !string.IsNullOrEmpty((rangeText ?? "").Trim()) && normalizedRange == null)
                 {
                     status.Foreground = Palette.BrushError; status.Text = "页码范围写错了，用这种格式：1-5,8"; rangeBox.Focus(); return;
                 }
@@ -635,7 +635,7 @@ namespace SolvaLio.PdfHelper
                     Alpha = opt.Alpha,
                     Angle = opt.Angle,
                     Density = opt.Density,
-                    PageRange = range2,
+                    PageRange = normalizedRange,
                 };
                 busy = true;
                 start.IsEnabled = false;
