@@ -166,8 +166,8 @@ namespace SolvaLio.PdfHelper
                     // CreateInstance. If the suite was already running and got reused, this
                     // returns 0 and neither the dialog pump nor the final kill touches the user's
                     // own instance.
-                    int h = FindNewPid(suite, before);
-                    if (h > 0) { hostPid[0] = h; Log("Office2Pdf: pid=" + h + " (" + launched + ")"); }
+                    int newPid = FindNewPid(suite, before);
+                    if (newPid > 0) { hostPid[0] = newPid; Log("Office2Pdf: pid=" + newPid + " (" + launched + ")"); }
                     // A reused instance is marked -1, so no window lookup in CapturePid can fill
                     // in the user's own pid later.
                     else if (before.Count > 0) hostPid[0] = -1;
@@ -300,12 +300,12 @@ namespace SolvaLio.PdfHelper
                     int b0 = fs.ReadByte(), b1 = fs.ReadByte(), b2 = fs.ReadByte(), b3 = fs.ReadByte();
                     if (b0 < 0) return false;
                     bool isZip = b0 == 0x50 && b1 == 0x4B && b2 == 0x03 && b3 == 0x04;
-                    bool isDoc = b0 == 0xD0 && b1 == 0xCF && b2 == 0x11 && b3 == 0xE0;
+                    bool isCompoundFile = b0 == 0xD0 && b1 == 0xCF && b2 == 0x11 && b3 == 0xE0;
                     // Only the listed extensions get here. A legacy compound header, or any header
                     // that is neither zip nor starts with 0x7B, counts as locked. An empty file
                     // (b0 < 0) or an unreadable one is never flagged here and is left for the
                     // suite to reject.
-                    return isDoc || (!isZip && !(b0 == 0x7B));
+                    return isCompoundFile || (!isZip && !(b0 == 0x7B));
                 }
             }
             catch (Exception) { return false; }
@@ -350,7 +350,7 @@ namespace SolvaLio.PdfHelper
                     // leaving a password prompt waiting on this unattended thread; unprotected
                     // files ignore it.
                     doc = ((dynamic)app).Documents.Open(FileName: src, ConfirmConversions: false, ReadOnly: false, AddToRecentFiles: false, Visible: false, OpenAndRepair: false, PasswordDocument: BOGUS_PW);
-                    try { CapturePid(hostPid, ((dynamic)((dynamic)app).ActiveWindow).Hwnd); } catch { }
+                    try { CapturePid(hostPid, ((dynamic)app).ActiveWindow.Hwnd); } catch { }
                     ((dynamic)doc).ExportAsFixedFormat(r.DstPath, WDFORMAT_PDF);
                 }
                 else if (kind == "excel")
@@ -360,18 +360,18 @@ namespace SolvaLio.PdfHelper
 
                     // With more than one visible sheet, export sheet by sheet and
                     // merge the parts.
-                    int okSheets = 0;
+                    int visibleSheets = 0;
                     try
                     {
                         // Sheets are counted by Visible == -1, so hidden and very hidden sheets
                         // never produce separate parts.
                         for (int i = 1; i <= ((dynamic)doc).Worksheets.Count; i++)
-                            if (((dynamic)doc).Worksheets.Item(i).Visible == -1 /* xlSheetVisible */) okSheets++;
+                            if (((dynamic)doc).Worksheets.Item(i).Visible == -1 /* xlSheetVisible */) visibleSheets++;
                     }
-                    catch { okSheets = 1; }   // can't even count them — just try once
+                    catch { visibleSheets = 1; }   // can't even count them — just try once
 
                     // With zero or one visible sheet the whole workbook is exported in one call.
-                    if (okSheets <= 1)
+                    if (visibleSheets <= 1)
                     {
                         ((dynamic)doc).ExportAsFixedFormat(XLFIXED_PDF, r.DstPath);
                     }

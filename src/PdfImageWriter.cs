@@ -102,9 +102,9 @@ namespace SolvaLio.PdfHelper
                 dscale = Math.Sqrt(DECODE_PIXEL_CAP / ((double)dw * dh));
             // This is pixels per point along the tighter axis against the full A4 sheet, ignoring
             // margins; 2480 px across 595.276 pt gives about 300 DPI.
-            double longest = Math.Max(dw * dscale / 595.276, dh * dscale / 841.89);
-            if (longest <= 0) return -1;
-            return (int)Math.Round(72 * longest);
+            double pxPerPt = Math.Max(dw * dscale / 595.276, dh * dscale / 841.89);
+            if (pxPerPt <= 0) return -1;
+            return (int)Math.Round(72 * pxPerPt);
         }
 
         // 只读头部元数据，不解码像素。
@@ -186,8 +186,8 @@ namespace SolvaLio.PdfHelper
             int W = src.PixelWidth, H = src.PixelHeight;
             // Each transform maps the W×H source onto a 0..dw × 0..dh canvas; the translation
             // moves the rotated or mirrored image back into the positive quadrant.
-            bool sw = orient >= 5;                       // 5–8 输出宽高互换
-            int dw = sw ? H : W, dh = sw ? W : H;
+            bool swap = orient >= 5;                       // 5–8 输出宽高互换
+            int dw = swap ? H : W, dh = swap ? W : H;
             var group = new TransformGroup();
             switch (orient)
             {
@@ -242,15 +242,15 @@ namespace SolvaLio.PdfHelper
             // Quality is clamped to 60–100 whatever the caller passes.
             enc.QualityLevel = Math.Max(60, Math.Min(100, quality));
             enc.Frames.Add(BitmapFrame.Create(conv));
-            using (var map = new MemoryStream())
+            using (var ms = new MemoryStream())
             {
-                enc.Save(map);
-                return map.ToArray();
+                enc.Save(ms);
+                return ms.ToArray();
             }
         }
 
         /// <summary>写 PDF：每张图一页，图片以 DCTDecode 嵌入，末尾写传统 xref 表。先写临时文件，成功后再替换目标文件。</summary>
-        public static void Write(string outPath, List<ImagePageGeom> planar, int quality, Action<int, int> onProgress)
+        public static void Write(string outPath, List<ImagePageGeom> plan, int quality, Action<int, int> onProgress)
         {
             string abs = Path.GetFullPath(outPath);
             string dir = Path.GetDirectoryName(abs);
@@ -259,7 +259,7 @@ namespace SolvaLio.PdfHelper
             // same volume.
             string tmp = abs + ".ygtmp";
 
-            int n = planar.Count;
+            int n = plan.Count;
             var inv = CultureInfo.InvariantCulture;
             try
             {
@@ -293,10 +293,10 @@ namespace SolvaLio.PdfHelper
                     // 每页三个对象：Page、内容流、图片 XObject
                     for (int i = 0; i < n; i++)
                     {
-                        ImagePageGeom g = planar[i];
+                        ImagePageGeom g = plan[i];
                         // Each page's JPEG is built only as that page is written, so only one
                         // image's bytes are held at a time.
-                        byte[] ctx = BuildJpeg(g, quality);
+                        byte[] jpg = BuildJpeg(g, quality);
                         int pageObj = 3 + i * 3, contentObj = 4 + i * 3, imageObj = 5 + i * 3;
 
                         offsets.Add(fs.Position);
@@ -313,10 +313,10 @@ namespace SolvaLio.PdfHelper
                         offsets.Add(fs.Position);
                         // DeviceRGB holds only because every embedded JPEG has exactly three
                         // components, from the passthrough check or the Bgr24 encode.
-                        WriteAscii(fs, imageObj.ToString(inv) + " 0 obj\n<</Type/XObject/Subtype/Image/Width " + g.PixelW.ToString(inv) + "/Height " + g.PixelH.ToString(inv) + "/ColorSpace/DeviceRGB/BitsPerComponent 8/Filter/DCTDecode/Length " + ctx.Length.ToString(inv) + ">>\nstream\n");
-                        fs.Write(ctx, 0, ctx.Length);
+                        WriteAscii(fs, imageObj.ToString(inv) + " 0 obj\n<</Type/XObject/Subtype/Image/Width " + g.PixelW.ToString(inv) + "/Height " + g.PixelH.ToString(inv) + "/ColorSpace/DeviceRGB/BitsPerComponent 8/Filter/DCTDecode/Length " + jpg.Length.ToString(inv) + ">>\nstream\n");
+                        fs.Write(jpg, 0, jpg.Length);
                         WriteAscii(fs, "\nendstream\nendobj\n");
-                        ctx = null;
+                        jpg = null;
                         if (onProgress != null) onProgress(i + 1, n);
                     }
 

@@ -10,8 +10,8 @@ namespace SolvaLio.PdfHelper
     /// 解密走 qpdf 的 --decrypt，去掉打开密码及编辑/打印/复制限制。
     ///
     /// 加密分两种层级，不要混淆：
-    ///   1) 允许打印和复制（D2）：加打开密码，只禁止修改。
-    ///   2) 选了 D1「仅可查看」时，在加密之前把每一页先渲染成图片、再把图片重新封装成 PDF
+    ///   1) 允许打印和复制：加打开密码，只禁止修改。
+    ///   2) 选了「仅可查看」时，在加密之前把每一页先渲染成图片、再把图片重新封装成 PDF
     ///      （见 PdfRaster），并禁止修改、打印和提取。文字变成图片之后
     ///      用户的搜索功能也会一并失效，这是说明书里写清楚的代价。
     ///
@@ -33,8 +33,7 @@ namespace SolvaLio.PdfHelper
             {
                 Pdfium.EnsureLibrary();
                 // pdfium takes the path as a NUL-terminated UTF-8 byte string.
-                byte[] fb = Pdfium.Utf8(src);
-                IntPtr doc = Pdfium.FPDF_LoadDocument(fb, null);
+                IntPtr doc = Pdfium.FPDF_LoadDocument(Pdfium.Utf8(src), null);
                 // A null handle means the load failed; the last pdfium error is passed back as is,
                 // and the caller treats 4 as "password required".
                 if (doc == IntPtr.Zero) return Pdfium.FPDF_GetLastError();
@@ -93,24 +92,23 @@ namespace SolvaLio.PdfHelper
                 string showArgs = "--warning-exit-0";
                 if (pwFile != null) showArgs += " --password-file=" + Quote(pwFile);
                 showArgs += " --show-encryption " + Quote(tmpIn);
-                int rcS; string outS, errS;
-                Qpdf.RunOut(showArgs, 120000, out rcS, out outS, out errS);
-                string so = (outS ?? "").ToLowerInvariant();
+                int rcS; string errS, outS;
+                Qpdf.RunOut(showArgs, 120000, out rcS, out errS, out outS);
                 string se = (errS ?? "").ToLowerInvariant();
-                // RunOut hands back stderr first, so outS/so hold stderr and errS/se hold stdout.
+                string so = (outS ?? "").ToLowerInvariant();
                 // qpdf writes "file is not encrypted" to stdout. This case is marked Skipped, not
                 // treated as a failure.
-                if (se.Contains("file is not encrypted"))
+                if (so.Contains("file is not encrypted"))
                 { res.Error = "这份 PDF 本来就没有密码，不需要解密。"; res.Skipped = true; return res; }
                 // Any stderr line that mentions "password" counts as a password problem, and so does
                 // qpdf 11+'s "Incorrect password supplied" on stdout; both are checked before the
                 // exit code.
-                if (so.Contains("invalid password") || so.Contains("password") || se.Contains("incorrect password supplied"))
+                if (se.Contains("invalid password") || se.Contains("password") || so.Contains("incorrect password supplied"))
                 {
                     res.Error = string.IsNullOrEmpty(pwText) ? "这份 PDF 有打开密码，把密码填进「密码」框再解密。" : "密码不对，检查一下再试。";
                     return res;
                 }
-                if (rcS != 0) { res.Error = ExplainFail(rcS, outS); return res; }
+                if (rcS != 0) { res.Error = ExplainFail(rcS, errS); return res; }
 
                 Progress(onProgress, 35);
                 string args = "--warning-exit-0";
@@ -151,8 +149,8 @@ namespace SolvaLio.PdfHelper
         /// <summary>
         /// 给 PDF 加打开密码。
         ///
-        /// allowPrintCopy=true（D2）加打开密码，允许打印和复制，禁止修改。
-        /// allowPrintCopy=false（D1）在加密前先逐页光栅化——文字与矢量图一并变成图片，
+        /// allowPrintCopy=true 加打开密码，允许打印和复制，禁止修改。
+        /// allowPrintCopy=false（「仅可查看」）在加密前先逐页光栅化——文字与矢量图一并变成图片，
         /// 产物里没有可提取的字符，不依赖阅读器的权限执行无法复制/导出。
         ///
         /// 用户密码 = 用户填的密码；属主密码 = 随机 64 位十六进制串、用完即弃，
@@ -189,7 +187,7 @@ namespace SolvaLio.PdfHelper
                 res.Pages = pages;
                 Progress(onProgress, 30);
 
-                // D1 仅可查看：先光栅化。失败就中止，绝不用带字符的文件当“仅可查看”交出去
+                // 仅可查看：先光栅化。失败就中止，绝不用带字符的文件当“仅可查看”交出去
                 string forEncrypt = tmpIn;
                 if (!allowPrintCopy)
                 {
@@ -213,7 +211,7 @@ namespace SolvaLio.PdfHelper
                     "--owner-password=" + ownerPwd + "\r\n" +
                     "--bits=256\r\n", new UTF8Encoding(false));
 
-                // 一律禁止修改；D2 放行打印和复制，D1 一并禁止。
+                // 一律禁止修改；允许打印复制时放行打印和复制，「仅可查看」一并禁止。
                 // 打开密码的校验在 U/UE 串，权限位在 P/Perms 串，互不影响。
                 string args = "--warning-exit-0 --encrypt @" + Quote(pwFile)
                             + " --modify=none " + (allowPrintCopy ? "--print=full --extract=y" : "--print=none --extract=n")
@@ -225,31 +223,31 @@ namespace SolvaLio.PdfHelper
                 if (!File.Exists(tmpOut)) { res.Error = ExplainFail(rc, err); return res; }
 
                 // ---- 写出前自检：这几条没过就绝不交付 ----
-                int pw; // 密码能打开，且页数读得出来
+                int pagesWithPw; // 密码能打开，且页数读得出来
                 // The first check: the user's own password must open the output and report at
                 // least one page.
-                if (ProbeWith(tmpOut, password, out pw) != 0 || pw <= 0)
+                if (ProbeWith(tmpOut, password, out pagesWithPw) != 0 || pagesWithPw <= 0)
                 { res.Error = "加密后的文件没能通过自检（密码打不开），已放弃输出。"; return res; }
-                int pwrong;
+                int pagesNoPw;
                 // The second check: if the output still opens with an empty password, the
                 // encryption did not take effect.
-                if (Probe(tmpOut, out pwrong) == 0)
+                if (Probe(tmpOut, out pagesNoPw) == 0)
                 { res.Error = "加密没有生效（空密码也能打开），已放弃输出。"; return res; }
 
                 // 用 --show-encryption 确认打开密码是「用户密码」而非权限密码：
                 // 把用户密码写进文件传 --password-file（不进命令行，免转义坑）。
                 string chkFile = Path.Combine(work, "probe_pw.txt");
                 File.WriteAllText(chkFile, password, new UTF8Encoding(false));
-                int rcS; string outS, errS;
+                int rcS; string errS, outS;
                 Qpdf.RunOut("--warning-exit-0 --password-file=" + Quote(chkFile) + " --show-encryption " + Quote(tmpOut),
-                             60000, out rcS, out outS, out errS);
-                string show = (errS ?? "") + "\n" + (outS ?? "");
+                             60000, out rcS, out errS, out outS);
+                string show = (outS ?? "") + "\n" + (errS ?? "");
                 // 是属主密码，或没有 "Supplied password is user password" 这行，都算异常
                 if (show.IndexOf("Supplied password is owner password", StringComparison.OrdinalIgnoreCase) >= 0
                  || show.IndexOf("Supplied password is user password", StringComparison.OrdinalIgnoreCase) < 0)
                 { res.Error = "加密权限设置异常（打开密码具备权限密码身份），已放弃输出。"; return res; }
 
-                // D1 的核验：产物里不能再提取到字符
+                // 「仅可查看」的核验：产物里不能再提取到字符
                 if (res.Rasterized)
                 {
                     int n = PdfRaster.TextCharCount(tmpOut, password);

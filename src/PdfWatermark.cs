@@ -49,9 +49,9 @@ namespace SolvaLio.PdfHelper
                 // 页数 + 页面尺寸：第一页的尺寸作为整份文档的画布。
                 // 水印是每页铺满的平铺，个别页方向不同（比如有一页横放）
                 // 画布用第一页就够覆盖全部正常页。
-                double wPt, hPt; int pages; string pinfo;
-                if (!ReadGeometry(src, o.Password, out wPt, out hPt, out pages, out pinfo))
-                { res.Error = pinfo; return res; }
+                double wPt, hPt; int pages; string geomErr;
+                if (!ReadGeometry(src, o.Password, out wPt, out hPt, out pages, out geomErr))
+                { res.Error = geomErr; return res; }
                 if (pages <= 0) { res.Error = "这份 PDF 里没有页面。"; return res; }
                 res.Pages = pages;
                 Progress(onProgress, 6);
@@ -238,14 +238,14 @@ namespace SolvaLio.PdfHelper
             // same size relative to the page even after the cap shrinks the canvas.
             double fontPx = Math.Max(4, fontPt * (canvasW / wPt));
 
-            var type = new Typeface(Palette.FontMedium, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
+            var typeface = new Typeface(Palette.FontMedium, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
             var brush = new SolidColorBrush(Color.FromArgb(
                 (byte)Math.Max(0, Math.Min(255, o.Alpha)),
                 o.R, o.G, o.B));
             brush.Freeze();
 
             var ft = new FormattedText(o.Text.Trim(), CultureInfo.CurrentUICulture,
-                System.Windows.FlowDirection.LeftToRight, type, fontPx, brush, 1.0);
+                System.Windows.FlowDirection.LeftToRight, typeface, fontPx, brush, 1.0);
             double tw = ft.WidthIncludingTrailingWhitespace;
             double th = ft.Height;
 

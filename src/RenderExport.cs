@@ -165,7 +165,7 @@ namespace SolvaLio.PdfHelper
                     // Splits before page k only when adding it would push the chunk past
                     // MAX_LONG_PIXELS, so a single page taller than the limit still gets its own
                     // chunk. With cellW 2000, the limit allows 12000 rows per chunk.
-                    if (cur.Count > 0 && (curPix + (long)hOf[k]) * cellW > MAX_LONG_PIXELS)
+                    if (cur.Count > 0 && (curPix + hOf[k]) * cellW > MAX_LONG_PIXELS)
                     {
                         chunks.Add(cur);
                         cur = new List<int>();
