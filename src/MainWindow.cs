@@ -121,11 +121,11 @@ namespace SolvaLio.PdfHelper
         private WrapPanel _toolsCards;
         private ContentControl _toolsPage;
 
-        // #6 拖拽平移
+        // 拖拽平移
         private Point _panLast;
         private bool _panning;
 
-        // #22 密码重试计数
+        // 密码重试计数
         private int _pwdTries;
 
         #endregion
@@ -181,7 +181,7 @@ namespace SolvaLio.PdfHelper
                 if (startupOpened) return;
                 startupOpened = true;
                 OpenStartupFile();
-                if (_mode == "read") return;   // #49 已由启动参数路径打开
+                if (_mode == "read") return;   // 已由启动参数路径打开
                 if (!Config.Get("reopenLast", true)) return;
                 string last = Config.Get("lastFile", "");
                 // A stale path from a moved or deleted file, or a path that is not a PDF, is

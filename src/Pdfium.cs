@@ -73,7 +73,7 @@ namespace SolvaLio.PdfHelper
         [DllImport("pdfium.dll", CallingConvention = CallingConvention.Cdecl)] public static extern void FPDF_RenderPageBitmap(IntPtr bitmap, IntPtr page, int start_x, int start_y, int size_x, int size_y, int rotate, int flags);
         [DllImport("pdfium.dll", CallingConvention = CallingConvention.Cdecl)] public static extern int FPDF_GetLastError();
 
-        // ---------- v2.0 additions ----------
+        // ---------- editing and saving ----------
 
         // document assembly (pure C++, no V8 — available in pdfium-binaries/win)
         [DllImport("pdfium.dll", CallingConvention = CallingConvention.Cdecl)] public static extern IntPtr FPDF_CreateNewDocument();
@@ -119,7 +119,7 @@ namespace SolvaLio.PdfHelper
         [DllImport("pdfium.dll", CallingConvention = CallingConvention.Cdecl)] public static extern int FPDFBitmap_GetStride(IntPtr bitmap);
         [DllImport("pdfium.dll", CallingConvention = CallingConvention.Cdecl)] public static extern int FPDFBitmap_GetFormat(IntPtr bitmap);
 
-        // ---------- v2.2 additions ----------
+        // ---------- matrices and image data ----------
         // matrix structure (FS_MATRIX) for image indent
         [StructLayout(LayoutKind.Sequential)]
         public struct FS_MATRIX { public float a, b, c, d, e, f; }

@@ -407,7 +407,7 @@ namespace SolvaLio.PdfHelper
         {
             // Walk up from the hit element to _scroll. ContentElements such as Run are not
             // Visuals, so they go through the logical Parent instead.
-            while (src != null && src != (System.Windows.DependencyObject)_scroll)
+            while (src != null && src != _scroll)
             {
                 if (src is System.Windows.Controls.Primitives.ScrollBar)
                     return true;
@@ -668,13 +668,13 @@ namespace SolvaLio.PdfHelper
                     if (img == null) { continue; }
                     PdfDoc doc = _doc;
                     if (doc == null) continue;
-                    double final = z * _dpi;
+                    double scale = z * _dpi;
                     if (_renderStop) return;
                     RenderedBytes rb;
                     // A failed render of one page is dropped rather than retried. The page stays
                     // without a Source, so a later RenderVisibleFlow call re-queues it if it is
                     // still in view.
-                    try { rb = doc.RenderPageBytes(idx, final, rot); }
+                    try { rb = doc.RenderPageBytes(idx, scale, rot); }
                     catch (Exception) { continue; }
                     if (_renderStop) return;
                     if (rb == null) continue;
@@ -789,8 +789,7 @@ namespace SolvaLio.PdfHelper
         {
             ConfirmDialog dlg = new ConfirmDialog(this, "开启隐私模式",
                 "开启后会立即清空全部浏览记录和阅读位置记忆，此操作不可恢复。", "确认开启");
-            bool? ok = dlg.ShowDialog();
-            return ok == true;
+            return dlg.ShowDialog() == true;
         }
     }
 }
