@@ -483,8 +483,7 @@ namespace SolvaLio.PdfHelper
                     OutDir = outDir,
                     BaseName = Path.GetFileNameWithoutExtension(filePath),
                     Dpi = dpi,
-                    Jpeg = jpeg,
-                    JpegQuality = 92
+                    Jpeg = jpeg
                 };
 
                 busy = true; start.IsEnabled = false;
@@ -496,7 +495,6 @@ namespace SolvaLio.PdfHelper
                 status.Foreground = Palette.BrushFgMuted;
                 status.Text = "正在准备…";
 
-                string failMsg = null;
                 var th = new System.Threading.Thread(() =>
                 {
                     try
@@ -529,7 +527,7 @@ namespace SolvaLio.PdfHelper
                     }
                     catch (Exception ex)
                     {
-                        failMsg = ex.Message;
+                        string failMsg = ex.Message;
                         Dispatcher.BeginInvoke((Action)(() =>
                         {
                             busy = false; start.IsEnabled = true; start.Content = longImage ? "开始生成长图" : "开始转换";

@@ -139,7 +139,7 @@ namespace SolvaLio.PdfHelper
             var files = e.Data.GetData(DataFormats.FileDrop) as string[];
             // Only the first dropped file is considered, and it must end in .pdf, compared
             // case-insensitively. Other dropped files are ignored.
-            if (files != null && files.Length > 0 && files[0].ToLower().EndsWith(".pdf"))
+            if (files != null && files.Length > 0 && IsPdfPath(files[0]))
                 OpenFile(files[0]);
         }
 

@@ -610,7 +610,7 @@ namespace SolvaLio.PdfHelper
                 if (!isBatch && filePath == null) { new InfoDialog(this, "还没选择文件", "请先点「选 PDF」。").ShowDialog(); return; }
                 if (isBatch && batchFiles.Count == 0) { status.Foreground = Palette.BrushError; status.Text = "这个文件夹里没有 PDF 文件。"; return; }
                 if (string.IsNullOrEmpty((opt.Text ?? "").Trim())) { status.Foreground = Palette.BrushError; status.Text = "水印文字不能为空。"; txt.Focus(); return; }
-                // page range: its own checkbox gates it
+                // 页码范围：选了「指定页」才生效
                 bool useRange = rangeBox.IsEnabled;
                 string rangeText = useRange ? rangeBox.Text : null;
                 string normalizedRange = PdfWatermark.NormalizeRange(rangeText);
